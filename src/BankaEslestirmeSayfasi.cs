@@ -311,7 +311,7 @@ public static class BankaEslestirmeSayfasi
         [
             new TabloSutunu("Tarih"), new TabloSutunu("Açıklama", false, "2.4*"), new TabloSutunu("Tutar", true),
             new TabloSutunu("Bağlandığı kayıt", false, "1.6*")
-        ], sonSatirlar, satir: i =>
+        ], sonSatirlar, tiklama: i =>
             {
                 var a = sonListe[i];
                 if (!a.Bos("tahsilat_id")) Gezgin.Ac("tahsilat", a.Tam("tahsilat_id"));
@@ -324,7 +324,7 @@ public static class BankaEslestirmeSayfasi
                          + "Yeşil (≥" + otoEsik + ") işaretli gelir, sarı seçim bekler, kırmızıda bölüm önerilmez. "
                          + "Elle eşleştirdiğiniz havalenin IBAN'ı kişiye öğrenilir ve bir dahaki ekstrede otomatik tanınır.", "bilgi"),
                 yukleme, eslesmelerKarti, cikisKarti, sonKarti), null)
-            { Aksiyonlar = { Ui.Buton("Tüm banka hareketleri", "hayalet", "liste", () => Gezgin.Liste("banka_hareketi", new { hesap = hesapId })) } };
+            { Aksiyonlar = { Ui.Buton("Tüm banka hareketleri", "hayalet", "liste", () => Gezgin.Liste("banka_hareketi", new { hesap_id = hesapId })) } };
     }
 
     // =========================================================================

@@ -42,8 +42,8 @@ public static class DuyuruGonderSayfasi
                 o.Metin("ad_soyad"), o.Metin("_bolum"),
                 o.Bos("eposta") ? Ui.Yazi("—", true, 13, false, true) : o.Metin("eposta"),
                 url is not null
-                    ? (object)Ui.Buton("WhatsApp", stil: "basari", simge: "whatsapp",
-                        aksiyon: () => Ileti.Baglanti(url), etiket: $"{o.Metin("ad_soyad")} · {Tr.TelefonBicim(o.MetinVeyaNull("telefon"))}")
+                    ? (object)Ui.Buton("WhatsApp", stil: "basari", ikon: "whatsapp",
+                        tiklama: () => Ileti.Baglanti(url), etiket: $"{o.Metin("ad_soyad")} · {Tr.TelefonBicim(o.MetinVeyaNull("telefon"))}")
                     : Ui.Yazi(wa ? "telefon yok" : "izin yok", pasif: true, boyut: 12.5)
             });
         }
@@ -86,15 +86,15 @@ public static class DuyuruGonderSayfasi
                 new TabloSutunu("Bölüm", false, "1.4*"),
                 new TabloSutunu("E-posta", false, "1.8*"),
                 new TabloSutunu("WhatsApp", false, "Auto"),
-            }, satirlar, bosMetin: "Hedefe uyan kişi yok."), "Alıcılar", gonderBtn),
+            }, satirlar, bos: "Hedefe uyan kişi yok."), "Alıcılar", gonderBtn),
             SdArayuz.Not("Duyurular bilgilendirme amaçlıdır; ticari ileti değildir (İYS kaydı gerekmez). "
                          + "WhatsApp bağlantıları sırayla açılır, gönderim uygulamadan yapılır."),
         }), $"Duyuru gönder — {d.Metin("baslik")}");
 
-        icerik.Aksiyonlar.Add(Ui.Buton("Bina panosu çıktısı", stil: "hayalet", simge: "yazdir",
-            aksiyon: () => Gezgin.Yazdir("duyuru", d.Id, "duyuru-panosu")));
-        icerik.Aksiyonlar.Add(Ui.Buton("Duyuru kaydı", stil: "hayalet", simge: "mesaj",
-            aksiyon: () => Gezgin.Ac("duyuru", d.Id)));
+        icerik.Aksiyonlar.Add(Ui.Buton("Bina panosu çıktısı", stil: "hayalet", ikon: "yazdir",
+            tiklama: () => Gezgin.Yazdir("duyuru", d.Id, "duyuru-panosu")));
+        icerik.Aksiyonlar.Add(Ui.Buton("Duyuru kaydı", stil: "hayalet", ikon: "mesaj",
+            tiklama: () => Gezgin.Ac("duyuru", d.Id)));
         return icerik;
     }
 
@@ -112,7 +112,7 @@ public static class DuyuruGonderSayfasi
             new TabloSutunu("Duyuru", false, "2.4*"), new TabloSutunu("Site", false, "1.4*"),
             new TabloSutunu("Yayın", false, "Auto"), new TabloSutunu("Hedef", false, "Auto"),
             new TabloSutunu("Gönderim", false, "2*"),
-        }, satirlar, satirTik: i => Git(b, liste[i].Id), bosMetin: "Duyuru yok.");
+        }, satirlar, tiklama: i => Git(b, liste[i].Id), bos: "Duyuru yok.");
         var eyle = Ui.Buton("Yeni duyuru", "ana", "ekle",
             () => { if (Gezgin.YeniKayit("duyuru") is { } o) Git(b, o); });
         return Ui.Kart(tablo, "Gönderilecek duyuruyu seçin", eyle);

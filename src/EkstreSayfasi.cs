@@ -113,18 +113,18 @@ public static class EkstreSayfasi
             Ui.Kart(SdArayuz.EkstreTablosu(app, ekstre), "Hesap hareketleri" + (kisiId > 0 && basSatirlar.TryGetValue(kisiId, out string? kAd) ? " — " + kAd : "")),
             SdArayuz.Not("Borçlar vade tarihinde, tahsilatlar ödeme tarihinde gösterilir. Tahsil edilen gecikme tazminatı ayrı satırdır; ödenmemiş tazminat bugüne kadar hesaplanıp özet kutusunda verilir.")
         ), "Ekstre — " + bolum.Metin("ad"));
-        icerik.Aksiyonlar.Add(Ui.Buton("Yazdır", stil: "hayalet", simge: "yazdir",
-            aksiyon: () => Gezgin.Yazdir("bagimsiz_bolum", bolumId, "hesap-ekstresi")));
-        icerik.Aksiyonlar.Add(Ui.Buton("Bölüm kartı", stil: "hayalet", simge: "anahtar",
-            aksiyon: () => Gezgin.Ac("bagimsiz_bolum", bolumId)));
+        icerik.Aksiyonlar.Add(Ui.Buton("Yazdır", stil: "hayalet", ikon: "yazdir",
+            tiklama: () => Gezgin.Yazdir("bagimsiz_bolum", bolumId, "hesap-ekstresi")));
+        icerik.Aksiyonlar.Add(Ui.Buton("Bölüm kartı", stil: "hayalet", ikon: "anahtar",
+            tiklama: () => Gezgin.Ac("bagimsiz_bolum", bolumId)));
         // The payment entry button is shown only to users with write permission on "tahsilat"; it
         // is prefilled with the section and, when filtered, the debtor.
         if (app.Kimlik.Izin("tahsilat", "yaz"))
         {
             var onDeger = new Dictionary<string, object?> { ["bagimsiz_bolum_id"] = bolumId };
             if (kisiId > 0) onDeger["kisi_id"] = kisiId;
-            icerik.Aksiyonlar.Add(Ui.Buton("Tahsilat al", stil: "ana", simge: "para",
-                aksiyon: () => b.YeniKayit("tahsilat", onDeger)));
+            icerik.Aksiyonlar.Add(Ui.Buton("Tahsilat al", stil: "ana", ikon: "para",
+                tiklama: () => b.YeniKayit("tahsilat", onDeger)));
         }
         return icerik;
     }

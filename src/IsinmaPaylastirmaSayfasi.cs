@@ -112,8 +112,8 @@ namespace SiteDefter
 
             return Ui.Dikey(16,
                 Ui.Kart(icerik, "Yeni ısınma dönemi"),
-                Ui.Kart(Ui.Tablo([new TabloSutunu("Dönem", IcerikGenislik: "1.6*"), new TabloSutunu("Site", IcerikGenislik: "1.4*"), new TabloSutunu("Tarih", IcerikGenislik: "1.4*"), "Yakıt:sag", new TabloSutunu("Durum", false)], satirlar,
-                    secim: i => { b.Parametreler.Clear(); b.Parametreler["id"] = donemler[i].Id.ToString(Inv); b.Yenile(); }, bos: "Henüz ısınma dönemi yok."), "Dönemler"),
+                Ui.Kart(Ui.Tablo([new TabloSutunu("Dönem", oran: "1.6*"), new TabloSutunu("Site", oran: "1.4*"), new TabloSutunu("Tarih", oran: "1.4*"), "Yakıt:sag", new TabloSutunu("Durum", false)], satirlar,
+                    tiklama: i => { b.Parametreler.Clear(); b.Parametreler["id"] = donemler[i].Id.ToString(Inv); b.Yenile(); }, bos: "Henüz ısınma dönemi yok."), "Dönemler"),
                 SdArayuz.Not("Yakıt faturası seçilir ve tutar boş bırakılırsa faturanın KDV dahil toplamı kullanılır."));
         }
 
@@ -181,8 +181,8 @@ namespace SiteDefter
                 aks = dugmeler;
             }
 
-            Border tablo = Ui.Kart(Ui.Tablo([new TabloSutunu("Bölüm", IcerikGenislik: "1.6*"), new TabloSutunu("Isıtılan m²", true), new TabloSutunu("Pay ölçer birimi", true), new TabloSutunu("Okunamadı"), new TabloSutunu("Hesap birimi", true), new TabloSutunu("Ortak pay", true), new TabloSutunu("Tüketim payı", true), new TabloSutunu("Toplam", true), new TabloSutunu("m² başına sapma", true)], satirlar,
-                toplamlar: satirlar.Count == 0 ? null : new object[] { "Toplam", SdArayuz.Kalin(Tr.SayiKisa(toplamM2, 2)), null, null, SdArayuz.Kalin(Tr.SayiKisa(kalemler.Sum(k => k.Ondalik("birim_hesap")), 2)), null, null, SdArayuz.Kalin(Tr.ParaBicim(donem["dagitilan"])), null },
+            Border tablo = Ui.Kart(Ui.Tablo([new TabloSutunu("Bölüm", oran: "1.6*"), new TabloSutunu("Isıtılan m²", true), new TabloSutunu("Pay ölçer birimi", true), new TabloSutunu("Okunamadı"), new TabloSutunu("Hesap birimi", true), new TabloSutunu("Ortak pay", true), new TabloSutunu("Tüketim payı", true), new TabloSutunu("Toplam", true), new TabloSutunu("m² başına sapma", true)], satirlar,
+                toplamSatiri: satirlar.Count == 0 ? null : new object[] { "Toplam", SdArayuz.Kalin(Tr.SayiKisa(toplamM2, 2)), null, null, SdArayuz.Kalin(Tr.SayiKisa(kalemler.Sum(k => k.Ondalik("birim_hesap")), 2)), null, null, SdArayuz.Kalin(Tr.ParaBicim(donem["dagitilan"])), null },
                 bos: "Bu dönemde bölüm satırı yok."), "Okumalar ve paylar", aks);
 
             // Excel ile okuma aktarımı (yapıştırma metni): bölüm + birim çiftleri eşleştirilir.

@@ -1,5 +1,5 @@
-using ALMERO.Arayuz;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Veri;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
@@ -59,7 +59,7 @@ public static class KiraciDevirSayfasi
         {
             var kisiId = kv.Key;
             var eski = kisiId == oturanId;
-            return Ui.Istatistik(Sd.KisiAdi(app, kisiId), Tr.ParaBicim(kv.Value, "₺"), "kullanici", eski ? "mavi" : "turuncu", eski ? "Mevcut kullanıcı" : "Ayrılmış kullanıcı", () => Gezgin.Sayfa("ekstre", new { bagimsizd = id, kisi = kisiId }));
+            return Ui.Istatistik(Sd.KisiAdi(app, kisiId), Tr.ParaBicim(kv.Value, "₺"), "kullanici", eski ? "mavi" : "turuncu", eski ? "Mevcut kullanıcı" : "Ayrılmış kullanıcı", () => Gezgin.Sayfa("ekstre", new { bolum = id, kisi = kisiId }));
         }).ToList();
 
         var bilgi = Ui.TanimListesi(("Bölüm", bagimsiz.Metin("ad")), ("Kat maliki", Sd.Ya(Sd.KisiAdi(app, malikId), "—")), ("Oturan", Sd.Ya(Sd.KisiAdi(app, oturanId), "Boş")), ("Kiracı girişi", Tr.TarihBicim(bagimsiz.MetinVeyaNull("kiraci_giris"))));
@@ -85,11 +85,11 @@ public static class KiraciDevirSayfasi
         var tablo = Ui.Tablo(
             new[]
             {
-                new ALMERO.Arayuz.TabloSutunu(string.Empty, false, "46", 0, false),
-                new ALMERO.Arayuz.TabloSutunu("Borçlu", false, "1.6*", 0, false),
-                new ALMERO.Arayuz.TabloSutunu("Açıklama", false, "3*", 0, false),
-                new ALMERO.Arayuz.TabloSutunu("Vade", false, "Auto", 0, false),
-                new ALMERO.Arayuz.TabloSutunu("Kalan", true, "Auto", 0, false),
+                new CY.Arayuz.TabloSutunu(string.Empty, false, "46", 0, false),
+                new CY.Arayuz.TabloSutunu("Borçlu", false, "1.6*", 0, false),
+                new CY.Arayuz.TabloSutunu("Açıklama", false, "3*", 0, false),
+                new CY.Arayuz.TabloSutunu("Vade", false, "Auto", 0, false),
+                new CY.Arayuz.TabloSutunu("Kalan", true, "Auto", 0, false),
             },
             satirlar,
             null,
@@ -116,9 +116,9 @@ public static class KiraciDevirSayfasi
         var tablo = Ui.Tablo(
             new[]
             {
-                new ALMERO.Arayuz.TabloSutunu("Bölüm", false, "2*", 0, false),
-                new ALMERO.Arayuz.TabloSutunu("Malik", false, "2*", 0, false),
-                new ALMERO.Arayuz.TabloSutunu("Eski kullanıcıların açık borcu", true, "Auto", 0, false),
+                new CY.Arayuz.TabloSutunu("Bölüm", false, "2*", 0, false),
+                new CY.Arayuz.TabloSutunu("Malik", false, "2*", 0, false),
+                new CY.Arayuz.TabloSutunu("Eski kullanıcıların açık borcu", true, "Auto", 0, false),
             },
             data,
             null,
@@ -169,11 +169,11 @@ public static class KiraciDevirSayfasi
                 }
 
                 var eski = Sd.KisiAdi(app, kayit["kisi_id"]);
-                app.Kaydet("borc", new ALMERO.Veri.Kayit
+                app.Kaydet("borc", new CY.Veri.Kayit
                 {
                     ["kisi_id"] = malikId,
                     ["aciklama"] = Tr.Kisalt(kayit.Metin("aciklama") + " (" + eski + " adına iken malike devredildi)", 250)
-                }, borcId, null, ALMERO.Veri.KaydetSecenek.SessizSecenek);
+                }, borcId, null, CY.Veri.KaydetSecenek.SessizSecenek);
                 app.KayitEkle("devir", "borc", borcId, "Kiracı çıkışı borç devri: " + eski + " → " + Sd.KisiAdi(app, malikId) + " · " + Tr.ParaBicim(kayit.Ondalik("kalan"), "₺"));
                 sayi++;
                 // The total uses the remainder read inside the batch, not the amount shown on the

@@ -78,7 +78,7 @@ public static class PortalSayfasi
             var ozet = ekstre.Ozet;
 
             // ---------- Ödeme bilgileri + özet ------------------------------
-            var odeme = Ui.Dikey(6, SdArayuz.KodSatiri("Ödeme kodu (açıklamaya yazın):", bolum.Metin("odeme_kodu"), kopya: true));
+            var odeme = Ui.Dikey(6, SdArayuz.KodSatiri("Ödeme kodu (açıklamaya yazın):", bolum.Metin("odeme_kodu"), kopyala: true));
             if (!site.Bos("tahsilat_iban")) odeme.Children.Add(SdArayuz.KodSatiri("IBAN:", Sd.IbanGrupla(site.Metin("tahsilat_iban")), true, (site.Metin("banka_adi") + " " + site.Metin("hesap_sahibi")).Trim(), site.Metin("tahsilat_iban")));
             var izgara = Ui.Izgara(new[]
             {
@@ -91,7 +91,7 @@ public static class PortalSayfasi
             var icerik2 = Ui.Dikey(12, izgara, odeme, Ui.UstBaslik("Son hareketler"),
                 Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Tarih", false, "Auto", 0, false), new TabloSutunu("Açıklama", false, "2.6*", 0, false), "Borç:sag", "Ödeme:sag", "Bakiye:sag" },
                     ekstre.Satirlar.AsEnumerable().Reverse().Take(10).Select(s => new object?[] { Tr.TarihBicim(s.Tarih), s.Aciklama, s.Borc != 0 ? Tr.ParaBicim(s.Borc, "₺") : null, s.Alacak != 0 ? Tr.ParaBicim(s.Alacak, "₺") : null, Tr.ParaBicim(s.Bakiye, "₺") }),
-                    bosYazi: "Hareket yok."));
+                    bos: "Hareket yok."));
 
             // ---------- Makbuzlar -------------------------------------------
             string filtre = "SELECT * FROM `tahsilat` WHERE `bagimsiz_bolum_id` = ? AND `iptal` = 0"
@@ -121,7 +121,7 @@ public static class PortalSayfasi
                 var dokum = pay.Dokum.Select(kv => (object?[])new object?[] { kv.Key, Tr.ParaBicim(kv.Value, "₺") }).ToList();
                 // Expander metin rengini temadan dinamik alır; kart zemini değiştiğinde de okunur kalır.
                 var kutu = new Expander { Header = "İşletme projesi " + proje.Metin("proje_no") + " · " + app.Goster("isletme_projesi", "durum", proje["durum"]) + " · aylık payınız " + Tr.ParaBicim(pay.Kullanici + pay.Malik, "₺"),
-                    Content = Ui.Dikey(8, Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Gider kalemi", false, "2*", 0, false), "Aylık payınız:sag" }, dokum, bosYazi: "Kalem yok."),
+                    Content = Ui.Dikey(8, Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Gider kalemi", false, "2*", 0, false), "Aylık payınız:sag" }, dokum, bos: "Kalem yok."),
                         Ui.Ipucu("Yıllık bütçe " + Tr.ParaBicim(proje["yillik_toplam"], "₺") + " · " + Tr.TarihBicim(proje["baslangic"]) + " – " + Tr.TarihBicim(proje["bitis"]))), Margin = new Thickness(0, 4, 0, 0) };
                 // Bound as a resource reference so the text colour follows theme changes.
                 kutu.SetResourceReference(Control.ForegroundProperty, "TextBrush");
@@ -155,7 +155,7 @@ public static class PortalSayfasi
                 var kutu = new Border { BorderThickness = new Thickness(d.Bool("sabitle") ? 3 : 1, 1, 1, 1), CornerRadius = new CornerRadius(8), Padding = new Thickness(12, 10, 12, 10) };
                 kutu.SetResourceReference(Border.BorderBrushProperty, d.Bool("sabitle") ? "AccentBrush" : "LineBrush");
                 var it = Ui.Dikey(4, SdArayuz.FiltreCubugu(Ui.Yazi(d.Metin("baslik"), false, 13, true), Ui.Yazi(Tr.TarihBicim(d["yayin_tarihi"]), true, 11.5)), Ui.Yazi(d.Metin("metin"), false, 13, false, true));
-                if (!d.Bos("ek")) { string ek = d.Metin("ek"); it.Children.Add(Ui.Baglanti(Path.GetFileName(ek), () => { string? yol = app.DosyaYolu(ek); if (yol != null) Ileti.KabuklaAc(yol); })); }
+                if (!d.Bos("ek")) { string ek = d.Metin("ek"); it.Children.Add(Ui.Baglanti(System.IO.Path.GetFileName(ek), () => { string? yol = app.DosyaYolu(ek); if (yol != null) Ileti.KabuklaAc(yol); })); }
                 kutu.Child = it;
                 duyuruBlok.Add(kutu);
             }
@@ -194,7 +194,7 @@ public static class PortalSayfasi
         var tablo = Ui.Tablo(new TabloSutunu[] { new TabloSutunu("No", false, "Auto", 0, false), new TabloSutunu("Tarih", false, "Auto", 0, false), new TabloSutunu("Konu", false, "Auto", 0, false), new TabloSutunu("Açıklama", false, "2*", 0, false), new TabloSutunu("Durum", false, "1.2*", 0, false) },
             talepler.Select(t => new object?[] { t.Metin("talep_no"), Tr.TarihSaatBicim(t["acilis"]), SdArayuz.SecimRozeti(app, "talep", "kategori", t["kategori"]), Tr.Kisalt(t.Metin("aciklama"), 60),
                 t.Metin("durum") == "tamamlandi" && Sd.Dolu(t.Metin("cozum_notu")) ? (UIElement)Ui.Dikey(2, SdArayuz.SecimRozeti(app, "talep", "durum", t["durum"]), Ui.Yazi(Tr.Kisalt(t.Metin("cozum_notu"), 80), true, 11.5, false, true)) : SdArayuz.SecimRozeti(app, "talep", "durum", t["durum"])
-            }), bosYazi: "Açtığınız talep yok.");
+            }), bos: "Açtığınız talep yok.");
         var form = Ui.Dikey(14, tablo);
         // Without a unit, no request form is offered because the request would have no unit to
         // attach to. The list of earlier requests is still shown.

@@ -28,6 +28,55 @@ public static partial class Sd
 
     public sealed record SiteKurali(decimal Oran, string Esas, bool OnceTazminat);
 
+    /// <summary>Hesabın tarih gün sonundaki bakiyesi (null = bugün): açılış bakiyesi + girişler − çıkışlar.</summary>
+    public static decimal HesapBakiye(Uygulama app, long hesapId, string? tarih = null)
+    {
+        tarih = Gun10(tarih ?? Tr.Bugun());
+        var h = app.Db.Satir("SELECT `acilis_bakiye`, `acilis_tarihi` FROM `kasa_banka` WHERE `id` = ?", hesapId);
+        if (h is null) return 0m;
+        // The opening balance counts from its opening date on; an account without one opened at the start.
+        decimal acilis = h.Bos("acilis_tarihi") || string.CompareOrdinal(Gun10(h.Metin("acilis_tarihi")), tarih) <= 0 ? h.Ondalik("acilis_bakiye") : 0m;
+        return Yuvarla(acilis + HesapHareketleri(app, hesapId, "", tarih).Sum(x => x.Giris - x.Cikis));
+    }
+
+    /// <summary>Hesabın bas–bit (dahil) hareketleri tarih sırasıyla: iptal edilmemiş tahsilatlar, ödenmiş giderler
+    /// (KDV dahil, ödeme tarihiyle), virmanlar ve diğer gelir/çıkışlar. V/Id açılacak kaydı gösterir.</summary>
+    public static List<HesapHareketi> HesapHareketleri(Uygulama app, long hesapId, string bas, string bit)
+    {
+        var liste = new List<(int Sira, HesapHareketi H)>();
+        static string Birlestir(params string[] p) => string.Join(" · ", p.Where(Dolu));
+        foreach (var t in app.Db.Satirlar("SELECT t.`id`, t.`tarih`, t.`tutar`, t.`aciklama`, b.`ad` AS bolum FROM `tahsilat` t LEFT JOIN `bagimsiz_bolum` b ON b.`id` = t.`bagimsiz_bolum_id` "
+                     + "WHERE t.`hesap_id` = ? AND COALESCE(t.`iptal`, 0) = 0 AND substr(t.`tarih`, 1, 10) BETWEEN ? AND ?", hesapId, bas, bit))
+            liste.Add((0, new HesapHareketi(Gun10(t.Metin("tarih")), "Tahsilat", Birlestir(t.Metin("bolum"), t.Metin("aciklama")), t.Ondalik("tutar"), 0m, "tahsilat", t.Id)));
+        foreach (var g in app.Db.Satirlar("SELECT `id`, COALESCE(`odeme_tarihi`, `tarih`) AS t, COALESCE(`toplam`, `tutar`) AS tutar, `gider_kalemi`, `tedarikci`, `aciklama` FROM `gider` "
+                     + "WHERE `hesap_id` = ? AND `odeme_durumu` = 'odendi' AND substr(COALESCE(`odeme_tarihi`, `tarih`), 1, 10) BETWEEN ? AND ?", hesapId, bas, bit))
+            liste.Add((2, new HesapHareketi(Gun10(g.Metin("t")), "Gider", Birlestir(GiderKalemleri.TryGetValue(g.Metin("gider_kalemi"), out var ad) ? ad : g.Metin("gider_kalemi"), g.Metin("tedarikci"), g.Metin("aciklama")),
+                0m, g.Ondalik("tutar"), "gider", g.Id)));
+        foreach (var v in app.Db.Satirlar("SELECT * FROM `hesap_hareketi` WHERE (`hedef_hesap_id` = ? OR `kaynak_hesap_id` = ?) AND substr(`tarih`, 1, 10) BETWEEN ? AND ?", hesapId, hesapId, bas, bit))
+        {
+            // The receiving side of a transfer sees money in, the paying side money out.
+            bool giris = v.Tam("hedef_hesap_id") == hesapId;
+            string tur = (v["tur"] is null ? "virman" : v.Metin("tur")) switch
+            { "diger_gelir" => "Diğer gelir", "diger_cikis" => "Diğer çıkış", _ => giris ? "Gelen virman" : "Giden virman" };
+            liste.Add((giris ? 1 : 3, new HesapHareketi(Gun10(v.Metin("tarih")), tur, Birlestir(v.Metin("aciklama"), v.Metin("belge_no")),
+                giris ? v.Ondalik("tutar") : 0m, giris ? 0m : v.Ondalik("tutar"), "hesap_hareketi", v.Id)));
+        }
+        // Same-day order: money in before money out, then by id, so running balances are reproducible.
+        return liste.OrderBy(x => x.H.Tarih, StringComparer.Ordinal).ThenBy(x => x.Sira).ThenBy(x => x.H.Id).Select(x => x.H).ToList();
+    }
+
+    /// <summary>Sitenin ödeme yoluna göre aktif varsayılan hesabı: nakit → kasa, kredi kartı → POS (yoksa banka),
+    /// havale/EFT ve diğerleri → banka; hesap yoksa null.</summary>
+    public static long? VarsayilanHesap(Uygulama app, long siteId, string odemeYolu)
+    {
+        foreach (var tur in odemeYolu switch { "nakit" => new[] { "kasa" }, "kredi_karti" => new[] { "pos", "banka" }, _ => new[] { "banka" } })
+        {
+            long id = app.Db.DegerTam("SELECT `id` FROM `kasa_banka` WHERE `site_id` = ? AND `tur` = ? AND COALESCE(`aktif`, 1) = 1 ORDER BY `id` LIMIT 1", siteId, tur);
+            if (id != 0) return id;
+        }
+        return null;
+    }
+
     private sealed class BorcDurumu
     {
         public required Kayit Kayit { get; init; }

@@ -191,6 +191,9 @@ public static partial class Sd
         MahsupYenile(app, bolumId.Value);
     }
 
+    /// <summary>Ertelenen mahsup yenilemeleri için bölüm kuyruğu (thread'e özgü, TopluMahsup boşaltır).</summary>
+    [ThreadStatic] private static List<long>? _mahsupKuyrugu;
+
     public static List<long> MahsupKuyrugu(long? ekle = null, bool bosalt = false)
     {
         var k = _mahsupKuyrugu ??= new List<long>();

@@ -109,6 +109,8 @@ namespace SiteDefter
                 + Ya(app.SektorAyarMetin("mesaj_imza", ""), site.Metin("ad") + " Yönetimi");
         }
 
+        [ThreadStatic] private static Dictionary<string, bool>? _bayraklar;
+
         /// <summary>Thread'e özgü adlandırılmış bayrak; değer verilirse atar, güncel değeri döner.</summary>
         public static bool Bayrak(string ad, bool? deger = null)
         {
@@ -279,12 +281,30 @@ namespace SiteDefter
             return sb.ToString().Trim();
         }
 
+        /// <summary>Kayıtlı IBAN metni (satır, virgül ya da noktalı virgülle ayrılmış) → boşluksuz IBAN'lar; boşlar atılır.</summary>
+        public static IEnumerable<string> IbanListesi(string metin) =>
+            (metin ?? "").Split(['\n', '\r', ',', ';']).Select(Kompakt).Where(x => x.Length > 0);
+
         /// <summary>binlik nokta ondalık virgül; tutarlı para biçimi.</summary>
         public static string Tutar(decimal x) => Tr.SayiBicimiUygula(x, 2);
 
         /// <summary>Binlik ayırıcısız tutar: TutarDuz virgül, TutarNokta nokta ondalıklı.</summary>
         public static string TutarDuz(decimal x) => Yuvarla(x).ToString("0.00", Inv).Replace('.', ',');
         public static string TutarNokta(decimal x) => Yuvarla(x).ToString("0.00", Inv);
+
+        /// <summary>Ekstre/okuma tutarı: "1.850,00", "-5.712,40", "412,5", "1,850.00", "₺ 90 TL"; okunamazsa null.</summary>
+        public static decimal? TutarCoz(string metin)
+        {
+            var m = Regex.Match(Regex.Replace((metin ?? "").Replace('\u2212', '-'), @"[\s\u00A0₺]|(?i:TL|TRY)$", ""), @"^([+-]?)([0-9][0-9.,]*)$");
+            if (!m.Success) return null;
+            string g = m.Groups[2].Value;
+            int son = Math.Max(g.LastIndexOf('.'), g.LastIndexOf(','));
+            // The last separator is the decimal one, unless it repeats or is a lone dot before exactly
+            // three digits ("1.850" is 1850, as Turkish banks write it).
+            bool binlik = son < 0 || g.Count(c => c == g[son]) > 1 || (g[son] == '.' && !g.Contains(',') && g.Length - son == 4 && g[0] != '0');
+            string sayi = binlik ? g.Replace(".", "").Replace(",", "") : g[..son].Replace(".", "").Replace(",", "") + "." + g[(son + 1)..];
+            return decimal.TryParse(m.Groups[1].Value + sayi, System.Globalization.NumberStyles.Number, Inv, out var d) ? d : null;
+        }
 
         // --- ödeme kodu (mod 10) -------------------------------------------------
 
@@ -419,6 +439,9 @@ namespace SiteDefter
         }
 
         // --- kalem varsayılanları ------------------------------------------------
+
+        /// <summary>Yeni sitede eşit paylaşılan gider kalemleri (KMK m.20: kapıcı, kaloriferci, bahçıvan, bekçi).</summary>
+        public const string EsitVarsayilan = "kapici,kaloriferci,bahcivan,bekci";
 
         /// <summary>Kalem için dağıtım yöntemi: giderlerde 'otomatik' site esit_kalemler'inde ise eşit, değilse arsa payı.</summary>
         public static string KalemDagitim(string kalem, string secim, Kayit site)

@@ -257,6 +257,74 @@ public static partial class Sd {
         return k;
     }
 
+    /// <summary>Mükerrer aktarım anahtarı: hesap, gün, tutar, yön, referans ve açıklamanın (boşluk/harf büyüklüğü
+    /// farkı gözetmeden) özeti.</summary>
+    public static string TekilAnahtar(long hesapId, string tarih, decimal tutar, string yon, string? referans, string? aciklama) =>
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(string.Join("|",
+            hesapId.ToString(Inv), Gun10(tarih), TutarNokta(tutar), yon, Kompakt(referans), Kompakt(aciklama)))))[..32];
+
+    /// <summary>Sitenin eşleştirme bağlamı: aktif bölümler, malik/kullanıcıların adı ve kayıtlı IBAN'ları,
+    /// bölüm başına açık borç ve son aidat tutarı.</summary>
+    public static EslesmeBaglami EslesmeBaglam(Uygulama app, long siteId) {
+        var bolumler = Bolumler(app, siteId, true);
+        var kisiler = new Dictionary<long, (string, List<string>)>();
+        foreach (var k in app.Db.Satirlar("SELECT `id`, `ad_soyad`, `kayitli_ibanlar` FROM `kisi` WHERE `id` IN (SELECT `malik_id` FROM `bagimsiz_bolum` WHERE `site_id` = ? UNION SELECT `oturan_id` FROM `bagimsiz_bolum` WHERE `site_id` = ?)", siteId, siteId))
+            kisiler[k.Id] = (AsciiBuyuk(k.Metin("ad_soyad")), IbanListesi(k.Metin("kayitli_ibanlar")).ToList());
+        var acik = new Dictionary<long, decimal>();
+        foreach (var r in app.Db.Satirlar("SELECT `bagimsiz_bolum_id` AS b, SUM(`kalan`) AS t FROM `borc` WHERE `site_id` = ? AND `kalan` > 0.004 GROUP BY `bagimsiz_bolum_id`", siteId))
+            acik[r.Tam("b")] = Yuvarla(r.Ondalik("t"));
+        // Rows come in due-date order, so each unit keeps its latest dues amount.
+        var aidat = new Dictionary<long, decimal>();
+        foreach (var r in app.Db.Satirlar("SELECT `bagimsiz_bolum_id` AS b, `tutar` FROM `borc` WHERE `site_id` = ? AND `tur` = 'aidat' ORDER BY `vade_tarihi`, `id`", siteId))
+            aidat[r.Tam("b")] = Yuvarla(r.Ondalik("tutar"));
+        return new EslesmeBaglami(bolumler, kisiler, acik, aidat, bolumler.Select(b => Kompakt(b.Metin("blok"))).Where(x => x.Length > 0).Distinct().Count() <= 1);
+    }
+
+    /// <summary>Gelen hareketi bölümlere puanlar: ödeme kodu +60, kayıtlı gönderen IBAN +40, blok/kapı kalıbı +25,
+    /// malik/kullanıcı adı +20, tutar = açık borç ya da aidat +15 (en çok 100). En yüksek puanlı bölüm döner.</summary>
+    public static EslesmeSonucu EslesmePuanla(EslesmeBaglami b, Kayit hareket) {
+        string metin = AsciiBuyuk(hareket.Metin("aciklama") + " " + hareket.Metin("gonderen_ad")), kompakt = Kompakt(metin), iban = Kompakt(hareket.Metin("gonderen_iban"));
+        var kelimeler = Regex.Split(metin, "[^A-Z0-9]+").Where(x => x.Length > 0).ToHashSet(StringComparer.Ordinal);
+        decimal tutar = hareket.Ondalik("tutar");
+        int enIyi = 0;
+        var sonuc = new EslesmeSonucu(null, null, 0, "Eşleşme bulunamadı");
+        foreach (var bolum in b.Bolumler) {
+            int puan = 0; long? kisi = null; var neden = new List<string>();
+            void Ekle(int p, string ad) { puan += p; neden.Add(ad + " +" + p.ToString(Inv)); }
+            var kisiler = new[] { bolum.Tam("oturan_id"), bolum.Tam("malik_id") }.Where(x => x > 0 && b.Kisiler.ContainsKey(x)).Distinct().ToList();
+            string kod = Kompakt(bolum.Metin("odeme_kodu"));
+            if (kod.Length > 0 && kompakt.Contains(kod, StringComparison.Ordinal)) Ekle(60, "ödeme kodu");
+            if (iban.Length >= 16 && kisiler.FirstOrDefault(x => b.Kisiler[x].Item2.Contains(iban)) is var ki and > 0) { kisi = ki; Ekle(40, "kayıtlı IBAN"); }
+            if (BlokKapiGecer(metin, bolum, b.TekBlok)) Ekle(25, "blok/kapı");
+            if (kisiler.FirstOrDefault(x => AdGecer(b.Kisiler[x].Item1, kelimeler)) is var ka and > 0) { kisi ??= ka; Ekle(20, "ad"); }
+            if (tutar > 0 && ((b.Acik.TryGetValue(bolum.Id, out var a) && Math.Abs(a - tutar) < 0.01m) || (b.Aidat.TryGetValue(bolum.Id, out var d) && Math.Abs(d - tutar) < 0.01m)))
+                Ekle(15, "tutar");
+            // The first unit in list order keeps a tie.
+            if (puan > enIyi) { enIyi = puan; sonuc = new EslesmeSonucu(bolum.Id, kisi ?? BorcluKisi(bolum, "kullanici"), Math.Min(100, puan), string.Join(", ", neden)); }
+        }
+        return sonuc;
+    }
+
+    /// <summary>"A5", "A-012", "A BLOK 5", "A BLOK D:5", "A BLOK DAIRE 5"; tek bloklu sitede ya da bloksuz bölümde "D:5", "DAIRE 5", "NO 5" de yeter.</summary>
+    static bool BlokKapiGecer(string metin, Kayit bolum, bool tekBlok) {
+        string kapi = Kompakt(bolum.Metin("kapi_no")).TrimStart('0'), blok = Kompakt(bolum.Metin("blok"));
+        if (kapi.Length == 0) return false;
+        string k = "0*" + Regex.Escape(kapi) + "(?![0-9A-Z])", isaret = @"(?:DAIRE|D|NO|KAPI)\s*[.:]?\s*";
+        if (blok.Length > 0 && Regex.IsMatch(metin, "(?<![0-9A-Z])" + Regex.Escape(blok) + @"\s*(?:BLOK|BL)?\.?\s*[-/:]?\s*(?:" + isaret + ")?" + k)) return true;
+        // Without a block in the text, a door marker right after "BLOK" belongs to some block's unit.
+        return (tekBlok || blok.Length == 0) && Regex.IsMatch(metin, @"(?<![0-9A-Z])(?<!BLOK\s*)" + isaret + k);
+    }
+
+    /// <summary>Adın (en az 2 harfli) parçalarından en az ikisi (tek parçalıysa o) metinde geçiyorsa.</summary>
+    static bool AdGecer(string ad, HashSet<string> kelimeler) {
+        var parca = Regex.Split(ad, "[^A-Z0-9]+").Where(x => x.Length >= 2).ToList();
+        return parca.Count > 0 && parca.Count(kelimeler.Contains) >= Math.Min(2, parca.Count);
+    }
+
+    /// <summary>Puan rozeti rengi: otomatik eşiğe (80) ulaşan yeşil, öneri eşiğinin (50) altı kırmızı, arası sarı.</summary>
+    public static string PuanRengi(Uygulama app, int puan) =>
+        puan >= app.SektorAyarTam("eslesme_oto_esik", 80) ? "yesil" : puan < app.SektorAyarTam("eslesme_oneri_esik", 50) ? "kirmizi" : "sari";
+
     // ===================== GİDER =====================
 
     public static Kayit GiderOnce(Uygulama app, Kayit k, Kayit? eski) {

@@ -36,7 +36,7 @@ public static partial class SdDetay
         var icerik = Ui.Dikey(10);
         // A share-sum mismatch is shown as an error, because items split by land share come out
         // wrong.
-        if (!Sd.ArsaKontrol(bolumler).Tamam)
+        if (!Sd.ArsaKontrol(bolumler).Tam)
             icerik.Children.Add(Ui.Uyari("Arsa payı toplamı paydayla tutmuyor; arsa payıyla dağıtılan kalemler hatalı çıkar. Bölüm kartlarını düzeltin.", "hata"));
         if (k.Metin("durum") == "teblig_edildi" && !k.Bos("kesinlesme_tarihi"))
         {
@@ -47,8 +47,8 @@ public static partial class SdDetay
                 : "İtiraz süresi doldu; itiraz yoksa \"Kesinleşti olarak işaretle\" düğmesini kullanın.", kalan >= 0 ? "bilgi" : "basari"));
         }
         icerik.Children.Add(Ui.Tablo([new TabloSutunu("Bölüm", false, "2*", 0d, false), "Kullanıcı:sag", "Malik:sag", "Aylık:sag"], satirlar,
-            totals: ["Toplam", SdArayuz.Kalin(Tr.ParaBicim(toplamKullanici)), SdArayuz.Kalin(Tr.ParaBicim(toplamMalik)), SdArayuz.Kalin(Tr.ParaBicim(toplamKullanici + toplamMalik))],
-            tiklama: i => Gezgin.Ac("bagimsiz_bolum", bolumler[i].Id), bosMetin: "Kayıt bulunamadı."));
+            toplamSatiri: ["Toplam", SdArayuz.Kalin(Tr.ParaBicim(toplamKullanici)), SdArayuz.Kalin(Tr.ParaBicim(toplamMalik)), SdArayuz.Kalin(Tr.ParaBicim(toplamKullanici + toplamMalik))],
+            tiklama: i => Gezgin.Ac("bagimsiz_bolum", bolumler[i].Id), bos: "Kayıt bulunamadı."));
         return Ui.Bolum("Daire bazında aylık avans tablosu", icerik);
     }
 
@@ -67,7 +67,7 @@ public static partial class SdDetay
             // a division by zero.
             decimal oran = ozet.Ondalik("t") > 0 ? ozet.Ondalik("o") / ozet.Ondalik("t") * 100m : 0m;
             icerik.Children.Add(Ui.Izgara(
-                Ui.Istatistik("Borç kaydı", ozet.Tam("n").ToString(Inv), "cuzdan", "mavi", tiklama: () => Gezgin.Liste("borc", new SdF<long>(id))),
+                Ui.Istatistik("Borç kaydı", ozet.Tam("n").ToString(Inv), "cuzdan", "mavi", tiklama: () => Gezgin.Liste("borc", new { tahakkuk_id = id })),
                 Ui.Istatistik("Tahsil edilen", Tr.ParaBicim(ozet.Ondalik("o")), "para", "yesil"),
                 Ui.Istatistik("Kalan", Tr.ParaBicim(ozet.Ondalik("k")), "uyari", ozet.Ondalik("k") > 0 ? "kirmizi" : "yesil"),
                 Ui.Istatistik("Tahsilat oranı", "%" + Tr.SayiKisa(oran, 1), "artis", oran >= 85m ? "yesil" : "turuncu")));
@@ -92,8 +92,8 @@ public static partial class SdDetay
         else if (k.Ondalik("avansa_aktarilan") > 0)
             icerik.Children.Add(Ui.Uyari(Tr.ParaBicim(k["avansa_aktarilan"]) + " açık borç kalmadığı için avans olarak saklandı; sonraki tahakkukta otomatik mahsup edilir.", "bilgi"));
         icerik.Children.Add(Ui.Tablo([new TabloSutunu("Kapatılan borç", false, "2*", 0d, false), "Tazminat:sag", "Anapara:sag"], satirlar,
-            totals: satirlar.Count > 0 ? ["Toplam", SdArayuz.Kalin(Tr.ParaBicim(k["kapatilan_tazminat"])), SdArayuz.Kalin(Tr.ParaBicim(k["kapatilan_anapara"]))] : null,
-            tiklama: i => Gezgin.Ac("borc", kalemler[i].Tam("borc_id")), bosMetin: "Bu tahsilat bir borca mahsup edilmedi."));
+            toplamSatiri: satirlar.Count > 0 ? ["Toplam", SdArayuz.Kalin(Tr.ParaBicim(k["kapatilan_tazminat"])), SdArayuz.Kalin(Tr.ParaBicim(k["kapatilan_anapara"]))] : null,
+            tiklama: i => Gezgin.Ac("borc", kalemler[i].Tam("borc_id")), bos: "Bu tahsilat bir borca mahsup edilmedi."));
         return Ui.Bolum("Mahsup ayrıntısı (en eski borçtan)", icerik);
     }
 
@@ -125,11 +125,11 @@ public static partial class SdDetay
         satirlar.Reverse();
         var tablo = Ui.Tablo([new TabloSutunu("Tarih / açıklama", false, "*", 0d, false), "Tutar:sag", "Bakiye:sag"],
             satirlar.Select(s => new object[] { SdArayuz.IkiSatir(Tr.TarihBicim(s.s.Tarih) + " · " + s.s.Tur, Tr.Kisalt(s.s.Aciklama, 70)), HareketTutari(s.s), SdArayuz.Kalin(Tr.ParaBicim(s.b)) }).ToList(),
-            tiklama: i => Gezgin.Ac(satirlar[i].s.V, satirlar[i].s.Id), bosMetin: "Son 60 günde hareket yok.");
+            tiklama: i => Gezgin.Ac(satirlar[i].s.V, satirlar[i].s.Id), bos: "Son 60 günde hareket yok.");
         var icerik = Ui.Dikey(10);
         // Statement upload is offered for every account type except cash.
         if (k.Metin("tur") != "kasa")
-            icerik.Children.Add(SdArayuz.Dugmeler(Ui.Buton("Ekstre yükle / eşleştir", "ikincil", ikon: "yukle", tiklama: () => Gezgin.Sayfa("banka-eslestirme", new SdF<long>(k.Id)))));
+            icerik.Children.Add(SdArayuz.Dugmeler(Ui.Buton("Ekstre yükle / eşleştir", "ikincil", ikon: "yukle", tiklama: () => Gezgin.Sayfa("banka-eslestirme", new { hesap = k.Id }))));
         icerik.Children.Add(tablo);
         return Ui.Bolum("Son 60 gün hareketleri (güncel bakiye " + Tr.ParaBicim(k.Ondalik("bakiye")) + ")", icerik);
     }
@@ -145,7 +145,7 @@ public static partial class SdDetay
         long id = k.Id;
         return Ui.Bolum("Paylaştırma", Ui.Dikey(10,
             Ui.Uyari("Bu ek gider dairelere henüz paylaştırılmadı (" + nasil + ", " + kim + ").", "bilgi"),
-            SdArayuz.Dugmeler(Ui.Buton("Dairelere paylaştır", "ana", ikon: "hesap", tiklama: () => Gezgin.Sayfa("toplu-tahakkuk", new SdF<string, long>("gider", id))))));
+            SdArayuz.Dugmeler(Ui.Buton("Dairelere paylaştır", "ana", ikon: "hesap", tiklama: () => Gezgin.Sayfa("toplu-tahakkuk", new { v = "gider", id })))));
     }
 
     public static UIElement? IsinmaDetay(Kayit k, Uygulama app)
@@ -154,13 +154,13 @@ public static partial class SdDetay
         // A difference under one kuruş counts as fully distributed, which absorbs rounding.
         bool tamam = Math.Abs(k.Ondalik("dagitilan") - k.Ondalik("yakit_tutari")) < 0.01m;
         return Ui.Bolum("Paylaştırma özeti", Ui.Dikey(10,
-            Ui.Izgara(
+            Ui.Izgara([
                 Ui.Istatistik("Yakıt tutarı", Tr.ParaBicim(k["yakit_tutari"]), "alev", "turuncu"),
                 Ui.Istatistik("Ortak / tüketim", "%" + Tr.SayiKisa(k["ortak_oran"], 4) + " / %" + Tr.SayiKisa(100m - k.Ondalik("ortak_oran"), 4), "pasta", "mavi"),
                 Ui.Istatistik("Toplam m² / birim", Tr.SayiKisa(k["toplam_m2"]) + " / " + Tr.SayiKisa(k["toplam_birim"], 1), "olcu", "mor"),
-                Ui.Istatistik("Dağıtılan", Tr.ParaBicim(k["dagitilan"]), "hesap", tamam ? "yesil" : "kirmizi"),
-                altres: 2),
-            SdArayuz.Dugmeler(Ui.Buton("Okuma ve paylaştırma ekranı", "ana", ikon: "alev", tiklama: () => Gezgin.Sayfa("isinma-paylastirma", new SdF<long>(id))))));
+                Ui.Istatistik("Dağıtılan", Tr.ParaBicim(k["dagitilan"]), "hesap", tamam ? "yesil" : "kirmizi")],
+                2),
+            SdArayuz.Dugmeler(Ui.Buton("Okuma ve paylaştırma ekranı", "ana", ikon: "alev", tiklama: () => Gezgin.Sayfa("isinma-paylastirma", new { id })))));
     }
 
     public static UIElement? KurulDetay(Kayit k, Uygulama app)
@@ -169,16 +169,16 @@ public static partial class SdDetay
         // The session defaults to the first meeting when none is recorded.
         string oturum = Sd.Ya(k.Metin("oturum"), "birinci");
         bool saglandi = Sd.YeterSayi(k.Tam("toplam_bolum"), k.Tam("katilan_bolum"), k.Ondalik("katilan_arsa_orani"), oturum);
-        var icerik = Ui.Dikey(10, Ui.Izgara(
+        var icerik = Ui.Dikey(10, Ui.Izgara([
             Ui.Istatistik("Katılan bölüm", k.Tam("katilan_bolum").ToString(Inv) + " / " + k.Tam("toplam_bolum").ToString(Inv), "kullanicilar", "mavi"),
             Ui.Istatistik("Katılan arsa payı", "%" + Tr.SayiKisa(k["katilan_arsa_orani"]), "pasta", "mor"),
             Ui.Istatistik("Yeter sayı", saglandi ? "Sağlandı" : "Sağlanmadı", saglandi ? "onay" : "uyari", saglandi ? "yesil" : "kirmizi", oturum == "ikinci" ? "İkinci toplantı: yeter sayı aranmaz" : "Sayı ve arsa payı çoğunluğu"),
-            Ui.Istatistik("Karar", app.Say("kurul_karar", new Kosul { ["genel_kurul_id"] = id }).ToString(Inv), "onay", "yesil", tiklama: () => Gezgin.Liste("kurul_karar", new SdF<long>(id))),
-            altres: 2));
+            Ui.Istatistik("Karar", app.Say("kurul_karar", new Kosul { ["genel_kurul_id"] = id }).ToString(Inv), "onay", "yesil", tiklama: () => Gezgin.Liste("kurul_karar", new { genel_kurul_id = id }))],
+            2));
         // The vote-limit notice is shown only when the check returns a message.
         string? uyari = Sd.OySiniriUyarisi(app, k.Tam("site_id"));
         if (uyari != null) icerik.Children.Add(Ui.Uyari(uyari));
-        icerik.Children.Add(SdArayuz.Dugmeler(Ui.Buton("Genel kurul sihirbazı", "ana", ikon: "terazi", tiklama: () => Gezgin.Sayfa("genel-kurul", new SdF<long>(id)))));
+        icerik.Children.Add(SdArayuz.Dugmeler(Ui.Buton("Genel kurul sihirbazı", "ana", ikon: "terazi", tiklama: () => Gezgin.Sayfa("genel-kurul", new { id }))));
         return Ui.Bolum("Toplantı özeti", icerik);
     }
 }

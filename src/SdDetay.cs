@@ -40,12 +40,12 @@ public static partial class SdDetay
         var proje = Sd.GecerliProje(app, id);
 
         var icerik = Ui.Dikey(10,
-            Ui.Izgara(
+            Ui.Izgara([
                 Ui.Istatistik("Aktif bölüm", bolumler.Count.ToString(Inv), "anahtar", "mavi"),
-                Ui.Istatistik("Açık alacak", Tr.ParaBicim(k.Ondalik("acik_alacak")), "cuzdan", "kirmizi", tiklama: () => Gezgin.Liste("borc", new SdF<long>(id))),
+                Ui.Istatistik("Açık alacak", Tr.ParaBicim(k.Ondalik("acik_alacak")), "cuzdan", "kirmizi", tiklama: () => Gezgin.Liste("borc", new { site_id = id })),
                 Ui.Istatistik("Bu ay tahsilat oranı", "%" + Tr.SayiKisa(oran, 1), "artis", oran >= 85m ? "yesil" : "turuncu", Tr.ParaBicim(ayOdenen) + " / " + Tr.ParaBicim(ayTutar)),
-                Ui.Istatistik("Kasa + banka", Tr.ParaBicim(kasaBanka), "kart", "yesil"),
-                altres: 2));
+                Ui.Istatistik("Kasa + banka", Tr.ParaBicim(kasaBanka), "kart", "yesil")],
+                2));
         // With no units, the share sum is meaningless, so the mismatch warning is shown only when
         // at least one unit exists.
         if (bolumler.Count > 0 && !tamam)
@@ -59,9 +59,9 @@ public static partial class SdDetay
             proje != null ? SdArayuz.SecimRozeti(app, "isletme_projesi", "durum", proje["durum"]) : null);
         icerik.Children.Add(ilgi);
         icerik.Children.Add(SdArayuz.Dugmeler(
-            Ui.Buton("Toplu tahakkuk", "ana", ikon: "hesap", tiklama: () => Gezgin.Sayfa("toplu-tahakkuk", new SdF<long>(id))),
-            Ui.Buton("Borçlu takip", "ikincil", ikon: "zil", tiklama: () => Gezgin.Sayfa("borclu-takip", new SdF<long>(id))),
-            Ui.Buton("Yönetici hesap raporu", "hayalet", ikon: "kitap", tiklama: () => SdRaporlar.Ac("yonetici-hesap-raporu", new SdF<long>(id)))));
+            Ui.Buton("Toplu tahakkuk", "ana", ikon: "hesap", tiklama: () => Gezgin.Sayfa("toplu-tahakkuk", new { site = id })),
+            Ui.Buton("Borçlu takip", "ikincil", ikon: "zil", tiklama: () => Gezgin.Sayfa("borclu-takip", new { site = id })),
+            Ui.Buton("Yönetici hesap raporu", "hayalet", ikon: "kitap", tiklama: () => SdRaporlar.Ac("yonetici-hesap-raporu", new { site = id }))));
         return Ui.Bolum("Site özeti", icerik);
     }
 
@@ -94,7 +94,7 @@ public static partial class SdDetay
         // from their phone and message. If no link can be built, the button is not shown.
         if (o.VadesiGecen > 0 && kullanici != null && Sd.WaUrl(kullanici.MetinVeyaNull("telefon"), Sd.BorcMesaji(app, k, kullanici, o)) != null)
             dugmeler.Add(Ui.Buton("WhatsApp hatırlatma", "basari", ikon: "whatsapp", tiklama: () => SdArayuz.WhatsAppHatirlat(app, id)));
-        dugmeler.Add(Ui.Buton("Ekstre", "hayalet", ikon: "belge", tiklama: () => Gezgin.Sayfa("ekstre", new SdF<long>(id))));
+        dugmeler.Add(Ui.Buton("Ekstre", "hayalet", ikon: "belge", tiklama: () => Gezgin.Sayfa("ekstre", new { bolum = id })));
         icerik.Children.Add(SdArayuz.Dugmeler(dugmeler.ToArray()));
         return Ui.Bolum("Hesap durumu", icerik);
     }
@@ -117,7 +117,7 @@ public static partial class SdDetay
             icerik.Children.Add(Ui.Uyari("KVKK aydınlatma onayı alınmamış. Portal girişinde onay istenir ya da imzalı metin alınıp işaretlenmelidir."));
         // Row clicks index into bolumler, so rows must stay in the same order as the units.
         icerik.Children.Add(Ui.Tablo([new TabloSutunu("Bölüm / rolü", false, "2*", 0d, false), "Kalan:sag", "Tazminat:sag", "Ödenecek:sag"], satirlar,
-            tiklama: i => Gezgin.Ac("bagimsiz_bolum", bolumler[i].Id), bosMetin: "Bu kişiye bağlı bölüm yok."));
+            tiklama: i => Gezgin.Ac("bagimsiz_bolum", bolumler[i].Id), bos: "Bu kişiye bağlı bölüm yok."));
         return Ui.Bolum("Bölümleri ve borç durumu", icerik);
     }
 }

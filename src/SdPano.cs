@@ -32,9 +32,9 @@ public static class SdPano
             var tahak = o.Ondalik("t"); var oran = tahak > 0 ? o.Ondalik("o") / tahak * 100 : 0;
             satirlar.Add(new object[] { sad, Tr.ParaBicim(tahak), Tr.ParaBicim(o["o"]), OranRozeti(oran), Kalin(Tr.ParaBicim(bakiye)) });
         }
-        return Tablo(new TabloSutunu[] { new TabloSutunu("Site", ayirac: "1.6*"),
+        return Tablo(new TabloSutunu[] { new TabloSutunu("Site", oran: "1.6*"),
             "Bu ay tahakkuk:sag", "Tahsil edilen:sag", "Oran:sag", "Kasa + banka:sag" },
-            itemler: satirlar, tikla: i => Gezgin.Ac("site", siteler[i].Key), bos: "Site tanımlı değil.", satirCizgisi: true);
+            itemler: satirlar, tiklama: i => Gezgin.Ac("site", siteler[i].Key), bos: "Site tanımlı değil.", satirCizgisi: true);
     }
 
     /// <summary>Yönetici — borçlular. Dashboard 1 (§2.14).</summary>
@@ -47,8 +47,8 @@ public static class SdPano
             IkiSatir(app.GorunumAdi("bagimsiz_bolum", g.BolumId), string.Join(", ", g.Kisiler.Select(k => Sd.KisiAdi(app, k)))),
             GunRozeti(g.Gun), Kalin(Tr.ParaBicim(g.Anapara + g.Tazminat))
         }).ToList();
-        var tablo = Tablo(new TabloSutunu[] { new TabloSutunu("Bölüm", ayirac: "2*"), new TabloSutunu("Gecikme"), "Borç + tazminat:sag" },
-            itemler: satirlar, tikla: i => Gezgin.Ac("bagimsiz_bolum", liste[i].BolumId), bos: "Vadesi geçmiş borç yok.");
+        var tablo = Tablo(new TabloSutunu[] { new TabloSutunu("Bölüm", oran: "2*"), new TabloSutunu("Gecikme"), "Borç + tazminat:sag" },
+            itemler: satirlar, tiklama: i => Gezgin.Ac("bagimsiz_bolum", liste[i].BolumId), bos: "Vadesi geçmiş borç yok.");
         return Dikey(10, tablo, Dugmeler(Buton("Borçlu takip", "hayalet", "zil", () => Gezgin.Sayfa("borclu-takip"))));
     }
 
@@ -151,8 +151,8 @@ public static class SdPano
                 string.CompareOrdinal(b.Metin("sonraki_tarih"), Tr.Bugun()) >= 0 ? Tr.TarihBicim(b["sonraki_tarih"]) : Rozet("Gecikti", "kirmizi") });
             hedefler.Add(("periyodik_bakim", b.Id));
         }
-        return Tablo(new TabloSutunu[] { new TabloSutunu("İş", ayirac: "2*"), new TabloSutunu("Tür / öncelik"), new TabloSutunu("Hedef") },
-            itemler: satirlar, tikla: i => Gezgin.Ac(hedefler[i].Tur, hedefler[i].Id), bos: "Size atanmış açık iş yok.");
+        return Tablo(new TabloSutunu[] { new TabloSutunu("İş", oran: "2*"), new TabloSutunu("Tür / öncelik"), new TabloSutunu("Hedef") },
+            itemler: satirlar, tiklama: i => Gezgin.Ac(hedefler[i].Tur, hedefler[i].Id), bos: "Size atanmış açık iş yok.");
     }
 
     /// <summary>Sakin — bekleyen borçlar. Resident.md §5.1 ev sahibi ekranı.</summary>
@@ -166,7 +166,7 @@ public static class SdPano
             long bid = b.Id;
             // The tenant id is passed only when the person uses the unit, so the summary is
             // narrowed to that tenant; owners get the unit's full summary.
-            var o = Sd.BolumOzet(app, bid, kiraci: b.Metin("rol") == "kullanici" ? kisi.Id : null);
+            var o = Sd.BolumOzet(app, bid, kisiId: b.Metin("rol") == "kullanici" ? kisi.Id : null);
             // A credit balance is shown as zero rather than a negative amount.
             kutular.Add(Istatistik(b.Metin("ad"), Tr.ParaBicim(Math.Max(0, o.Net)), "cuzdan",
                 o.VadesiGecen > 0 ? "kirmizi" : "yesil", "Ödeme kodu: " + b.Metin("odeme_kodu"), () => Gezgin.Sayfa("portal")));

@@ -105,7 +105,7 @@ public static class SdRaporlar
             toplam[5] += g.Tazminat;
             var bid = g.BolumId;
             satirlar.Add([
-                SdArayuz.Baglanti(ad, () => Gezgin.Sayfa("ekstre", new { id = bid })), kisiler,
+                SdArayuz.Baglanti(ad, () => Gezgin.Sayfa("ekstre", new { bolum = bid })), kisiler,
                 g.Yas[0] != 0 ? Tr.ParaBicim(g.Yas[0]) : null,
                 g.Yas[1] != 0 ? Tr.ParaBicim(g.Yas[1]) : null,
                 g.Yas[2] != 0 ? Tr.ParaBicim(g.Yas[2]) : null,
@@ -151,7 +151,7 @@ public static class SdRaporlar
             new TabloSutunu("0-30", true), new TabloSutunu("31-60", true), new TabloSutunu("61-90", true), new TabloSutunu("90+", true),
             new TabloSutunu("Tazminat", true), new TabloSutunu("Toplam", true), new TabloSutunu("Takip"),
         ], satirlar, toplamSatiri: satirlar.Count > 0 ? toplamSatiri : null,
-        acilan: i => Gezgin.Sayfa("ekstre", new { id = liste[i].BolumId }),
+        tiklama: i => Gezgin.Sayfa("ekstre", new { bolum = liste[i].BolumId }),
         bos: "Vadesi geçmiş borç yok.");
 
         return Ui.Dikey(16, filtre, istatistik, Ui.Kart(liste2, $"Yaşlandırma ({Tr.TarihBicim(tarih)} itibarıyla)"));
@@ -585,8 +585,8 @@ public static class SdRaporlar
                 ("Dönem tahsilat oranı", "%" + Tr.SayiKisa(v.TahsilatOrani))),
             SdArayuz.Not("Yukarıdaki hesaplar kat malikleri kurulunun bilgisine ve ibrasına sunulur (KMK m.35, m.41). İmzalı çıktı için \"A4 yazdır\" düğmesini kullanın."),
             Ui.Izgara([
-                SdArayuz.IkiSatir("Yönetici", Sd.Ya(v.Site.Metin("yonetici_adi"))),
-                SdArayuz.IkiSatir("Denetim kurulu", Sd.Ya(v.Site.Metin("denetim_kurulu"))),
+                SdArayuz.IkiSatir("Yönetici", Sd.Ya(v.Site.Metin("yonetici_adi"), "—")),
+                SdArayuz.IkiSatir("Denetim kurulu", Sd.Ya(v.Site.Metin("denetim_kurulu"), "—")),
             ], 2, 16, 0));
 
         return Ui.Dikey(16, filtre, Ui.Kart(icerik, $"Yönetici hesap raporu — {v.Site.Metin("ad")}"));
@@ -703,7 +703,7 @@ public static class SdRaporlar
             Ui.Kart(Tablo(personel), "Personele göre"),
             Ui.Kart(Ui.Tablo([new TabloSutunu("Ekipman", oran: "2*"), new TabloSutunu("Site", oran: "1.3*"), new TabloSutunu("Tür"),
                     new TabloSutunu("Sonraki"), new TabloSutunu("Durum"), new TabloSutunu("Etiket")], bakim,
-                acilan: i => Gezgin.Ac("periyodik_bakim", bakimListesi[i].Id), bos: "30 gün içinde bakım yok."),
+                tiklama: i => Gezgin.Ac("periyodik_bakim", bakimListesi[i].Id), bos: "30 gün içinde bakım yok."),
                 "Yaklaşan ve geciken bakımlar (30 gün)"));
     }
 
@@ -756,7 +756,7 @@ public static class SdRaporlar
             Ui.Tablo([new TabloSutunu("Site", oran: "1.8*"), "Bölüm:sag", "Bu ay tahakkuk:sag", "Tahsilat oranı:sag", "Açık alacak:sag", "90+ gün borçlu:sag",
                 "Kasa + banka:sag", "Açık arıza:sag", "Geciken bakım:sag", new TabloSutunu("İşletme projesi")], satirlar,
                 toplamSatiri: satirlar.Count > 0 ? toplam : null,
-                acilan: i => Gezgin.Ac("site", siteler[i].Id),
+                tiklama: i => Gezgin.Ac("site", siteler[i].Id),
                 bos: "Site yok."),
             "Tüm siteler — " + ayAdi);
     }

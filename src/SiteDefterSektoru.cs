@@ -296,37 +296,37 @@ public sealed class SiteDefterSektoru : ArayuzSektoru
         // screen uses the account with the most movements, and the statement screen uses the unit
         // with the largest open debt.
         long hesap = app.Db.DegerTam("SELECT `hesap_id` FROM `banka_hareketi` GROUP BY `hesap_id` ORDER BY COUNT(*) DESC LIMIT 1");
-        if (hesap != 0) yield return new EkranSenaryosu("sayfa-banka-eslestirme-hesap", "s:banka-eslestirme", new { hesap_id = hesap });
+        if (hesap != 0) yield return new EkranSenaryosu("sayfa-banka-eslestirme-hesap", "s:banka-eslestirme", new { hesap = hesap });
         long bolum = app.Db.DegerTam("SELECT `bagimsiz_bolum_id` FROM `borc` WHERE `kalan` > 0.004 GROUP BY `bagimsiz_bolum_id` ORDER BY SUM(`kalan`) DESC LIMIT 1");
-        if (bolum != 0) yield return new EkranSenaryosu("sayfa-ekstre-bolum", "s:ekstre", new { bolum_id = bolum });
+        if (bolum != 0) yield return new EkranSenaryosu("sayfa-ekstre-bolum", "s:ekstre", new { bolum = bolum });
         long site = app.Db.DegerTam("SELECT `id` FROM `site` ORDER BY `id` LIMIT 1");
-        if (site != 0) yield return new EkranSenaryosu("sayfa-borclu-takip-site", "s:borclu-takip", new { site_id = site, gun = 31 });
+        if (site != 0) yield return new EkranSenaryosu("sayfa-borclu-takip-site", "s:borclu-takip", new { site = site, gun = 31 });
         long donem = app.Db.DegerTam("SELECT `id` FROM `isinma_donemi` WHERE `durum` = 'hesaplandi' ORDER BY `id` DESC LIMIT 1");
-        if (donem != 0) yield return new EkranSenaryosu("sayfa-isinma-paylastirma-donem", "s:isinma-paylastirma", new { donem_id = donem });
+        if (donem != 0) yield return new EkranSenaryosu("sayfa-isinma-paylastirma-donem", "s:isinma-paylastirma", new { id = donem });
         long donemT = app.Db.DegerTam("SELECT `id` FROM `isinma_donemi` WHERE `durum` = 'tahakkuk_edildi' ORDER BY `id` LIMIT 1");
-        if (donemT != 0) yield return new EkranSenaryosu("sayfa-isinma-paylastirma-tahakkuk", "s:isinma-paylastirma", new { donem_id = donemT });
+        if (donemT != 0) yield return new EkranSenaryosu("sayfa-isinma-paylastirma-tahakkuk", "s:isinma-paylastirma", new { id = donemT });
         long kurul = app.Db.DegerTam("SELECT `id` FROM `genel_kurul` WHERE `durum` = 'yapildi' ORDER BY `id` LIMIT 1");
         if (kurul != 0)
         {
-            yield return new EkranSenaryosu("sayfa-genel-kurul-cagri", "s:genel-kurul", new { kurul_id = kurul, adim = "cagri" });
-            yield return new EkranSenaryosu("sayfa-genel-kurul-hazirun", "s:genel-kurul", new { kurul_id = kurul, adim = "hazirun" });
-            yield return new EkranSenaryosu("sayfa-genel-kurul-kararlar", "s:genel-kurul", new { kurul_id = kurul, adim = "kararlar" });
-            yield return new EkranSenaryosu("sayfa-genel-kurul-tutanak", "s:genel-kurul", new { kurul_id = kurul, adim = "tutanak" });
+            yield return new EkranSenaryosu("sayfa-genel-kurul-cagri", "s:genel-kurul", new { id = kurul, adim = "cagri" });
+            yield return new EkranSenaryosu("sayfa-genel-kurul-hazirun", "s:genel-kurul", new { id = kurul, adim = "hazirun" });
+            yield return new EkranSenaryosu("sayfa-genel-kurul-kararlar", "s:genel-kurul", new { id = kurul, adim = "kararlar" });
+            yield return new EkranSenaryosu("sayfa-genel-kurul-tutanak", "s:genel-kurul", new { id = kurul, adim = "tutanak" });
         }
         long kurulP = app.Db.DegerTam("SELECT `id` FROM `genel_kurul` WHERE `durum` = 'planlandi' ORDER BY `id` LIMIT 1");
-        if (kurulP != 0) yield return new EkranSenaryosu("sayfa-genel-kurul-planli", "s:genel-kurul", new { kurul_id = kurulP });
+        if (kurulP != 0) yield return new EkranSenaryosu("sayfa-genel-kurul-planli", "s:genel-kurul", new { id = kurulP });
         long kisi = app.Db.DegerTam("SELECT `id` FROM `kisi` WHERE `portal_erisimi` = 1 AND `portal_kullanici` IS NOT NULL ORDER BY `id` LIMIT 1");
-        if (kisi != 0) yield return new EkranSenaryosu("sayfa-portal-sakin", "s:portal", new { kisi_id = kisi });
+        if (kisi != 0) yield return new EkranSenaryosu("sayfa-portal-sakin", "s:portal", new { kisi = kisi });
         long tahakkuk = app.Db.DegerTam("SELECT `id` FROM `tahakkuk` WHERE `durum` = 'taslak' ORDER BY `id` LIMIT 1");
-        if (tahakkuk != 0) yield return new EkranSenaryosu("sayfa-islem-tahakkuk-onayi", "s:islem", new { tablo = "tahakkuk", kayit_id = tahakkuk, op = "onayla" });
+        if (tahakkuk != 0) yield return new EkranSenaryosu("sayfa-islem-tahakkuk-onayi", "s:islem", new { v = "tahakkuk", id = tahakkuk, islem = "onayla" });
         long proje = app.Db.DegerTam("SELECT `id` FROM `isletme_projesi` WHERE `durum` = 'kesinlesti' ORDER BY `id` LIMIT 1");
-        if (proje != 0) yield return new EkranSenaryosu("sayfa-toplu-tahakkuk-proje", "s:toplu-tahakkuk", new { tablo = "isletme_projesi", kayit_id = proje });
+        if (proje != 0) yield return new EkranSenaryosu("sayfa-toplu-tahakkuk-proje", "s:toplu-tahakkuk", new { v = "isletme_projesi", id = proje });
         long gider = app.Db.DegerTam("SELECT `id` FROM `gider` WHERE `paylastir` = 1 AND `tahakkuk_id` IS NULL ORDER BY `id` LIMIT 1");
-        if (gider != 0) yield return new EkranSenaryosu("sayfa-toplu-tahakkuk-gider", "s:toplu-tahakkuk", new { tablo = "gider", kayit_id = gider });
+        if (gider != 0) yield return new EkranSenaryosu("sayfa-toplu-tahakkuk-gider", "s:toplu-tahakkuk", new { v = "gider", id = gider });
         long devir = app.Db.DegerTam("SELECT `id` FROM `bagimsiz_bolum` WHERE `oturan_id` IS NOT NULL AND `malik_id` IS NOT NULL AND `oturan_id` <> `malik_id` ORDER BY `id` LIMIT 1");
-        if (devir != 0) yield return new EkranSenaryosu("sayfa-kiraci-devir-bolum", "s:kiraci-devir", new { bolum_id = devir });
+        if (devir != 0) yield return new EkranSenaryosu("sayfa-kiraci-devir-bolum", "s:kiraci-devir", new { id = devir });
         long duyuru = app.Db.DegerTam("SELECT `id` FROM `duyuru` ORDER BY `yayin_tarihi` DESC, `id` DESC LIMIT 1");
-        if (duyuru != 0) yield return new EkranSenaryosu("sayfa-duyuru-gonder-duyuru", "s:duyuru-gonder", new { duyuru_id = duyuru });
+        if (duyuru != 0) yield return new EkranSenaryosu("sayfa-duyuru-gonder-duyuru", "s:duyuru-gonder", new { id = duyuru });
         // These three pages are always produced without parameters, so each screen has at least
         // one scenario.
         yield return new EkranSenaryosu("sayfa-islem", "s:islem");
