@@ -27,7 +27,7 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
     public Uygulama App { get; }
     public bool CikisIstendi { get; private set; }
     private Davranis D => App.Davranis;
-    private string Rol => App.Kimlik.Rol ?? "";
+    private string Rol => App.Kimlik.Rol;
 
     public AnaPencere(ArayuzSektoru sektor, Uygulama app)
     {
@@ -36,6 +36,8 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
         Title = sektor.Marka.Ad + " — " + firma;
         Width = 1360; Height = 860; WindowStartupLocation = WindowStartupLocation.CenterScreen;
         WindowState = WindowState.Maximized;
+        SetResourceReference(BackgroundProperty, "BackgroundBrush");
+        SetResourceReference(ForegroundProperty, "TextBrush");
 
         var ust = new DockPanel { Margin = new Thickness(16, 10, 16, 10) };
         var kullanici = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
@@ -73,8 +75,10 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
             Child = new ScrollViewer { Content = _menu, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
         };
         menu.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
+        menu.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
         var ustCizgi = new Border { BorderThickness = new Thickness(0, 0, 0, 1), Child = ust };
         ustCizgi.SetResourceReference(Border.BorderBrushProperty, "LineBrush");
+        ustCizgi.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
         var kok = new DockPanel();
         DockPanel.SetDock(ustCizgi, Dock.Top);
         DockPanel.SetDock(menu, Dock.Left);

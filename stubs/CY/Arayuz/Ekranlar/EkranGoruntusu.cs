@@ -11,7 +11,7 @@ using CY.Veri;
 namespace CY.Arayuz.Ekranlar;
 
 /// <summary><c>--ekran</c>: each scenario's page (or report) drawn offscreen and saved as a PNG.</summary>
-public static class EkranGoruntusu
+internal static class EkranGoruntusu
 {
     private const double Genislik = 1280, EnFazlaYukseklik = 8000;
 
@@ -57,7 +57,9 @@ public static class EkranGoruntusu
         var y = new StackPanel();
         y.Children.Add(baslik);
         y.Children.Add(e.Icerik);
-        var kok = new Border { Padding = new Thickness(20), Width = Genislik, Background = Brushes.White, Child = y };
+        var kok = new Border { Padding = new Thickness(20), Width = Genislik, Child = y };
+        kok.SetResourceReference(Border.BackgroundProperty, "BackgroundBrush");
+        kok.SetResourceReference(TextElement.ForegroundProperty, "TextBrush");
         TextElement.SetFontFamily(kok, new FontFamily("Segoe UI"));
         return kok;
     }

@@ -30,6 +30,7 @@ internal sealed class FormPenceresi : Window
     private readonly List<KalemSatiri> _kalemler = [];
     private readonly Dictionary<string, List<SecimOgesi>> _refler = new(StringComparer.Ordinal);
     private readonly TextBlock _hata = Gorunum.HataYazisi();
+    private bool _kalemDuzenlenir;
     private long? _kayitId;
 
     /// <summary>Shows the form; the saved record's id, or null when cancelled.</summary>
@@ -181,11 +182,15 @@ internal sealed class FormPenceresi : Window
         return _refler[hedef] = l;
     }
 
-    /// <summary>The child rows (Varlik.Kalem) as a grid of inputs, one row per child, rows added and removed here.</summary>
+    /// <summary>
+    /// The child rows (Varlik.Kalem) as a grid of inputs, one row per child, rows added and removed here.
+    /// Child rows whose every column is hook-owned are only shown and never sent.
+    /// </summary>
     private UIElement KalemBolumu(KalemTanimi kt, long? id)
     {
         var kv = _app.Varlik(kt.Tablo);
         var alanlar = kv.Alanlar.Values.Where(a => !a.Gizli && a.Ad != kt.Anahtar).ToList();
+        _kalemDuzenlenir = alanlar.Any(a => !Hesaplanan(a));
         var izgara = new Grid();
         foreach (var _ in alanlar) izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         izgara.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -212,13 +217,14 @@ internal sealed class FormPenceresi : Window
                 izgara.Children.Add(h);
                 hucreler.Add(h);
             }
+            var satir = new KalemSatiri(deger.TamVeyaNull("id"), girdiler, hucreler);
+            _kalemler.Add(satir);
+            if (!_kalemDuzenlenir) return;
             var sil = new Button { Content = "✕", ToolTip = "Satırı çıkar", Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(2) };
             Grid.SetRow(sil, r); Grid.SetColumn(sil, alanlar.Count);
             izgara.Children.Add(sil);
             hucreler.Add(sil);
-            var satir = new KalemSatiri(deger.TamVeyaNull("id"), girdiler, hucreler);
             sil.Click += (_, _) => { _kalemler.Remove(satir); foreach (var h in satir.Hucreler) izgara.Children.Remove(h); };
-            _kalemler.Add(satir);
         }
         if (id is { } x) foreach (var k in _app.Kalemler(_t, x)) SatirEkle(k);
         var ekle = Ui.Buton("Satır ekle", "hayalet", "ekle", () => SatirEkle(Varsayilanlar(kt.Tablo)));
@@ -227,7 +233,7 @@ internal sealed class FormPenceresi : Window
         var y = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
         y.Children.Add(Ui.Yazi(kv.Baslik, false, 15, true));
         y.Children.Add(izgara);
-        y.Children.Add(ekle);
+        if (_kalemDuzenlenir) y.Children.Add(ekle);
         return y;
     }
 
@@ -237,7 +243,7 @@ internal sealed class FormPenceresi : Window
         var kayit = new Kayit();
         foreach (var (ad, g) in _girdiler) if (g.Oku != null) kayit[ad] = g.Oku();
         foreach (var (ad, d) in _onDeger) if (!kayit.ContainsKey(ad)) kayit[ad] = d;
-        List<Kayit>? kalemler = _app.Varlik(_t).Kalem is null ? null : _kalemler.Select(s =>
+        List<Kayit>? kalemler = !_kalemDuzenlenir ? null : _kalemler.Select(s =>
         {
             var k = new Kayit();
             if (s.Id is { } kid) k["id"] = kid;

@@ -7,7 +7,7 @@ using Microsoft.Win32;
 namespace CY.Arayuz.Ekranlar;
 
 /// <summary>The desktop program: first-run setup or sign-in, then the main window, until the user quits.</summary>
-public static class Masaustu
+internal static class Masaustu
 {
     public static int Calistir(ArayuzSektoru sektor, string dbYolu)
     {

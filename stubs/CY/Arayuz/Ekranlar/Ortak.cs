@@ -86,7 +86,7 @@ internal static class Gorunum
     public static Brush MarkaFircasi(string renk)
     {
         try { return (Brush)new BrushConverter().ConvertFromInvariantString(renk)!; }
-        catch (FormatException) { return (Brush)Application.Current.FindResource("AccentBrush"); }
+        catch (Exception e) when (e is FormatException or NotSupportedException) { return Tema.Renk("ana"); }
     }
 
     /// <summary>A label above its control, with a hidden error line below.</summary>
