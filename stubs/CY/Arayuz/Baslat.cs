@@ -62,7 +62,7 @@ public static class Baslat
             var yol = GeciciYol();
             var app = UygulamaAc(sektor, yol);
             var testler = app.Davranis.Testler;
-            if (i >= testler.Count) { Temizle(yol); break; }
+            if (i >= testler.Count) { app.Dispose(); Temizle(yol); break; }
             var (ad, calistir) = testler[i];
             var hatalar = new List<string>();
             try { calistir(app); }
@@ -70,6 +70,7 @@ public static class Baslat
             hatalar.InsertRange(0, app.TestHatalari);
             if (hatalar.Count == 0) { gecen++; cikti.WriteLine("PASS " + ad); }
             else { kalan++; cikti.WriteLine("FAIL " + ad + ": " + string.Join(" | ", hatalar)); }
+            app.Dispose();
             Temizle(yol);
         }
         cikti.WriteLine($"{gecen} passed, {kalan} failed");
@@ -80,9 +81,10 @@ public static class Baslat
     public static int EkranlariKaydet(ArayuzSektoru sektor, string klasor, TextWriter cikti)
     {
         var yol = GeciciYol();
+        Uygulama? app = null;
         try
         {
-            var app = UygulamaAc(sektor, yol);
+            app = UygulamaAc(sektor, yol);
             DemoYukle(sektor, app);
             var senaryolar = sektor.EkranSenaryolari(app).ToList();
             Directory.CreateDirectory(klasor);
@@ -103,10 +105,10 @@ public static class Baslat
             cikti.WriteLine("HATA: " + e.Message);
             return 1;
         }
-        finally { Temizle(yol); }
+        finally { app?.Dispose(); Temizle(yol); }
     }
 
-    /// <summary>Removes a temporary database's folder (best effort: a pooled connection may still hold it).</summary>
+    /// <summary>Removes a temporary database's folder (best effort).</summary>
     public static void Temizle(string geciciYol)
     {
         try { Directory.Delete(Path.GetDirectoryName(geciciYol)!, true); }
