@@ -2,13 +2,12 @@
 using System.Globalization;
 using System.IO;
 using System.Text;
-using ClosedXML.Excel;
 using CY.Belge;
 using CY.Veri;
 
 namespace CY.Arayuz;
 
-/// <summary>PDF ve tablo (CSV / Excel) dışa aktarımı; WPF kullanmaz.</summary>
+/// <summary>PDF ve tablo (CSV) dışa aktarımı; WPF kullanmaz.</summary>
 public static class DisaAktar
 {
     /// <summary>(önerilen dosya adı, filtre) → kayıt yolu; null dönerse vazgeçilir. GUI kaydet penceresine bağlar; boşsa Klasor/disa.</summary>
@@ -26,30 +25,14 @@ public static class DisaAktar
         Bitti(app, yol);
     }
 
-    /// <summary>Tabloyu CSV (UTF-8 BOM, ";" ayraçlı) ya da seçilen yol .xlsx ise Excel olarak yazar.</summary>
+    /// <summary>Tabloyu CSV olarak yazar: UTF-8 BOM, ";" ayraçlı.</summary>
     public static void Tablo(Uygulama app, string dosyaAdi, string sayfaAdi, IReadOnlyList<string> basliklar, IEnumerable<IReadOnlyList<object?>> satirlar)
     {
-        if (Yer(app, dosyaAdi + ".csv", "CSV, noktalı virgüllü (*.csv)|*.csv|Excel çalışma kitabı (*.xlsx)|*.xlsx") is not { } yol) return;
-        if (Path.GetExtension(yol).Equals(".xlsx", StringComparison.OrdinalIgnoreCase))
-        {
-            using var kitap = new XLWorkbook();
-            var sayfa = kitap.Worksheets.Add(new string(sayfaAdi.Where(c => !"[]:*?/\\".Contains(c)).Take(31).ToArray()) is { Length: > 0 } s ? s : "Sayfa1");
-            for (var i = 0; i < basliklar.Count; i++) sayfa.Cell(1, i + 1).SetValue(basliklar[i]).Style.Font.Bold = true;
-            var r = 2;
-            foreach (var satir in satirlar)
-            {
-                for (var i = 0; i < satir.Count; i++) sayfa.Cell(r, i + 1).Value = XLCellValue.FromObject(satir[i], CultureInfo.InvariantCulture);
-                r++;
-            }
-            kitap.SaveAs(yol);
-        }
-        else
-        {
-            var sb = new StringBuilder();
-            foreach (var satir in satirlar.Prepend(basliklar.Cast<object?>().ToList()))
-                sb.AppendJoin(';', satir.Select(Alan)).Append("\r\n");
-            File.WriteAllText(yol, sb.ToString(), new UTF8Encoding(true));
-        }
+        if (Yer(app, dosyaAdi + ".csv", "CSV, noktalı virgüllü (*.csv)|*.csv") is not { } yol) return;
+        var sb = new StringBuilder();
+        foreach (var satir in satirlar.Prepend(basliklar.Cast<object?>().ToList()))
+            sb.AppendJoin(';', satir.Select(Alan)).Append("\r\n");
+        File.WriteAllText(yol, sb.ToString(), new UTF8Encoding(true));
         Bitti(app, yol);
     }
 

@@ -58,14 +58,6 @@ internal sealed class GirisPenceresi : Window
         var gir = Ui.Buton("Giriş yap", "ana", "ileri", Gir);
         gir.IsDefault = true; gir.Margin = new Thickness(0, 10, 0, 0); gir.HorizontalAlignment = HorizontalAlignment.Left;
         form.Children.Add(gir);
-        var demolar = app.Db.Satirlar("SELECT `eposta` FROM `kullanici` WHERE COALESCE(`aktif`, 1) <> 0 AND `eposta` LIKE ? ORDER BY `id`", "%@demo.local");
-        if (demolar.Count > 0)
-            form.Children.Add(new TextBlock
-            {
-                Text = "Demo hesapları: " + string.Join(", ", demolar.Select(k => k.Metin("eposta"))) + " (şifre Demo1234)",
-                TextWrapping = TextWrapping.Wrap, Opacity = 0.7, Margin = new Thickness(0, 18, 0, 0), FontSize = 12,
-            });
-        _eposta.Text = app.Ayar("son_eposta", demolar.Count > 0 ? demolar[0].Metin("eposta") : "") ?? "";
 
         var kok = new Grid();
         kok.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(420) });
@@ -91,11 +83,7 @@ internal sealed class GirisPenceresi : Window
     private void Gir()
     {
         var eposta = _eposta.Text.Trim();
-        if (_app.Kimlik.Giris(eposta, _sifre.Password))
-        {
-            _app.AyarYaz("son_eposta", eposta);
-            DialogResult = true;
-        }
+        if (_app.Kimlik.Giris(eposta, _sifre.Password)) DialogResult = true;
         else
         {
             Gorunum.HataGoster(_hata, "E-posta ya da şifre yanlış, veya kullanıcı pasif.");
