@@ -238,7 +238,7 @@ public static partial class Sd
         {
             // Tazminat, son işlem tarihinden bu tahsilata kadar kalan anapara üzerinden birikir.
             if (amr.Kalan <= 0m || string.CompareOrdinal(tarih, amr.Son) <= 0) return;
-            amr.Birikmis += Tazminat(amr.Kalan, amr.Kayit.Metin("vade_tarihi"), amr.Son, tarih, kural.Oran, kural.Esas);
+            amr.Birikmis += Yuvarla(Tazminat(amr.Kalan, amr.Kayit.Metin("vade_tarihi"), amr.Son, tarih, kural.Oran, kural.Esas), 2);
             amr.Son = tarih;
         }
         // All allocation rows for the unit are deleted and rebuilt from scratch, so the result
