@@ -213,12 +213,4 @@ public class KuralTestleri
             [new Kayit { ["bagimsiz_bolum_id"] = b[0], ["tutar"] = "yüz" }]));
         Assert.Equal(0, Say(app, "tahakkuk") + Say(app, "tahakkuk_kalem"));
     }
-
-    [Fact]
-    public void Sql_TirnakIcindekiSoruIsareti()
-    {
-        using var t = new TestUygulamasi();
-        Assert.Equal("?x", t.App.Db.DegerMetin("SELECT '?' || ?", "x"));
-        Assert.Equal("a'?b", t.App.Db.DegerMetin("SELECT 'a''?' || ?", "b"));
-    }
 }

@@ -54,7 +54,7 @@ public class ProgramTestleri(DemoUygulamasi demo) : IClassFixture<DemoUygulamasi
         Assert.True(Sd.YeterSayi(kurul.Tam("toplam_bolum"), kurul.Tam("katilan_bolum"), kurul.Ondalik("katilan_arsa_orani"), kurul.Metin("oturum")));
         Assert.Equal(1, kurul.Tam("yeter_sayi"));
 
-        // Each live collection is split whole (last: the kuruş fault of Makbuz_TazminatliIkiBorca… shows here too).
+        // Each live collection is split whole: closed principal, interest and advance add up to its amount.
         Assert.Equal(0, Say("SELECT COUNT(*) FROM tahsilat WHERE iptal = 0 AND ABS(tutar - kapatilan_anapara - kapatilan_tazminat - avansa_aktarilan) > 0.004"));
     }
 
