@@ -121,11 +121,17 @@ public sealed class SecimAlani : FormAlani
             Kutu.GotKeyboardFocus += (_, _) => { if (Kutu.SelectedItem == null && Kutu.Text == bosEtiket) Kutu.Text = string.Empty; };
         }
         var gorunum = CollectionViewSource.GetDefaultView(liste);
+        bool suzuyor = false;
         Kutu.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, e) =>
         {
-            if (!Kutu.IsKeyboardFocusWithin || Kutu.SelectedItem?.ToString() == Kutu.Text) return;
-            var ara = Kutu.Text.Trim();
+            if (suzuyor || !Kutu.IsKeyboardFocusWithin || Kutu.SelectedItem?.ToString() == Kutu.Text) return;
+            var yazilan = Kutu.Text;
+            var ara = yazilan.Trim();
+            suzuyor = true;
             gorunum.Filter = ara.Length == 0 ? null : o => o.ToString()!.Contains(ara, StringComparison.CurrentCultureIgnoreCase);
+            // Filtering out the selected item clears the selection and, with it, the typed text: put the text back.
+            if (Kutu.Text != yazilan) Kutu.Text = yazilan;
+            suzuyor = false;
             Kutu.IsDropDownOpen = true;
             // Opening the list selects the whole text; put the caret back at the end so typing goes on.
             if (e.OriginalSource is TextBox t) t.Select(t.Text.Length, 0);

@@ -42,7 +42,7 @@ internal sealed partial class AnaPencere
             HeadersVisibility = DataGridHeadersVisibility.Column, GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
             ItemsSource = satirlar, RowHeight = 28,
         };
-        var sag = new Style(typeof(TextBlock));
+        var sag = new Style(typeof(TextBlock), DataGridTextColumn.DefaultElementStyle);
         sag.Setters.Add(new Setter(TextBlock.TextAlignmentProperty, TextAlignment.Right));
         for (int i = 0; i < sutunlar.Count; i++)
         {
@@ -51,14 +51,15 @@ internal sealed partial class AnaPencere
             tablo.Columns.Add(new DataGridTextColumn
             {
                 Header = Bicim.Etiket(v, c), Binding = new Binding($"Hucreler[{i}]"), CanUserSort = !sayisal,
-                Width = new DataGridLength(1, DataGridLengthUnitType.Star), ElementStyle = sayisal ? sag : null,
+                Width = new DataGridLength(1, DataGridLengthUnitType.Star), ElementStyle = sayisal ? sag : DataGridTextColumn.DefaultElementStyle,
             });
         }
         var satirStili = new Style(typeof(DataGridRow));
         satirStili.Setters.Add(new Setter(BackgroundProperty, new Binding(nameof(ListeSatiri.Arkaplan))));
         tablo.RowStyle = satirStili;
+        tablo.SetResourceReference(BackgroundProperty, "SurfaceBrush");
         void Sec() { if (tablo.SelectedItem is ListeSatiri s) Ac(t, s.Id); }
-        tablo.MouseDoubleClick += (_, _) => Sec();
+        tablo.MouseDoubleClick += (_, e) => { if (e.OriginalSource is DependencyObject o && ItemsControl.ContainerFromElement(tablo, o) is DataGridRow) Sec(); };
         tablo.PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter) { Sec(); e.Handled = true; } };
 
         var sayi = Ui.Yazi(satirlar.Count + " kayıt", true, 12.5);
@@ -155,6 +156,29 @@ internal sealed partial class AnaPencere
         App.Bildir("basari", v.Tekil + " silindi.");
         if (_gecmis.Count > 0) Geri();
         else Goster(() => ListeEkrani(t, new()), true);
+    }
+
+    /// <summary>The sign-in users and a form to add one (staff, field and resident accounts).</summary>
+    private Ekran KullaniciEkrani()
+    {
+        var kullanicilar = App.Db.Satirlar("SELECT `ad_soyad`, `eposta`, `rol`, `telefon` FROM `kullanici` ORDER BY `ad_soyad`");
+        var tablo = Ui.Tablo(["Ad soyad", "E-posta", "Rol", "Telefon"], kullanicilar.Select(k => new object?[] { k.Metin("ad_soyad"), k.Metin("eposta"),
+            App.Sema.Roller.TryGetValue(k.Metin("rol"), out var r) ? r.Etiket : k.Metin("rol"), k.Metin("telefon") }));
+        var ad = Ui.Metin("Ad soyad", zorunlu: true);
+        var eposta = Ui.Metin("E-posta", zorunlu: true);
+        var telefon = Ui.Metin("Telefon");
+        var rol = Ui.Secim("Rol", App.Sema.Roller.Select(x => new SecimOgesi(x.Key, x.Value.Etiket)), null, "Rol seçin…");
+        var sifre = new PasswordBox { Padding = new Thickness(6, 4, 6, 4) };
+        var ekle = Ui.Buton("Kullanıcı ekle", "ana", "ekle", () =>
+        {
+            if (rol.SeciliDeger is null) { App.Bildir("hata", "Kullanıcının rolünü seçin."); return; }
+            if (!Dene(() => App.KullaniciOlustur(ad.Deger, eposta.Deger, sifre.Password, rol.SeciliDeger, telefon.Deger.Trim() is { Length: > 0 } t ? t : null))) return;
+            App.Bildir("basari", "Kullanıcı eklendi: " + ad.Deger.Trim());
+            Ciz();
+        });
+        var form = Ui.Dikey(12, Ui.Form((ad, AlanGenisligi.Dort), (eposta, AlanGenisligi.Dort), (telefon, AlanGenisligi.Dort), (rol, AlanGenisligi.Dort),
+            (Gorunum.Etiketli("Şifre (en az 6 karakter)", sifre), AlanGenisligi.Dort)), ekle);
+        return new Ekran("Kullanıcılar", Ui.Dikey(16, Ui.Kart(tablo), Ui.Kart(form, "Yeni kullanıcı")), []);
     }
 
     private static StackPanel AlanKutusu(string etiket, UIElement deger, bool genis)

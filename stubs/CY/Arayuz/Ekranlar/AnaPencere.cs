@@ -96,8 +96,8 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
 
     // ---------- menu and home ----------
 
-    /// <summary>Pages, reports and dashboards by their roles; the manager sees everything.</summary>
-    private bool Gorur(MenuOgesi m) => Rol == "yonetici" || m.Roller.Count == 0 || m.Roller.Contains(Rol);
+    /// <summary>Pages, reports and dashboards by the roles the schema gives them.</summary>
+    private bool Gorur(MenuOgesi m) => m.Roller.Count == 0 || m.Roller.Contains(Rol);
 
     private void MenuKur()
     {
@@ -114,6 +114,7 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
             if (Gorur(m) && D.Sayfalar.ContainsKey(ad)) Ekle(m.Menu, m.Baslik, () => SayfaAc(ad, new(), true));
         foreach (var (ad, m) in App.Sema.Raporlar)
             if (Gorur(m) && D.Raporlar.ContainsKey(ad)) Ekle(m.Menu ?? "Raporlar", m.Baslik, () => RaporAc(ad, new(), true));
+        if (Rol == "yonetici") Ekle("Yönetim", "Kullanıcılar", () => Goster(KullaniciEkrani, true));
 
         _menu.Children.Add(MenuDugmesi("Ana sayfa", () => Goster(AnaSayfa, true)));
         foreach (var (grup, ogeler) in gruplar)
@@ -244,13 +245,15 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
     private void SayfaAc(string ad, Dictionary<string, string?> p, bool kok = false)
     {
         if (!D.Sayfalar.TryGetValue(ad, out var f)) { App.Bildir("hata", "Sayfa bulunamadı: " + ad); return; }
-        Bagla(App.Sema.Sayfalar.TryGetValue(ad, out var m) ? m.Baslik : ad, f, p, kok);
+        if (App.Sema.Sayfalar.TryGetValue(ad, out var m) && !Gorur(m)) { App.Bildir("hata", "Bu sayfayı açma yetkiniz yok."); return; }
+        Bagla(m?.Baslik ?? ad, f, p, kok);
     }
 
     private void RaporAc(string ad, Dictionary<string, string?> p, bool kok = false)
     {
         if (!D.Raporlar.TryGetValue(ad, out var f)) { App.Bildir("hata", "Rapor bulunamadı: " + ad); return; }
-        Bagla(App.Sema.Raporlar.TryGetValue(ad, out var m) ? m.Baslik : ad, f, p, kok);
+        if (App.Sema.Raporlar.TryGetValue(ad, out var m) && !Gorur(m)) { App.Bildir("hata", "Bu raporu açma yetkiniz yok."); return; }
+        Bagla(m?.Baslik ?? ad, f, p, kok);
     }
 
     /// <summary>Hosts a page or report: its SayfaBaglami lives as long as the screen, and Yenile redraws it.</summary>

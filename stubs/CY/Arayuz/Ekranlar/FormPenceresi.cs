@@ -148,7 +148,7 @@ internal sealed class FormPenceresi : Window
             default:
             {
                 var k = Gorunum.Kutu();
-                k.Text = Cevir.Metin(deger);
+                k.Text = Bicim.Sayisal(a, null) && deger != null ? Tr.SayiKisa(deger, 6) : Cevir.Metin(deger);
                 if (a.Tur == "uzunmetin")
                 {
                     k.AcceptsReturn = true; k.TextWrapping = TextWrapping.Wrap; k.Height = 84;
