@@ -71,6 +71,15 @@ public class ProgramTestleri(DemoUygulamasi demo) : IClassFixture<DemoUygulamasi
             var pdf = File.ReadAllBytes(BelgeServisi.PdfOlustur(app, tablo, kayit.Id, belge));
             Assert.True(pdf.AsSpan().StartsWith("%PDF"u8), belge);
         }
+        // The portal's receipt and statement are exported through DisaAktar.Pdf.
+        var tahsilat = app.Db.Satir("SELECT * FROM tahsilat WHERE iptal = 0 ORDER BY id")!;
+        var bolum = app.Bul("bagimsiz_bolum", tahsilat.Tam("bagimsiz_bolum_id"))!;
+        foreach (var b in new[] { SdBelgeler.PortalMakbuzu(app, tahsilat),
+            SdBelgeler.PortalEkstresi(app, bolum, app.Bul("kisi", bolum.Tam("malik_id"))!, Sd.Ekstre(app, bolum.Id)) })
+        {
+            CY.Arayuz.DisaAktar.Pdf(app, b, b.Baslik);
+            Assert.True(File.ReadAllBytes(CY.Arayuz.DisaAktar.SonDosya!).AsSpan().StartsWith("%PDF"u8), b.Baslik);
+        }
     }
 
     [Fact]
