@@ -88,7 +88,8 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
         Content = kok;
 
         App.Bildirildi += Bildirim;
-        Closed += (_, _) => { App.Bildirildi -= Bildirim; if (ReferenceEquals(Gezgin.Hedef, this)) Gezgin.Hedef = null; };
+        App.Degisti += Degisti;
+        Closed += (_, _) => { App.Bildirildi -= Bildirim; App.Degisti -= Degisti; if (ReferenceEquals(Gezgin.Hedef, this)) Gezgin.Hedef = null; };
         Gezgin.Hedef = this;
         MenuKur();
         Goster(AnaSayfa, true);
@@ -241,6 +242,9 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
     }
 
     public void Duyur(string tablo, long id) => YenilemeIste();
+
+    /// <summary>A save or delete that was not silent refreshes the open screen.</summary>
+    private void Degisti(string tablo, long id) => YenilemeIste();
 
     private void SayfaAc(string ad, Dictionary<string, string?> p, bool kok = false)
     {
