@@ -18,7 +18,7 @@ public class KuralTestleri
 
     static long K(Uygulama app, string tablo, Kayit k, long? id = null) => app.Kaydet(tablo, k, id, null, KaydetSecenek.SessizSecenek);
 
-    static long Say(Uygulama app, string tablo) => app.Db.DegerTam($"SELECT COUNT(*) FROM `{tablo}`");
+    static long Say(Uygulama app, string tablo) => app.Say(tablo, new Kosul());
 
     [Fact]
     public void Dagitim_KurusFarki_ArsaPayi_Muafiyet()

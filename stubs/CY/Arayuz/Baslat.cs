@@ -33,7 +33,6 @@ public static class Baslat
     /// <summary>Opens (creating if needed) the database with the schema and registers the sector's behaviours.</summary>
     public static Uygulama UygulamaAc(ArayuzSektoru sektor, string dbYolu)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(dbYolu))!);
         var app = new Uygulama(dbYolu, Sema.Yukle(SemaYolu()));
         sektor.Davranislar(app.Davranis);
         return app;
@@ -57,12 +56,12 @@ public static class Baslat
     public static int TestleriCalistir(ArayuzSektoru sektor, TextWriter cikti)
     {
         int gecen = 0, kalan = 0;
-        for (int i = 0; ; i++)
+        for (int i = 0, n = 1; i < n; i++)
         {
             var yol = GeciciYol();
             var app = UygulamaAc(sektor, yol);
             var testler = app.Davranis.Testler;
-            if (i >= testler.Count) { app.Dispose(); Temizle(yol); break; }
+            if (i >= (n = testler.Count)) { app.Dispose(); Temizle(yol); break; }
             var (ad, calistir) = testler[i];
             var hatalar = new List<string>();
             try { calistir(app); }

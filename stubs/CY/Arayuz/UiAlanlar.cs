@@ -152,7 +152,7 @@ public sealed class SecimAlani : FormAlani
 public sealed class TarihAlani : FormAlani
 {
     public DatePicker Kutu { get; }
-    public DateTime? Deger { get => Kutu.SelectedDate; set => Kutu.SelectedDate = value; }
+    public DateTime? Deger => Kutu.SelectedDate;
 
     internal TarihAlani(string? etiket, DateTime? deger) : base(etiket)
     {
@@ -241,7 +241,7 @@ public sealed class SayiAlani : FormAlani
 public sealed class AnahtarAlani : FormAlani
 {
     public CheckBox Kutu { get; }
-    public bool? Deger { get => Kutu.IsChecked; set => Kutu.IsChecked = value; }
+    public bool? Deger => Kutu.IsChecked;
 
     internal AnahtarAlani(string etiket, bool deger) : base(null)
     {
@@ -253,7 +253,7 @@ public sealed class AnahtarAlani : FormAlani
 /// <summary>A confirmation check box (Ui.OnayKutusu).</summary>
 public sealed class OnayAlani : CheckBox
 {
-    public bool Deger { get => IsChecked == true; set => IsChecked = value; }
+    public bool Deger => IsChecked == true;
 
     internal OnayAlani(string etiket)
     {

@@ -44,13 +44,9 @@ public sealed class Davranis
     /// <summary>tablo → (alan → default on insert).</summary>
     public IReadOnlyDictionary<string, Dictionary<string, Func<Uygulama, object?>>> Varsayilanlar => varsayilanlar;
     public IReadOnlyDictionary<string, Func<Kayit, Uygulama, object?>> DetayEkleri => detayEkleri;
-    public IReadOnlyDictionary<string, Func<Kayit, Uygulama, string?>> SatirRenkleri => satirRenkleri;
-    public IReadOnlyDictionary<(string Tablo, int No), Func<Kayit, Uygulama, bool>> IslemKosullari => islemKosullari;
-    public IReadOnlyDictionary<string, Func<Uygulama, Kosul?>> ListeKosullari => listeKosullari;
     public IReadOnlyDictionary<int, Func<Uygulama, object>> Panolar => panolar;
     public IReadOnlyDictionary<string, Func<Uygulama, SayfaBaglami, object>> Raporlar => raporlar;
     public IReadOnlyDictionary<string, Func<Uygulama, SayfaBaglami, object>> Sayfalar => sayfalar;
-    public IReadOnlyDictionary<string, Func<Kayit, Uygulama, bool>> BelgeKosullari => belgeKosullari;
     public IReadOnlyDictionary<string, Action<BelgeYazici, Kayit, Uygulama>> Belgeler => belgeler;
     public Action<Uygulama>? DemoYukle { get; private set; }
     public List<(string Ad, Action<Uygulama> Calistir)> Testler { get; } = new();

@@ -273,16 +273,19 @@ public sealed partial class Uygulama : IDisposable
     /// <summary>Insert defaults, value coercion and auto-numbers; returns field → message for unreadable values.</summary>
     Dictionary<string, string> Hazirla(Varlik v, Kayit k, bool yeni)
     {
-        if (yeni)
-        {
-            foreach (var (a, f) in Davranis.Varsayilanlar.GetValueOrDefault(v.Ad) ?? new()) if (Cevir.Bos(k[a])) k[a] = f(this);
-            foreach (var a in v.Alanlar.Values) if (a.Varsayilan is not null && Cevir.Bos(k[a.Ad])) k[a.Ad] = a.Varsayilan;
-        }
+        if (yeni) VarsayilanDoldur(v, k);
         var hatalar = Donustur(v, k);
         if (yeni)
             foreach (var a in v.Alanlar.Values.Where(a => a.Numara && Cevir.Bos(k[a.Ad])))
                 k[a.Ad] = Db.DegerTam($"SELECT COALESCE(MAX(CAST(`{a.Ad}` AS INTEGER)), 0) + 1 FROM `{v.Ad}`");
         return hatalar;
+    }
+
+    /// <summary>Insert defaults into the empty fields: the sector's d.Varsayilan first, then the schema's varsayilan.</summary>
+    internal void VarsayilanDoldur(Varlik v, Kayit k)
+    {
+        foreach (var (a, f) in Davranis.Varsayilanlar.GetValueOrDefault(v.Ad) ?? new()) if (Cevir.Bos(k[a])) k[a] = f(this);
+        foreach (var a in v.Alanlar.Values) if (a.Varsayilan is not null && Cevir.Bos(k[a.Ad])) k[a.Ad] = a.Varsayilan;
     }
 
     /// <summary>Brings the schema fields' values to their stored form (dates as text, numbers from text, "" → null).</summary>

@@ -32,7 +32,7 @@ internal sealed partial class AnaPencere
             suzgecler.Add(Bicim.Etiket(v, a) + ": " + (Bicim.Metin(App, t, a, deger) is { Length: > 0 } x ? x : "boş"));
         }
         var sutunlar = v.Liste.Count > 0 ? v.Liste.ToList() : v.Alanlar.Values.Where(a => !a.Gizli).Take(6).Select(a => a.Ad).ToList();
-        var kayitlar = App.Listele(t, kosul, v.Siralama).Select(k => App.SanalEkle(t, k)).ToList();
+        var kayitlar = App.Listele(t, kosul).Select(k => App.SanalEkle(t, k)).ToList();
         var satirlar = kayitlar.Select(k => new ListeSatiri(k.Id,
             sutunlar.Select(c => Bicim.Metin(App, t, c, k[c])).ToArray(), Gorunum.SatirFircasi(D.Renk(t, k, App)))).ToList();
 
@@ -130,7 +130,7 @@ internal sealed partial class AnaPencere
         if (D.DetayEkleri.TryGetValue(t, out var ek))
         {
             try { if (ek(k, App) is UIElement panel) y.Children.Add(new Border { Margin = new Thickness(0, 14, 0, 0), Child = panel }); }
-            catch (Exception e) { y.Children.Add(Ui.Uyari(Bicim.Hata(e), "hata")); }
+            catch (Exception e) { y.Children.Add(Ui.Uyari(e.Message, "hata")); }
         }
         var iz = "Oluşturma: " + Tr.TarihSaatBicim(k["olusturma"]);
         if (k.TamVeyaNull("olusturan_id") is { } kim) iz += " · " + App.KullaniciAdi(kim);

@@ -49,8 +49,11 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
         DockPanel.SetDock(kullanici, Dock.Right);
         ust.Children.Add(kullanici);
         var marka = new StackPanel { Orientation = Orientation.Horizontal };
-        marka.Children.Add(new TextBlock { Text = Tema.Simge(sektor.Marka.Ikon), FontFamily = Tema.SimgeYazisi, FontSize = 20, Foreground = Gorunum.MarkaFircasi(sektor.Marka.Renk), Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center });
-        marka.Children.Add(new TextBlock { Text = sektor.Marka.Ad, FontSize = 18, FontWeight = FontWeights.Bold, Foreground = Gorunum.MarkaFircasi(sektor.Marka.Renk), VerticalAlignment = VerticalAlignment.Center });
+        var markaFircasi = Gorunum.MarkaFircasi(sektor.Marka.Renk);
+        var simge = Ui.Simge(sektor.Marka.Ikon, 20, markaFircasi);
+        simge.Margin = new Thickness(0, 0, 8, 0);
+        marka.Children.Add(simge);
+        marka.Children.Add(new TextBlock { Text = sektor.Marka.Ad, FontSize = 18, FontWeight = FontWeights.Bold, Foreground = markaFircasi, VerticalAlignment = VerticalAlignment.Center });
         marka.Children.Add(Ui.Yazi("  " + firma, true, 13));
         ust.Children.Add(marka);
 
@@ -157,7 +160,7 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
     private static UIElement Guvenli(Func<object?> f)
     {
         try { return f() is UIElement u ? u : Ui.Yazi("—", true); }
-        catch (Exception e) { return Ui.Uyari(Bicim.Hata(e), "hata"); }
+        catch (Exception e) { return Ui.Uyari(e.Message, "hata"); }
     }
 
     // ---------- content area ----------
@@ -182,7 +185,7 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
         if (_acik is null) return;
         Ekran e;
         try { e = _acik(); }
-        catch (Exception ex) { e = new Ekran("Hata", Ui.Uyari(Bicim.Hata(ex), "hata"), []); }
+        catch (Exception ex) { e = new Ekran("Hata", Ui.Uyari(ex.Message, "hata"), []); }
         _baslik.Text = e.Baslik;
         _aksiyonlar.Children.Clear();
         foreach (var b in e.Aksiyonlar)
@@ -282,6 +285,6 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
     private bool Dene(Action islem)
     {
         try { islem(); return true; }
-        catch (Hata e) { App.Bildir("hata", Bicim.Hata(e)); return false; }
+        catch (Hata e) { App.Bildir("hata", e.Message); return false; }
     }
 }

@@ -32,7 +32,7 @@ internal static class EkranGoruntusu
             catch (Exception e)
             {
                 hata++;
-                cikti.WriteLine("FAIL " + s.Ad + ": " + Bicim.Hata(e));
+                cikti.WriteLine("FAIL " + s.Ad + ": " + e.Message);
             }
         }
         cikti.WriteLine($"{senaryolar.Count - hata} saved, {hata} failed");

@@ -83,13 +83,11 @@ internal sealed class FormPenceresi : Window
         Content = kok;
     }
 
-    /// <summary>Insert defaults: the schema's varsayilan, then the sector's d.Varsayilan.</summary>
+    /// <summary>Insert defaults, as Kaydet fills them.</summary>
     private Kayit Varsayilanlar(string tablo)
     {
         var k = new Kayit();
-        foreach (var a in _app.Varlik(tablo).Alanlar.Values) if (a.Varsayilan != null) k[a.Ad] = a.Varsayilan;
-        if (_app.Davranis.Varsayilanlar.TryGetValue(tablo, out var vs))
-            foreach (var (alan, f) in vs) k[alan] = f(_app);
+        _app.VarsayilanDoldur(_app.Varlik(tablo), k);
         return k;
     }
 
@@ -178,7 +176,7 @@ internal sealed class FormPenceresi : Window
         if (_refler.TryGetValue(hedef, out var l)) return l;
         l = hedef == "kullanici"
             ? _app.Db.Satirlar("SELECT `id`, `ad_soyad` FROM `kullanici` ORDER BY `ad_soyad`").Select(k => new SecimOgesi(k.Metin("id"), k.Metin("ad_soyad"))).ToList()
-            : _app.Listele(hedef, new Kosul(), _app.Varlik(hedef).Siralama).Select(k => new SecimOgesi(k.Metin("id"), _app.GorunumAdi(hedef, k))).ToList();
+            : _app.Listele(hedef, new Kosul()).Select(k => new SecimOgesi(k.Metin("id"), _app.GorunumAdi(hedef, k))).ToList();
         return _refler[hedef] = l;
     }
 
@@ -258,7 +256,7 @@ internal sealed class FormPenceresi : Window
         catch (DogrulamaHatasi e)
         {
             foreach (var (ad, m) in e.Hatalar) if (_girdiler.TryGetValue(ad, out var g)) Gorunum.HataGoster(g.Hata, m);
-            Gorunum.HataGoster(_hata, Bicim.Hata(e));
+            Gorunum.HataGoster(_hata, e.Message);
         }
         catch (Hata e) { Gorunum.HataGoster(_hata, e.Message); }
     }

@@ -72,11 +72,9 @@ internal sealed class GirisPenceresi : Window
 
     private static UIElement Simge(string ad, double boyut)
     {
-        var t = new TextBlock
-        {
-            Text = Tema.Simge(ad), FontFamily = Tema.SimgeYazisi, FontSize = boyut, Foreground = Brushes.White,
-            Margin = new Thickness(0, 2, 10, 0), VerticalAlignment = VerticalAlignment.Top,
-        };
+        var t = Ui.Simge(ad, boyut, Brushes.White);
+        t.Margin = new Thickness(0, 2, 10, 0);
+        t.VerticalAlignment = VerticalAlignment.Top;
         return t;
     }
 

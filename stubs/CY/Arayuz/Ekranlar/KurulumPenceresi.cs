@@ -65,7 +65,7 @@ internal sealed class KurulumPenceresi : Window
             _app.Kimlik.Ata(id);
             DialogResult = true;
         }
-        catch (Hata e) { Gorunum.HataGoster(_hata, Bicim.Hata(e)); }
+        catch (Hata e) { Gorunum.HataGoster(_hata, e.Message); }
     }
 
     private void DemoIleBasla()

@@ -42,7 +42,7 @@ internal static class Masaustu
 
     private static void HataGoster(ArayuzSektoru sektor, DispatcherUnhandledExceptionEventArgs e)
     {
-        if (e.Exception is Hata h && Gezgin.Hedef is { } g) g.App.Bildir("hata", Bicim.Hata(h));
+        if (e.Exception is Hata h && Gezgin.Hedef is { } g) g.App.Bildir("hata", h.Message);
         else MessageBox.Show(e.Exception.Message, sektor.Marka.Ad, MessageBoxButton.OK, MessageBoxImage.Error);
     }
 }

@@ -52,12 +52,9 @@ internal static class Bicim
         if (v.Kvkk.Contains(alan)) return app.KvkkMetin(tablo, alan, ham);
         return a.Tur switch
         {
-            "secim" => app.Goster(tablo, alan, ham),
-            "coklu" => string.Join(", ", ham.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .Select(x => app.Goster(tablo, alan, x))),
+            "secim" or "coklu" or "bool" => app.Goster(tablo, alan, ham),
             "ref" when Cevir.Tam(deger) == 0 => "",
             "ref" => a.Hedef == "kullanici" ? app.KullaniciAdi(Cevir.Tam(deger)) : app.GorunumAdi(a.Hedef!, Cevir.Tam(deger)),
-            "bool" => Cevir.Tam(deger) != 0 ? "Evet" : "Hayır",
             "tarih" => Tr.TarihBicim(deger),
             "tarihsaat" => Tr.TarihSaatBicim(deger),
             "para" => Tr.ParaBicim(deger),
@@ -73,8 +70,6 @@ internal static class Bicim
         if (a is null || a.Tur is "tam" or "ref" or "bool") return Cevir.SayisalMi(metin) ? Cevir.Tam(metin) : metin;
         return a.Tur is "ondalik" or "para" && Cevir.SayisalMi(metin) ? Cevir.Ondalik(metin) : metin;
     }
-
-    public static string Hata(Exception e) => e is DogrulamaHatasi d ? string.Join(Environment.NewLine, d.Hatalar.Values) : e.Message;
 }
 
 /// <summary>Small WPF pieces shared by the windows.</summary>
