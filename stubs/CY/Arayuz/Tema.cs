@@ -48,7 +48,7 @@ public static class Tema
         ["hata"] = "\uE783", ["bilgi"] = "\uE946", ["basari"] = "\uE73E",
     };
 
-    internal static readonly FontFamily SimgeYazisi = new("Segoe MDL2 Assets, Segoe UI Symbol, Segoe UI Emoji");
+    public static readonly FontFamily SimgeYazisi = new("Segoe MDL2 Assets, Segoe UI Symbol, Segoe UI Emoji");
 
     /// <summary>The glyph of an icon name; an unknown or empty name gives a dot.</summary>
     public static string Simge(string? ad) => ad != null && Simgeler.TryGetValue(ad, out var g) ? g : "\u2022";

@@ -142,7 +142,7 @@ internal sealed partial class AnaPencere
         var aksiyonlar = new List<Button>();
         if (App.Kimlik.Izin(t, "yaz"))
         {
-            aksiyonlar.Add(Ui.Buton("Düzenle", "ikincil", "kaydet", () => { if (FormPenceresi.Ac(this, App, t, id, null) != null) Ciz(); }));
+            aksiyonlar.Add(Ui.Buton("Düzenle", "ikincil", "kaydet", () => FormPenceresi.Ac(this, App, t, id, null)));
             aksiyonlar.Add(Ui.Buton("Sil", "tehlike", "kapat", () => Sil(t, id)));
         }
         return new Ekran(v.Tekil + " — " + App.GorunumAdi(t, id), y, aksiyonlar);

@@ -239,9 +239,7 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
     public long? YeniKayit(string tablo, Dictionary<string, object?>? onDeger)
     {
         if (!App.Kimlik.Izin(tablo, "yaz")) { App.Bildir("hata", "Bu kayıt türünü ekleme yetkiniz yok."); return null; }
-        var id = FormPenceresi.Ac(this, App, tablo, null, onDeger);
-        if (id != null) YenilemeIste();
-        return id;
+        return FormPenceresi.Ac(this, App, tablo, null, onDeger);
     }
 
     public void Duyur(string tablo, long id) => YenilemeIste();
