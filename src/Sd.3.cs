@@ -293,18 +293,7 @@ namespace SiteDefter
         public static string TutarNokta(decimal x) => Yuvarla(x).ToString("0.00", Inv);
 
         /// <summary>Ekstre/okuma tutarı: "1.850,00", "-5.712,40", "412,5", "1,850.00", "₺ 90 TL"; okunamazsa null.</summary>
-        public static decimal? TutarCoz(string metin)
-        {
-            var m = Regex.Match(Regex.Replace((metin ?? "").Replace('\u2212', '-'), @"[\s\u00A0₺]|(?i:TL|TRY)$", ""), @"^([+-]?)([0-9][0-9.,]*)$");
-            if (!m.Success) return null;
-            string g = m.Groups[2].Value;
-            int son = Math.Max(g.LastIndexOf('.'), g.LastIndexOf(','));
-            // The last separator is the decimal one, unless it repeats or is a lone dot before exactly
-            // three digits ("1.850" is 1850, as Turkish banks write it).
-            bool binlik = son < 0 || g.Count(c => c == g[son]) > 1 || (g[son] == '.' && !g.Contains(',') && g.Length - son == 4 && g[0] != '0');
-            string sayi = binlik ? g.Replace(".", "").Replace(",", "") : g[..son].Replace(".", "").Replace(",", "") + "." + g[(son + 1)..];
-            return decimal.TryParse(m.Groups[1].Value + sayi, System.Globalization.NumberStyles.Number, Inv, out var d) ? d : null;
-        }
+        public static decimal? TutarCoz(string metin) => Tr.SayiCoz(metin);
 
         // --- ödeme kodu (mod 10) -------------------------------------------------
 
