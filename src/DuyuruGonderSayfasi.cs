@@ -147,9 +147,8 @@ public static class DuyuruGonderSayfasi
             var sonuc = app.Posta.Gonder([o.Metin("eposta")],
                 d.Metin("baslik") + " — " + siteAd, govde, "duyuru");
             if (sonuc.Ok) gonderildi++; else hatali++;
-            // Only the last result is kept, so the failure message shown to the user comes from
-            // the last attempt and not from the first failure.
-            son = sonuc;
+            // A failed result is kept, so the message shown to the user is the last failure's reason.
+            if (!sonuc.Ok) son = sonuc;
         }
         // Example note: "05.03.2025 14:30: 12 e-posta gönderildi, 2 gönderilemedi"; the failure
         // part is left out when there are no failures.

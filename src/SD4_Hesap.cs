@@ -34,17 +34,21 @@ public static partial class Sd
         tarih = Gun10(tarih ?? Tr.Bugun());
         var h = app.Db.Satir("SELECT `acilis_bakiye`, `acilis_tarihi` FROM `kasa_banka` WHERE `id` = ?", hesapId);
         if (h is null) return 0m;
-        // The opening balance counts from its opening date on; an account without one opened at the start.
-        decimal acilis = h.Bos("acilis_tarihi") || string.CompareOrdinal(Gun10(h.Metin("acilis_tarihi")), tarih) <= 0 ? h.Ondalik("acilis_bakiye") : 0m;
+        // An account without an opening date opened at the start; a dated opening is one of its movements.
+        decimal acilis = h.Bos("acilis_tarihi") ? h.Ondalik("acilis_bakiye") : 0m;
         return Yuvarla(acilis + HesapHareketleri(app, hesapId, "", tarih).Sum(x => x.Giris - x.Cikis));
     }
 
     /// <summary>Hesabın bas–bit (dahil) hareketleri tarih sırasıyla: iptal edilmemiş tahsilatlar, ödenmiş giderler
-    /// (KDV dahil, ödeme tarihiyle), virmanlar ve diğer gelir/çıkışlar. V/Id açılacak kaydı gösterir.</summary>
+    /// (KDV dahil, ödeme tarihiyle), virmanlar, diğer gelir/çıkışlar ve dönemdeki açılış bakiyesi. V/Id açılacak kaydı gösterir.</summary>
     public static List<HesapHareketi> HesapHareketleri(Uygulama app, long hesapId, string bas, string bit)
     {
         var liste = new List<(int Sira, HesapHareketi H)>();
         static string Birlestir(params string[] p) => string.Join(" · ", p.Where(Dolu));
+        var h = app.Db.Satir("SELECT `acilis_bakiye`, `acilis_tarihi` FROM `kasa_banka` WHERE `id` = ?", hesapId);
+        if (h is not null && !h.Bos("acilis_tarihi") && h.Ondalik("acilis_bakiye") != 0
+            && Gun10(h.Metin("acilis_tarihi")) is var a && string.CompareOrdinal(a, bas) >= 0 && string.CompareOrdinal(a, bit) <= 0)
+            liste.Add((-1, new HesapHareketi(a, "Açılış bakiyesi", "", Math.Max(h.Ondalik("acilis_bakiye"), 0m), Math.Max(-h.Ondalik("acilis_bakiye"), 0m), "kasa_banka", hesapId)));
         foreach (var t in app.Db.Satirlar("SELECT t.`id`, t.`tarih`, t.`tutar`, t.`aciklama`, b.`ad` AS bolum FROM `tahsilat` t LEFT JOIN `bagimsiz_bolum` b ON b.`id` = t.`bagimsiz_bolum_id` "
                      + "WHERE t.`hesap_id` = ? AND COALESCE(t.`iptal`, 0) = 0 AND substr(t.`tarih`, 1, 10) BETWEEN ? AND ?", hesapId, bas, bit))
             liste.Add((0, new HesapHareketi(Gun10(t.Metin("tarih")), "Tahsilat", Birlestir(t.Metin("bolum"), t.Metin("aciklama")), t.Ondalik("tutar"), 0m, "tahsilat", t.Id)));

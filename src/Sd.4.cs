@@ -43,7 +43,7 @@ public static partial class Sd {
         // Ödeme kodu elle yazılmaz; site kodu, blok ve kapı numarasından türetilir.
         k = Koru(k, eski, new[] { "odeme_kodu" }, "bolum_kod");
         // With no site the unit is still normalised below, but the duplicate check, denominator,
-        // payment code and name are skipped.
+        // ratio, payment code and name are skipped.
         var site = k.Bos("site_id") ? null : app.Db.Satir("SELECT * FROM `site` WHERE `id` = ?", k.Tam("site_id"));
         var blok = Tr.TrBuyuk(M(k["blok"])).Trim();
         k["blok"] = Dolu(blok) ? blok : null;
@@ -59,6 +59,7 @@ public static partial class Sd {
         k["kullanim"] = k.Bos("oturan_id") ? "bos" : k.Tam("oturan_id") == k.Tam("malik_id") ? "malik_oturuyor" : "kiracida";
         if (site is null) return k;
         k["arsa_payi_payda"] = Math.Max(1, site.Tam("arsa_payi_payda"));
+        k["arsa_orani"] = Yuvarla(k.Ondalik("arsa_payi") / k.Tam("arsa_payi_payda") * 100, 4);
         if (k.Metin("kapi_no").Length > 0) {
             // COALESCE lets a missing block compare equal to the empty string, which matches how
             // an empty block is stored as null above.

@@ -1,3 +1,4 @@
+using System.Reflection;
 using CY.Veri;
 using static SiteDefter.Tests.BelgeTestleri;
 
@@ -41,6 +42,46 @@ public class IsTestleri
         Assert.Equal([k[0], k[1], k[3]], Alicilar("malikler").Keys);
         Assert.Equal([k[2], k[4]], Alicilar("kiracilar").Keys);
         Assert.Equal([k[1], k[2]], Alicilar("borclular").Keys);
+
+        // A failed address before a good one: the notice gives the failure's reason.
+        string? bildirim = null;
+        app.Bildirildi += (_, m) => bildirim = m;
+        Ozel(typeof(DuyuruGonderSayfasi), "EpostaGonder", app, app.Bul("duyuru", d)!,
+            new List<Kayit> { new() { ["eposta"] = "bozuk adres" }, new() { ["eposta"] = "iyi@ev.test" } }, "İş Sitesi");
+        Assert.EndsWith("1 e-posta gönderildi, 1 gönderilemedi. " + app.Posta.Gonder(["bozuk adres"], "", "", "").Hata, bildirim);
+    }
+
+    /// <summary>Calls a page's private static step as its button does.</summary>
+    static void Ozel(Type sayfa, string ad, params object[] p) => sayfa.GetMethod(ad, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, p);
+
+    [Fact]
+    public void KiraciDevri_BorclarMalikeGecerBolumBakiyesiDegismez()
+    {
+        using var t = new TestUygulamasi(); var app = t.App;
+        var k = Kisiler(app, "Malik", "Eski Kiracı", "Yeni Kiracı");
+        var (_, b) = Site(app, ("A", "1", 1, k[0], k[2]));
+        long[] borclar = [Borc(app, b[0], 100, -30, kisi: k[1]), Borc(app, b[0], 50, -10, kisi: k[1])];
+        Borc(app, b[0], 70, -5);
+        Ozel(typeof(KiraciDevirSayfasi), "Devret", app, b[0], k[0], borclar.ToList());
+        Assert.Equal((220m, 3), (Sd.BolumOzet(app, b[0]).Anapara, Sd.BolumOzet(app, b[0]).AcikBorc));
+        Assert.Equal((150m, 2), (Sd.BolumOzet(app, b[0], k[0]).Anapara, Sd.BolumOzet(app, b[0], k[0]).AcikBorc));
+        Assert.Equal(0m, Sd.BolumOzet(app, b[0], k[1]).Anapara);
+    }
+
+    [Fact]
+    public void Portal_SakinKullanicisiKendiKisiKartini_BagliYaDaEpostasiylaBulur()
+    {
+        using var t = new TestUygulamasi(); var app = t.App;
+        long ayse = app.KullaniciOlustur("Ayşe Kaya", "ayse@ev.test", "Sakin123", "sakin");
+        app.KullaniciOlustur("Sevgi Ak", "sevgi@ev.test", "Sakin123", "sakin");
+        var k = Kisiler(app, "Ayşe Kaya", "Sevgi Ak");
+        app.Kaydet("kisi", new Kayit { ["portal_kullanici"] = ayse }, k[0]);
+        app.Kaydet("kisi", new Kayit { ["eposta"] = "SEVGI@Ev.test" }, k[1]);
+        long? Kisi(string eposta) { Assert.True(app.Kimlik.Giris(eposta, "Sakin123")); return Sd.KullaniciKisi(app)?.Id; }
+        Assert.Equal(k[0], Kisi("ayse@ev.test"));
+        Assert.Null(Kisi("sevgi@ev.test"));       // no link, and her card gives no portal access
+        app.Kaydet("kisi", new Kayit { ["portal_erisimi"] = 1 }, k[1]);
+        Assert.Equal(k[1], Kisi("sevgi@ev.test"));   // the card's e-mail, typed with capitals
     }
 
     [Fact]

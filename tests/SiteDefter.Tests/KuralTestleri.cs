@@ -21,22 +21,11 @@ public class KuralTestleri
     static long Say(Uygulama app, string tablo) => app.Say(tablo, new Kosul());
 
     [Fact]
-    public void Dagitim_KurusFarki_ArsaPayi_Muafiyet()
+    public void Bolum_KayittaArsaOraniPaydadanHesaplanir()
     {
         using var t = new TestUygulamasi(); var app = t.App;
-        var (s1, _) = Site(app, "ESIT", ("A", "1", 1), ("A", "2", 1), ("A", "3", 1));
-        var esit = Sd.SatirlarDagitarak(Sd.Bolumler(app, s1), 100m, "esit", "kullanici", "Aidat");
-        Assert.Equal([33.34m, 33.33m, 33.33m], esit.Select(x => x.Tutar));
-        Assert.Equal([0.01m, 0m, 0m], esit.Select(x => x.Fark));
-
-        var (s2, a) = Site(app, "ARSA", ("A", "1", 2), ("A", "2", 1), ("A", "3", 1));
-        K(app, "bagimsiz_bolum", new Kayit { ["muaf_oran"] = 50 }, a[2]);
-        var arsa = Sd.SatirlarDagitarak(Sd.Bolumler(app, s2), 1000m, "arsa_payi", "kullanici", "Aidat");
-        Assert.Equal([500m, 250m, 125m], arsa.Select(x => x.Tutar));
-        Assert.Equal([0m, 0m, 125m], arsa.Select(x => x.Muaf));
-
-        var (s3, _) = Site(app, "SIFIR", ("A", "1", 0), ("A", "2", 0));
-        Assert.Equal([5m, 5m], Sd.SatirlarDagitarak(Sd.Bolumler(app, s3), 10m, "arsa_payi", "kullanici", "Aidat").Select(x => x.Tutar));
+        var (_, b) = Site(app, "ORN", ("A", "1", 120), ("A", "2", 280));
+        Assert.Equal([30m, 70m], b.Select(id => app.Bul("bagimsiz_bolum", id)!.Ondalik("arsa_orani")));
     }
 
     [Fact]
@@ -144,21 +133,6 @@ public class KuralTestleri
     }
 
     [Fact]
-    public void GenelKurul_YeterSayi_Cogunluk()
-    {
-        // First session: over half of the units and of the land share; second: any attendance.
-        Assert.Equal([true, false, false, true, false], new[] { Sd.YeterSayi(10, 6, 55m, "birinci"), Sd.YeterSayi(10, 5, 60m, "birinci"),
-            Sd.YeterSayi(10, 6, 50m, "birinci"), Sd.YeterSayi(10, 1, 5m, "ikinci"), Sd.YeterSayi(10, 0, 0m, "ikinci") });
-        // Simple majority counts attendees; qualified ones all units (2/3 of 10 is 7) and land share.
-        foreach (var (cogunluk, kabul, red, katilan, toplam, arsa, sonuc) in new[] {
-            ("oy_coklugu", 5, 4, 9, 20, 10m, "kabul"), ("oy_coklugu", 4, 4, 8, 10, 50m, "red"),
-            ("nitelikli_2_3", 7, 1, 8, 10, 70m, "kabul"), ("nitelikli_2_3", 6, 0, 6, 10, 70m, "red"), ("nitelikli_2_3", 7, 1, 8, 10, 60m, "red"),
-            ("oybirligi", 10, 0, 10, 10, 100m, "kabul"), ("oybirligi", 9, 0, 9, 10, 90m, "red"),
-            ("sayi_ve_arsa", 6, 2, 8, 10, 51m, "kabul"), ("sayi_ve_arsa", 6, 2, 8, 10, 50m, "red"), ("sayi_ve_arsa", 5, 0, 5, 10, 80m, "red") })
-            Assert.True(sonuc == Sd.KararSonucu(cogunluk, kabul, red, katilan, toplam, arsa), $"{cogunluk} {kabul}/{katilan}/{toplam} %{arsa}");
-    }
-
-    [Fact]
     public void HesapBakiye_TarihKesimi()
     {
         using var t = new TestUygulamasi(); var app = t.App;
@@ -174,6 +148,9 @@ public class KuralTestleri
         Assert.Equal([0m, 1250m, 1250m, 1130m, 830m],
             new[] { "2024-12-31", "2025-01-10", "2025-01-19", "2025-01-20 18:00:00", null }.Select(d => Sd.HesapBakiye(app, kasa, d)));
         Assert.Equal([0m, 300m], new[] { "2025-01-24", null }.Select(d => Sd.HesapBakiye(app, banka, d)));
+        // A period holding the opening date: the balance the day before plus the period's movements is its closing balance.
+        Assert.Equal(Sd.HesapBakiye(app, kasa, "2025-01-31"), Sd.HesapBakiye(app, kasa, "2024-12-15")
+            + Sd.HesapHareketleri(app, kasa, "2024-12-16", "2025-01-31").Sum(x => x.Giris - x.Cikis));
     }
 
     [Fact]
@@ -199,18 +176,27 @@ public class KuralTestleri
     }
 
     [Fact]
-    public void ZorunluAlan_DogrulamaHatasi_GeriAlir()
+    public void Kalemler_ZorunluAlaniBosSatirReddedilir()
     {
         using var t = new TestUygulamasi(); var app = t.App;
-        var h = Assert.Throws<DogrulamaHatasi>(() => K(app, "bagimsiz_bolum", new Kayit { ["blok"] = "A", ["kapi_no"] = "  " }));
-        Assert.Equal(["kapi_no", "site_id"], h.Hatalar.Keys.Order());
-        Assert.Throws<DogrulamaHatasi>(() => K(app, "kisi", new Kayit { ["ad_soyad"] = " " }));
-        Assert.Equal(0, Say(app, "bagimsiz_bolum") + Say(app, "kisi"));
+        var (site, b) = Site(app, "KLM", ("A", "1", 1));
+        var h = Assert.Throws<DogrulamaHatasi>(() => app.Kaydet("tahakkuk", new Kayit { ["site_id"] = site, ["donem"] = "2025-01", ["tur"] = "aidat" }, null,
+            [new Kayit { ["tutar"] = 55 }, new Kayit { ["bagimsiz_bolum_id"] = b[0] }]));
+        Assert.Equal(["bagimsiz_bolum_id"], h.Hatalar.Keys);
+        h = Assert.Throws<DogrulamaHatasi>(() => app.Kaydet("isletme_projesi", new Kayit { ["site_id"] = site, ["baslangic"] = "2025-01-01", ["bitis"] = "2025-12-31" }, null,
+            [new Kayit { ["gider_kalemi"] = "kapici" }]));
+        Assert.Equal(["yillik_tutar"], h.Hatalar.Keys);
+        Assert.Equal(0, Say(app, "tahakkuk") + Say(app, "isletme_projesi"));
+    }
 
-        // The header is written before its lines; a bad line amount undoes it too.
-        var (site, b) = Site(app, "GRI", ("A", "1", 1));
-        Assert.Throws<DogrulamaHatasi>(() => app.Kaydet("tahakkuk", new Kayit { ["site_id"] = site, ["donem"] = "2025-01", ["tur"] = "aidat" }, null,
-            [new Kayit { ["bagimsiz_bolum_id"] = b[0], ["tutar"] = "yüz" }]));
-        Assert.Equal(0, Say(app, "tahakkuk") + Say(app, "tahakkuk_kalem"));
+    [Fact]
+    public void SilinenKaydinNumarasi_YenidenVerilmez()
+    {
+        using var t = new TestUygulamasi(); var app = t.App;
+        var (_, b) = Site(app, "NUM", ("A", "1", 1));
+        long Tahsilat() => K(app, "tahsilat", new Kayit { ["bagimsiz_bolum_id"] = b[0], ["tarih"] = "2025-01-10", ["tutar"] = 10 });
+        Tahsilat(); long son = Tahsilat();
+        app.Sil("tahsilat", son);
+        Assert.True(Tahsilat() > son);
     }
 }

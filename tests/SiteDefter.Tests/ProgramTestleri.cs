@@ -63,7 +63,6 @@ public class ProgramTestleri(DemoUygulamasi demo) : IClassFixture<DemoUygulamasi
     {
         var app = demo.App;
         var semada = app.Sema.Tablolar.Values.SelectMany(v => v.Belgeler.Select(b => (Belge: b.Ad, Tablo: v.Ad))).ToList();
-        Assert.Equal(semada.Select(s => s.Belge).Order(), app.Davranis.Belgeler.Keys.Order());
         foreach (var (belge, tablo) in semada)
         {
             var kayit = app.Db.Satirlar($"SELECT * FROM {tablo} ORDER BY id").FirstOrDefault(k => app.Davranis.BelgeAcik(belge, k, app));

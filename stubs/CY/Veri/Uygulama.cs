@@ -41,14 +41,15 @@ public sealed partial class Uygulama : IDisposable
         var tablolar = Cerceve.ToDictionary(kv => kv.Key, kv => kv.Value.ToList());
         foreach (var v in sema.Tablolar.Values)
             (tablolar.TryGetValue(v.Ad, out var l) ? l : tablolar[v.Ad] = []).AddRange(v.Alanlar.Values.Select(a => a.Ad + " " + a.Tip));
+        // As in the MySQL dialect the program's SQL is written for: ids are never given again, text compares case-insensitively.
         Db.Islem(() =>
         {
             foreach (var (t, kolonlar) in tablolar)
             {
-                Db.Sorgu($"CREATE TABLE IF NOT EXISTS `{Ad(t)}` (`id` INTEGER PRIMARY KEY, `olusturma` TEXT, `guncelleme` TEXT, `olusturan_id` INTEGER)");
+                Db.Sorgu($"CREATE TABLE IF NOT EXISTS `{Ad(t)}` (`id` INTEGER PRIMARY KEY AUTOINCREMENT, `olusturma` TEXT, `guncelleme` TEXT, `olusturan_id` INTEGER)");
                 var mevcut = Db.Kolonlar(t);
                 foreach (var k in kolonlar)
-                    if (k.Split(' ') is [var ad, var tip] && mevcut.Add(ad)) Db.Sorgu($"ALTER TABLE `{t}` ADD COLUMN `{Ad(ad)}` {tip}");
+                    if (k.Split(' ') is [var ad, var tip] && mevcut.Add(ad)) Db.Sorgu($"ALTER TABLE `{t}` ADD COLUMN `{Ad(ad)}` {tip}{(tip == "TEXT" ? " COLLATE NOCASE" : "")}");
             }
             foreach (var v in sema.Tablolar.Values)
                 foreach (var a in v.Alanlar.Values.Where(a => a.Tur == "ref").Select(a => a.Ad)
@@ -103,10 +104,7 @@ public sealed partial class Uygulama : IDisposable
             if (eski is null) k.Remove("id"); else k["id"] = eski.Id;
             var hatalar = Hazirla(v, k, eski is null);
             Hesapla(v, k, kalemler);
-            foreach (var a in v.Alanlar.Values)
-                if (a.Zorunlu && !hatalar.ContainsKey(a.Ad) && (Cevir.Bos(k[a.Ad]) || a.Tur == "ref" && k.Tam(a.Ad) == 0))
-                    hatalar[a.Ad] = a.Etiket + " zorunludur.";
-            if (hatalar.Count > 0) throw new DogrulamaHatasi(hatalar);
+            if (Zorunlu(v, k, hatalar, null).Count > 0) throw new DogrulamaHatasi(hatalar);
             foreach (var f in Davranis.Oncekiler.GetValueOrDefault(tablo) ?? []) k = f(k, eski, this, kalemler);
             if (Donustur(v, k) is { Count: > 0 } h) throw new DogrulamaHatasi(h);
 
@@ -133,8 +131,9 @@ public sealed partial class Uygulama : IDisposable
                     c[kt.Anahtar] = kid; c["guncelleme"] = simdi;
                     if (cv is not null)
                     {
-                        if (Hazirla(cv, c, onceki is null) is { Count: > 0 } ch) throw new DogrulamaHatasi(ch);
+                        var ch = Hazirla(cv, c, onceki is null);
                         Hesapla(cv, c, null);
+                        if (Zorunlu(cv, c, ch, kt.Anahtar).Count > 0) throw new DogrulamaHatasi(ch);
                     }
                     if (onceki is not null) { Db.Guncelle(kt.Tablo, c, onceki.Id); kalan.Add(onceki.Id); }
                     else { c["olusturma"] = simdi; c["olusturan_id"] = Kimlik.KullaniciId; Db.Ekle(kt.Tablo, c); }
@@ -278,6 +277,15 @@ public sealed partial class Uygulama : IDisposable
         if (yeni)
             foreach (var a in v.Alanlar.Values.Where(a => a.Numara && Cevir.Bos(k[a.Ad])))
                 k[a.Ad] = Db.DegerTam($"SELECT COALESCE(MAX(CAST(`{a.Ad}` AS INTEGER)), 0) + 1 FROM `{v.Ad}`");
+        return hatalar;
+    }
+
+    /// <summary>Adds "… zorunludur." for each empty required field but the link to the parent; returns hatalar.</summary>
+    static Dictionary<string, string> Zorunlu(Varlik v, Kayit k, Dictionary<string, string> hatalar, string? bag)
+    {
+        foreach (var a in v.Alanlar.Values)
+            if (a.Zorunlu && a.Ad != bag && !hatalar.ContainsKey(a.Ad) && (Cevir.Bos(k[a.Ad]) || a.Tur == "ref" && k.Tam(a.Ad) == 0))
+                hatalar[a.Ad] = a.Etiket + " zorunludur.";
         return hatalar;
     }
 

@@ -118,7 +118,7 @@ internal sealed partial class AnaPencere : Window, IGezginHedef
             if (Gorur(m) && D.Sayfalar.ContainsKey(ad)) Ekle(m.Menu, m.Baslik, () => SayfaAc(ad, new(), true));
         foreach (var (ad, m) in App.Sema.Raporlar)
             if (Gorur(m) && D.Raporlar.ContainsKey(ad)) Ekle(m.Menu ?? "Raporlar", m.Baslik, () => RaporAc(ad, new(), true));
-        if (Rol == "yonetici") Ekle("Yönetim", "Kullanıcılar", () => Goster(KullaniciEkrani, true));
+        if (Rol is "yonetici" or "site_yoneticisi") Ekle("Yönetim", "Kullanıcılar", () => Goster(KullaniciEkrani, true));
 
         _menu.Children.Add(MenuDugmesi("Ana sayfa", () => Goster(AnaSayfa, true)));
         foreach (var (grup, ogeler) in gruplar)

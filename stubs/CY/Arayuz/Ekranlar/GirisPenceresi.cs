@@ -58,6 +58,9 @@ internal sealed class GirisPenceresi : Window
         var gir = Ui.Buton("Giriş yap", "ana", "ileri", Gir);
         gir.IsDefault = true; gir.Margin = new Thickness(0, 10, 0, 0); gir.HorizontalAlignment = HorizontalAlignment.Left;
         form.Children.Add(gir);
+        var demolar = app.Db.Satirlar("SELECT `eposta` FROM `kullanici` WHERE COALESCE(`aktif`, 1) <> 0 AND `eposta` LIKE ? ORDER BY `id`", "%@demo.local");
+        if (demolar.Count > 0)
+            form.Children.Add(Ui.Ipucu("Demo hesapları: " + string.Join(", ", demolar.Select(k => k.Metin("eposta"))) + " (şifre Demo1234)"));
 
         var kok = new Grid();
         kok.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(420) });
