@@ -31,12 +31,8 @@ public static partial class Sd
     /// <summary>Hesabın tarih gün sonundaki bakiyesi (null = bugün): açılış bakiyesi + girişler − çıkışlar.</summary>
     public static decimal HesapBakiye(Uygulama app, long hesapId, string? tarih = null)
     {
-        tarih = Gun10(tarih ?? Tr.Bugun());
-        var h = app.Db.Satir("SELECT `acilis_bakiye`, `acilis_tarihi` FROM `kasa_banka` WHERE `id` = ?", hesapId);
-        if (h is null) return 0m;
-        // An account without an opening date opened at the start; a dated opening is one of its movements.
-        decimal acilis = h.Bos("acilis_tarihi") ? h.Ondalik("acilis_bakiye") : 0m;
-        return Yuvarla(acilis + HesapHareketleri(app, hesapId, "", tarih).Sum(x => x.Giris - x.Cikis));
+        // From the start (""), so the opening balance is among the movements, dated or not.
+        return Yuvarla(HesapHareketleri(app, hesapId, "", Gun10(tarih ?? Tr.Bugun())).Sum(x => x.Giris - x.Cikis));
     }
 
     /// <summary>Hesabın bas–bit (dahil) hareketleri tarih sırasıyla: iptal edilmemiş tahsilatlar, ödenmiş giderler
@@ -46,7 +42,8 @@ public static partial class Sd
         var liste = new List<(int Sira, HesapHareketi H)>();
         static string Birlestir(params string[] p) => string.Join(" · ", p.Where(Dolu));
         var h = app.Db.Satir("SELECT `acilis_bakiye`, `acilis_tarihi` FROM `kasa_banka` WHERE `id` = ?", hesapId);
-        if (h is not null && !h.Bos("acilis_tarihi") && h.Ondalik("acilis_bakiye") != 0
+        // The opening balance is a movement on its date; an account without one opened at the start ("").
+        if (h is not null && h.Ondalik("acilis_bakiye") != 0
             && Gun10(h.Metin("acilis_tarihi")) is var a && string.CompareOrdinal(a, bas) >= 0 && string.CompareOrdinal(a, bit) <= 0)
             liste.Add((-1, new HesapHareketi(a, "Açılış bakiyesi", "", Math.Max(h.Ondalik("acilis_bakiye"), 0m), Math.Max(-h.Ondalik("acilis_bakiye"), 0m), "kasa_banka", hesapId)));
         foreach (var t in app.Db.Satirlar("SELECT t.`id`, t.`tarih`, t.`tutar`, t.`aciklama`, b.`ad` AS bolum FROM `tahsilat` t LEFT JOIN `bagimsiz_bolum` b ON b.`id` = t.`bagimsiz_bolum_id` "
