@@ -34,10 +34,10 @@ public static class BankaEslestirmeSayfasi
     /// <summary>Giden ödemeleri gider kalemine açıklamdan yaklaşık tahmin etmek için kalıplar.</summary>
     static readonly (string ParcaKalibi, string KalemKodu)[] GiderTahminleri =
     {
-        ("ELEKTRIK", "elektrik"), ("UEDAS", "elektrik"), ("BUSKI", "su"), ("SU", "su"),
+        ("ELEKTRIK", "elektrik"), ("UEDAS", "elektrik"), ("BUSKI", "su"),
         ("DOGALGAZ", "dogalgaz"), ("BURSAGAZ", "dogalgaz"), ("ASANSOR", "asansor"),
         ("SGK", "sgk_vergi"), ("MASRAF", "banka_kirtasiye"), ("KOMISYON", "banka_kirtasiye"),
-        ("MAAS", "kapici"), ("SIGORTA", "sigorta")
+        ("MAAS", "kapici"), ("SIGORTA", "sigorta"), ("SU", "su")
     };
 
     public static object Ciz(Uygulama app, SayfaBaglami b)
@@ -237,8 +237,7 @@ public static class BankaEslestirmeSayfasi
                 string aciklama = Sd.Kompakt(h.Metin("aciklama") + " " + h.Metin("gonderen_ad"));
                 // Patterns are checked in array order with an ordinal, case-sensitive Contains on
                 // the compacted text, so the first hit wins. Because "SU" is a short pattern, it
-                // matches any text that contains those two letters, unless an earlier pattern
-                // matched first.
+                // matches any text that contains those two letters, so it is tried last.
                 string tahmin = GiderTahminleri.FirstOrDefault(t => aciklama.Contains(t.ParcaKalibi, StringComparison.Ordinal)).KalemKodu ?? "diger";
                 var secim = new CheckBox { VerticalAlignment = VerticalAlignment.Center, ToolTip = "Seç" };
                 cSecim.Add(secim);

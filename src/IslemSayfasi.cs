@@ -60,10 +60,9 @@ public static class IslemSayfasi
             {
                 var pid = p.Id;
                 // Dates are compared as ordinal strings, which only orders correctly if both are
-                // in a fixed-width year-month-day form. A finalisation date of today still counts
-                // as within the objection period here, while Proje allows finalising on that same
-                // day (<= 0), so the two screens differ for one day.
-                object? islem = string.CompareOrdinal(p.Metin("kesinlesme_tarihi"), bugun) >= 0
+                // in a fixed-width year-month-day form. A finalisation date of today can be
+                // finalised, as on the project page (<= 0).
+                object? islem = string.CompareOrdinal(p.Metin("kesinlesme_tarihi"), bugun) > 0
                     ? Ui.Rozet("İtiraz süresi sürüyor", "sari", true)
                     : Ui.Buton("Kesinleştir", "basari", "onay", () => Gezgin.Sayfa("islem", new { v = "isletme_projesi", id = pid, islem = "kesinlestir" }));
                 return new object?[]

@@ -25,11 +25,12 @@ public static class PortalSayfasi
             if (kid == 0 && b.Al("v") == "kisi") kid = b.AlTam("id");
             if (kid != 0) kisi = app.Db.Satir("SELECT * FROM `kisi` WHERE `id` = ?", kid);
         }
-        // A resident with no linked person card gets only a notice. Staff with no chosen person,
-        // or without read permission on "kisi", fall through to the preview picker.
+        // A resident with no linked person card gets only a notice, and so does staff without read
+        // permission on "kisi". Staff with no chosen person fall through to the preview picker.
         if (kisi == null)
         {
             if (sakin) return Ui.Kart(Ui.Uyari("Hesabınız henüz bir kişi kartına bağlanmamış. Lütfen site yönetimiyle görüşün.", "bilgi"));
+            if (!app.Kimlik.Izin("kisi", "oku")) return Ui.Kart(Ui.Uyari("Bu listeyi görme yetkiniz yok.", "hata"));
             return Onizleme(app, b);
         }
         long kisiId = kisi.Id;

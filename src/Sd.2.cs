@@ -256,7 +256,7 @@ public static partial class Sd
             // When a payment is scoped to a person, only that person's debts are candidates.
             // Without a person id, the payment falls back to unit scope.
             bool kisiKapsam = (t["kapsam"] == null ? "bolum" : t.Metin("kapsam")) == "kisi" && !t.Bos("kisi_id");
-            var adaylar = borclar.Where(kv => kv.Value.Kalan > .004m && (!kisiKapsam || kv.Value.Kisi == t.Tam("kisi_id"))).ToList();
+            var adaylar = borclar.Where(kv => (kv.Value.Kalan > .004m || kv.Value.Birikmis - kv.Value.TazOdenen > .004m) && (!kisiKapsam || kv.Value.Kisi == t.Tam("kisi_id"))).ToList();
             var dagilim = new OrderedDictionary<long, (decimal ana, decimal taz)>();
             void AnaparaKapat(long bid, BorcDurumu amr)
             {

@@ -240,7 +240,7 @@ public static partial class Sd {
         var durum = k["eslesme_durumu"] is null ? "bekliyor" : k.Metin("eslesme_durumu");
         // Suggestions are made only for incoming money that is not yet linked to a payment and is
         // still pending or suggested.
-        if (k.Metin("yon") == "giris" && (durum == "bekliyor" || durum == "oneri") && k.Bos("tahsilat_id")) {
+        if ((k["yon"] is null ? "giris" : k.Metin("yon")) == "giris" && (durum == "bekliyor" || durum == "oneri") && k.Bos("tahsilat_id")) {
             if (k.Bos("eslesen_bolum_id")) {
                 var sonuc = EslesmePuanla(EslesmeBaglam(app, hesap.Tam("site_id")), k);
                 var esik = app.SektorAyarTam("eslesme_oneri_esik", 50);

@@ -174,7 +174,7 @@ public static class SdBelgeler
 
         var satirlar = new List<IReadOnlyList<string>>();
         decimal toplam = 0, tazminat = 0;
-        var kesinlesmemis = 0;
+        var kesinlesmemis = 0; var kesinlesmis = 0;
         foreach (var bb in app.Db.Satirlar(
                      "SELECT * FROM `borc` WHERE `bagimsiz_bolum_id` = ? AND `kalan` > 0.004 AND `vade_tarihi` < ? ORDER BY `vade_tarihi`",
                      bolum.Id, bugun))
@@ -189,7 +189,7 @@ public static class SdBelgeler
                 ? dayanak.Metin("proje_no") + (dayanak.Metin("durum") == "kesinlesti"
                     ? $" (kesinleşmiş {Tr.TarihBicim(dayanak["kesinlesme_tarihi"])})" : " (kesinleşmemiş)")
                 : (bb.Metin("tur") == "aidat" ? "Kurul kararı" : "Ek gider / kurul kararı");
-            if (dayanak != null && dayanak.Metin("durum") != "kesinlesti") kesinlesmemis++;
+            if (dayanak != null) { if (dayanak.Metin("durum") != "kesinlesti") kesinlesmemis++; else kesinlesmis++; }
             var taz = Sd.BorcTazminat(bb, kural);
             toplam += bb.Ondalik("kalan");
             tazminat += taz;
@@ -220,7 +220,7 @@ public static class SdBelgeler
               " hesaplanmıştır; tazminata tazminat işletilmemiştir. Takip tarihinden sonrası için asıl alacağa aynı oranda tazminat istenebilir." +
               (kesinlesmemis > 0
                   ? $" **Uyarı: {kesinlesmemis.ToString(Inv)} kalem kesinleşmemiş işletme projesine dayanmaktadır; bu kalemler için takipte itiraz riski vardır.**"
-                  : " Dayanak işletme projesi tebliğden itibaren 7 gün içinde itiraz edilmediğinden kesinleşmiştir (KMK m.37) ve İİK m.68 kapsamında belge niteliğindedir."));
+                  : kesinlesmis > 0 ? " Dayanak işletme projesi tebliğden itibaren 7 gün içinde itiraz edilmediğinden kesinleşmiştir (KMK m.37) ve İİK m.68 kapsamında belge niteliğindedir." : ""));
         b.Not("Bu döküm icra takibine hazırlık amaçlı bilgi belgesidir; UYAP'a otomatik aktarım yapılmaz.");
         b.Imzalar([new Imza("Hazırlayan", app.Kimlik.KullaniciAdSoyad), new Imza("Yönetici", site.Metin("yonetici_adi"))]);
     }

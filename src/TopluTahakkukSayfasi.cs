@@ -93,10 +93,9 @@ namespace SiteDefter
                 // is used, then a fixed default.
                 dagitimParam = Sd.Ya(dagitimParam, Sd.Ya(gider.Metin("dagitim"), "arsa_payi"));
                 borcluParam = Sd.Ya(borcluParam, Sd.Ya(gider.Metin("borclu_tipi"), "malik"));
-                // Type is derived after the debtor, so a debtor of owner makes the charge a
-                // fixture-type charge even when the expense item is not one of the owner items.
+                // Type is derived from the expense item alone, whoever the debtor is.
                 turParam = Sd.Ya(turParam,
-                    Sd.MalikKalemleri.Contains(kalem) || borcluParam == "malik" ? "demirbas"
+                    Sd.MalikKalemleri.Contains(kalem) ? "demirbas"
                     : kalem == "dogalgaz" ? "yakit" : "ek_gider");
                 aciklamaParam = Sd.Ya(aciklamaParam, Tr.Kisalt(Sd.DonemAdi(donemParam) + " " +
                     Sd.Ya(gider.Metin("aciklama"), Sd.GiderKalemleri.TryGetValue(kalem, out string? kn) ? kn : "ek gider") + " payı", 250));

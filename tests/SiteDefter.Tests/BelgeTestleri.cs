@@ -61,7 +61,7 @@ public class BelgeTestleri
     {
         using var t = new TestUygulamasi();
         var app = t.App;
-        var (_, b) = Site(app, 1, oran: 5);
+        var (site, b) = Site(app, 1, oran: 5);
         // Two debts of 1000 one day overdue accrue 1000 × 5% / 30 each; 2003 pays both interests, the first debt and most of the second.
         foreach (var ay in new[] { "Ocak", "Şubat" })
             app.Kaydet("borc", new Kayit { ["bagimsiz_bolum_id"] = b[0], ["aciklama"] = ay, ["tutar"] = 1000, ["vade_tarihi"] = Gun(-1) });
@@ -69,6 +69,10 @@ public class BelgeTestleri
         decimal Tutar(string ad) => Tr.SayiCoz(Assert.Single(makbuz, s => s.StartsWith(ad + ": "))[(ad.Length + 2)..])!.Value;
         Assert.Equal(2003m, Tutar("Tahsil edilen"));
         Assert.Equal(2003m, Tutar("Kapatılan anapara") + Tutar("Kapatılan tazminat"));
+        // Principal first: 2000 closes both principals and 3 of the 3.34 interest; the next payment pays the 0.34 left on a debt with no principal.
+        app.Kaydet("site", new Kayit { ["mahsup_sirasi"] = "once_anapara" }, site);
+        var sonraki = app.Bul("tahsilat", Tahsilat(app, b[0], 1m))!;
+        Assert.Equal((0.34m, 0.66m), (sonraki.Ondalik("kapatilan_tazminat"), sonraki.Ondalik("avansa_aktarilan")));
     }
 
     [Fact]
@@ -102,6 +106,8 @@ public class BelgeTestleri
         Assert.Contains(ekstre, s => s.Contains("650,00 ₺ vadesi geçmiş borç bulunmaktadır"));
         foreach (var toplam in new[] { "Kalan anapara: 650,00 ₺", "Vadesi geçen: 650,00 ₺", "İşlemiş gecikme tazminatı: 0,00 ₺", "Ödenecek toplam: 650,00 ₺" })
             Assert.Contains(toplam, ekstre);
+        // The debt rests on no operating project, so the enforcement summary claims no finalised project as its basis.
+        Assert.DoesNotContain(Satirlar(app, "bagimsiz_bolum", b[0], "icra-dokumu"), s => s.Contains("kesinleşmiştir"));
     }
 
     [Fact]
