@@ -230,7 +230,8 @@ public static partial class Sd {
         // saved as it is.
         if (hesap is null || k.Bos("tarih") || !k.Var("tutar")) return k;
         // tekil_anahtar: hesap, tarih, tutar, yön, referans ve açıklamadan üretilir.
-        k["tekil_anahtar"] = TekilAnahtar(hesap.Id, k.Metin("tarih"), k.Ondalik("tutar"), k["yon"] is null ? "giris" : k.Metin("yon"), k.MetinVeyaNull("referans"), k.MetinVeyaNull("aciklama"));
+        var yon = k["yon"] is null ? "giris" : k.Metin("yon");
+        k["tekil_anahtar"] = TekilAnahtar(hesap.Id, k.Metin("tarih"), k.Ondalik("tutar"), yon, k.MetinVeyaNull("referans"), k.MetinVeyaNull("aciklama"));
         var sqlTekil = "SELECT COUNT(*) FROM `banka_hareketi` WHERE `tekil_anahtar` = ?";
         var prmTekil = new List<object?> { k["tekil_anahtar"] };
         // On edit the row itself is left out of the duplicate count.
@@ -240,7 +241,7 @@ public static partial class Sd {
         var durum = k["eslesme_durumu"] is null ? "bekliyor" : k.Metin("eslesme_durumu");
         // Suggestions are made only for incoming money that is not yet linked to a payment and is
         // still pending or suggested.
-        if ((k["yon"] is null ? "giris" : k.Metin("yon")) == "giris" && (durum == "bekliyor" || durum == "oneri") && k.Bos("tahsilat_id")) {
+        if (yon == "giris" && (durum == "bekliyor" || durum == "oneri") && k.Bos("tahsilat_id")) {
             if (k.Bos("eslesen_bolum_id")) {
                 var sonuc = EslesmePuanla(EslesmeBaglam(app, hesap.Tam("site_id")), k);
                 var esik = app.SektorAyarTam("eslesme_oneri_esik", 50);
