@@ -7,7 +7,7 @@ using Microsoft.Win32;
 
 namespace SiteDefter;
 
-/// <summary>Site Defter — yardımcıları ve kuralları.</summary>
+/// <summary>Seçenek listeleri, kayıt tipleri ve banka ekstresi aktarımı.</summary>
 public static partial class Sd
 {
 	/// <summary>
@@ -285,9 +285,5 @@ public static partial class Sd
 		public decimal Ortak { get; set; }
 		public decimal Tuketim { get; set; }
 		public decimal Toplam { get; set; }
-	}
-
-	public sealed partial record IsinmaSonucu
-	{
 	}
 }

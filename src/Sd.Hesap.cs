@@ -3,10 +3,10 @@ using CY.Veri;
 
 namespace SiteDefter;
 
-/// <summary>SD04 Isinma Gideri + Hesap Merkezi: proje uygulamalari (ana kabuk).</summary>
+/// <summary>Kasa / banka hesap hareketleri ve bakiyesi; tahakkuk, mahsup, ekstre ve dağıtımın veri tipleri.</summary>
 public static partial class Sd
 {
-    public sealed partial record IsinmaSonucu(OrderedDictionary<string, Sd.IsinmaPayi> Satirlar, decimal ToplamM2, decimal ToplamBirim, bool SadeceM2);
+    public sealed record IsinmaSonucu(OrderedDictionary<string, IsinmaPayi> Satirlar, decimal ToplamM2, decimal ToplamBirim, bool SadeceM2);
 
     /// <summary>Tip bazli gider/alacak tahakkuku: hesaplanmis satir + dokum ozeti.</summary>
     public sealed class TahakkukSatiri

@@ -161,12 +161,12 @@ public static partial class Sd {
         // Payment amounts are rounded to 2 decimals before the remaining amount and status are
         // worked out.
         foreach (var a in new[] { "odenen", "tazminat_odenen", "tazminat_birikmis" }) k[a] = Yuvarla(k.Ondalik(a), 2);
-        var site = k.Bos("bagimsiz_bolum_id") ? null : app.Db.Satir("SELECT * FROM `bagimsiz_bolum` WHERE `id` = ?", k.Tam("bagimsiz_bolum_id"));
-        if (site is not null) {
-            k["site_id"] = site.Tam("site_id");
+        var bolum = k.Bos("bagimsiz_bolum_id") ? null : app.Db.Satir("SELECT * FROM `bagimsiz_bolum` WHERE `id` = ?", k.Tam("bagimsiz_bolum_id"));
+        if (bolum is not null) {
+            k["site_id"] = bolum.Tam("site_id");
             // The debtor is filled in only when it is empty; when no debtor type is set, the
             // resident is used.
-            if (k.Bos("kisi_id")) k["kisi_id"] = BorcluKisi(site, k["borclu_tipi"] is null ? "kullanici" : k.Metin("borclu_tipi"));
+            if (k.Bos("kisi_id")) k["kisi_id"] = BorcluKisi(bolum, k["borclu_tipi"] is null ? "kullanici" : k.Metin("borclu_tipi"));
         }
         k["donem"] = DonemCoz(k.MetinVeyaNull("donem"), k.MetinVeyaNull("vade_tarihi"));
         // Tolerance is 0.004, so differences below half a kuruş are not counted as a change.
@@ -199,14 +199,14 @@ public static partial class Sd {
     public static Kayit TahsilatOnce(Uygulama app, Kayit k, Kayit? eski) {
         k = Koru(k, eski, new[] { "banka_hareketi_id" }, "banka_bagla");
         k = Koru(k, eski, new[] { "kapatilan_anapara", "kapatilan_tazminat", "avansa_aktarilan" }, "mahsup");
-        var site = k.Bos("bagimsiz_bolum_id") ? null : app.Db.Satir("SELECT * FROM `bagimsiz_bolum` WHERE `id` = ?", k.Tam("bagimsiz_bolum_id"));
-        if (site is not null) {
-            k["site_id"] = site.Tam("site_id");
-            if (k.Bos("kisi_id")) k["kisi_id"] = BorcluKisi(site, "kullanici");
-            if (k.Bos("hesap_id")) k["hesap_id"] = VarsayilanHesap(app, site.Tam("site_id"), k["odeme_yolu"] is null ? "nakit" : k.Metin("odeme_yolu"));
+        var bolum = k.Bos("bagimsiz_bolum_id") ? null : app.Db.Satir("SELECT * FROM `bagimsiz_bolum` WHERE `id` = ?", k.Tam("bagimsiz_bolum_id"));
+        if (bolum is not null) {
+            k["site_id"] = bolum.Tam("site_id");
+            if (k.Bos("kisi_id")) k["kisi_id"] = BorcluKisi(bolum, "kullanici");
+            if (k.Bos("hesap_id")) k["hesap_id"] = VarsayilanHesap(app, bolum.Tam("site_id"), k["odeme_yolu"] is null ? "nakit" : k.Metin("odeme_yolu"));
             // The account must belong to the unit's site, whether it was chosen by hand or filled
             // in as the default.
-            if (!k.Bos("hesap_id") && app.Db.DegerTam("SELECT `site_id` FROM `kasa_banka` WHERE `id` = ?", k.Tam("hesap_id")) != site.Tam("site_id"))
+            if (!k.Bos("hesap_id") && app.Db.DegerTam("SELECT `site_id` FROM `kasa_banka` WHERE `id` = ?", k.Tam("hesap_id")) != bolum.Tam("site_id"))
                 throw new Hata("Seçilen kasa / banka hesabı bu bölümün sitesine ait değil.");
         }
         // An audit entry is written only on the move from not cancelled to cancelled; saving an
@@ -394,8 +394,8 @@ public static partial class Sd {
 
     public static Kayit TalepOnce(Uygulama app, Kayit k, Kayit? eski) {
         if (!k.Bos("bagimsiz_bolum_id")) {
-            var site = app.Db.DegerTam("SELECT `site_id` FROM `bagimsiz_bolum` WHERE `id` = ?", k.Tam("bagimsiz_bolum_id"));
-            if (site != 0) k["site_id"] = site;
+            var siteId = app.Db.DegerTam("SELECT `site_id` FROM `bagimsiz_bolum` WHERE `id` = ?", k.Tam("bagimsiz_bolum_id"));
+            if (siteId != 0) k["site_id"] = siteId;
         }
         if (!Dolu(k.Metin("acilis"))) k["acilis"] = Tr.Simdi();
         var oncelik = k["oncelik"] is null ? "normal" : k.Metin("oncelik");

@@ -34,7 +34,7 @@ public static partial class Sd
                     // An aidat line owed by the owner is recorded as type demirbas. All other
                     // lines keep the accrual's type.
                     string tur = t.Metin("tur") == "aidat" && bt == "malik" ? "demirbas" : t.Metin("tur");
-                    string aciklama = Ya(k.Metin("aciklama"), Ya(t.Metin("aciklama"), Sd.DonemAdi(t.Metin("donem")) + " " + Tr.TrKucuk(Sd.TahakkukTuru.TryGetValue(t.Metin("tur"), out var tad) ? tad : "")));
+                    string aciklama = Ya(k.Metin("aciklama"), Ya(t.Metin("aciklama"), DonemAdi(t.Metin("donem")) + " " + Tr.TrKucuk(TahakkukTuru.TryGetValue(t.Metin("tur"), out var turAdi) ? turAdi : "")));
                     long bid = app.Kaydet("borc", new Kayit
                     {
                         ["site_id"] = t.Tam("site_id"), ["tahakkuk_id"] = id,
@@ -46,8 +46,7 @@ public static partial class Sd
                         ["donem"] = t["donem"], ["tur"] = tur, ["aciklama"] = aciklama,
                         ["tutar"] = k.Ondalik("tutar"), ["vade_tarihi"] = t["vade_tarihi"],
                     }, null, null, new KaydetSecenek { Sessiz = true, Denetim = false });
-                    // Linking the line to its debt is what later makes the duplicate check on line
-                    // 30 hold.
+                    // Linking the line to its debt is what later makes the duplicate check above hold.
                     app.Db.Guncelle("tahakkuk_kalem", new Kayit { ["borc_id"] = bid }, k.Id);
                 }
             });
@@ -72,10 +71,10 @@ public static partial class Sd
 
     public static void TahakkukSonra(Uygulama app, Kayit t, Kayit eski)
     {
-        string durum0 = eski?.MetinVeyaNull("durum"); long id = t.Id;
+        string eskiDurum = eski?.MetinVeyaNull("durum"); long id = t.Id;
         string d = t.Metin("durum");
-        if (d == "onaylandi" && durum0 != "onaylandi") TahakkukBorclandir(app, t);
-        else if (d == "iptal" && durum0 == "onaylandi") TahakkukGeriAl(app, t);
+        if (d == "onaylandi" && eskiDurum != "onaylandi") TahakkukBorclandir(app, t);
+        else if (d == "iptal" && eskiDurum == "onaylandi") TahakkukGeriAl(app, t);
         if (d == "iptal")
         {
             // İptal: gider ve ısınma dönemi bağları çözülür, dönem yeniden hesaplanmış duruma döner.
@@ -98,34 +97,34 @@ public static partial class Sd
         t = Koru(t, eski, new[] { "onaylayan", "onay_tarihi" }, "tahakkuk_onaylayan");
         t["donem"] = DonemCoz(t.MetinVeyaNull("donem"), t.MetinVeyaNull("vade_tarihi"));
         // Durum geçişleri: iptalden ya da onaydan taslağa dönüş yoktur.
-        string durum = t["durum"] == null ? "taslak" : t.Metin("durum"), durum0 = eski?.MetinVeyaNull("durum");
-        if (durum0 == "iptal" && durum != "iptal")
+        string durum = t["durum"] == null ? "taslak" : t.Metin("durum"), eskiDurum = eski?.MetinVeyaNull("durum");
+        if (eskiDurum == "iptal" && durum != "iptal")
             throw new Hata("İptal edilmiş tahakkuk yeniden açılamaz; yeni tahakkuk oluşturun.");
-        if (durum0 == "onaylandi" && durum == "taslak")
+        if (eskiDurum == "onaylandi" && durum == "taslak")
             throw new Hata("Onaylanmış tahakkuk taslağa döndürülemez; gerekirse iptal edin.");
         // Comparing signatures means the lines of an approved or cancelled accrual can only be
         // resaved with the same unit:amount set in the same order.
-        if (kalemler != null && (durum0 == "onaylandi" || durum0 == "iptal")
+        if (kalemler != null && (eskiDurum == "onaylandi" || eskiDurum == "iptal")
             && Imza(app.Kalemler("tahakkuk", eski.Id)) != Imza(kalemler))
             throw new Hata("Onaylanmış ya da iptal edilmiş tahakkukun satırları değiştirilemez.");
         // Mükerrer koruması: aynı site + dönem + tür için iptal dışı tahakkuk varsa engelle.
         // Düzenlemede kaydın kendisi kendini engellemez.
-        long tsid = t.Tam("site_id");
-        if (durum != "iptal" && tsid != 0)
+        long siteId = t.Tam("site_id");
+        if (durum != "iptal" && siteId != 0)
         {
-            var mevcut = MukerrerTahakkuk(app, tsid, t.Metin("donem"), t.Metin("tur"), eski?.Id);
+            var mevcut = MukerrerTahakkuk(app, siteId, t.Metin("donem"), t.Metin("tur"), eski?.Id);
             if (mevcut != null)
-                throw new Hata(Sd.DonemAdi(t.Metin("donem")) + " dönemi için bu sitede zaten aidat tahakkuku var ("
+                throw new Hata(DonemAdi(t.Metin("donem")) + " dönemi için bu sitede zaten aidat tahakkuku var ("
                     + mevcut.Metin("tahakkuk_no") + "). Mükerrer tahakkuk yapılamaz.");
         }
-        if (durum == "onaylandi" && durum0 != "onaylandi")
+        if (durum == "onaylandi" && eskiDurum != "onaylandi")
         {
             if (!OnayYetkili(app)) throw new Hata("Tahakkuk onayı site yöneticisi yetkisindedir. Tahakkuku taslak olarak kaydedin.");
             t["onaylayan"] = app.Kimlik.Kullanici?.Id;
             t["onay_tarihi"] = Tr.Simdi();
         }
         // Borçlarına tahsilat bağlanmış onaylı tahakkuk, zorla iptal bayrağı olmadan iptal edilemez.
-        if (durum == "iptal" && durum0 == "onaylandi" && !Bayrak("tahakkuk_zorla_iptal"))
+        if (durum == "iptal" && eskiDurum == "onaylandi" && !Bayrak("tahakkuk_zorla_iptal"))
         {
             decimal odenmis = app.Db.DegerOndalik("SELECT COALESCE(SUM(`odenen`),0) FROM `borc` WHERE `tahakkuk_id` = ?", eski.Id);
             // A tolerance of 0.004 ignores rounding leftovers below half a kuruş.
@@ -234,12 +233,12 @@ public static partial class Sd
         // the oldest debt is closed first.
         foreach (var r in db.Satirlar("SELECT * FROM `borc` WHERE `bagimsiz_bolum_id` = ? ORDER BY `vade_tarihi`, `id`", bolumId))
             borclar[r.Id] = new BorcDurumu { Kayit = r, Kalan = Yuvarla(r.Ondalik("tutar"), 2), Son = r.Metin("vade_tarihi"), Kisi = r.Tam("kisi_id") };
-        void Isle(BorcDurumu amr, string tarih)
+        void Isle(BorcDurumu borc, string tarih)
         {
             // Tazminat, son işlem tarihinden bu tahsilata kadar kalan anapara üzerinden birikir.
-            if (amr.Kalan <= 0m || string.CompareOrdinal(tarih, amr.Son) <= 0) return;
-            amr.Birikmis += Yuvarla(Tazminat(amr.Kalan, amr.Kayit.Metin("vade_tarihi"), amr.Son, tarih, kural.Oran, kural.Esas), 2);
-            amr.Son = tarih;
+            if (borc.Kalan <= 0m || string.CompareOrdinal(tarih, borc.Son) <= 0) return;
+            borc.Birikmis += Yuvarla(Tazminat(borc.Kalan, borc.Kayit.Metin("vade_tarihi"), borc.Son, tarih, kural.Oran, kural.Esas), 2);
+            borc.Son = tarih;
         }
         // All allocation rows for the unit are deleted and rebuilt from scratch, so the result
         // depends only on the current debts and payments, not on earlier allocations.
@@ -258,74 +257,74 @@ public static partial class Sd
             bool kisiKapsam = (t["kapsam"] == null ? "bolum" : t.Metin("kapsam")) == "kisi" && !t.Bos("kisi_id");
             var adaylar = borclar.Where(kv => (kv.Value.Kalan > .004m || kv.Value.Birikmis - kv.Value.TazOdenen > .004m) && (!kisiKapsam || kv.Value.Kisi == t.Tam("kisi_id"))).ToList();
             var dagilim = new OrderedDictionary<long, (decimal ana, decimal taz)>();
-            void AnaparaKapat(long bid, BorcDurumu amr)
+            void AnaparaKapat(long bid, BorcDurumu borc)
             {
-                decimal ap = Math.Min(amr.Kalan, para);
+                decimal ap = Math.Min(borc.Kalan, para);
                 if (ap <= .004m) return;
-                amr.Kalan -= ap; para -= ap;
+                borc.Kalan -= ap; para -= ap;
                 var d = dagilim.GetValueOrDefault(bid);
                 dagilim[bid] = (d.ana + ap, d.taz);
             }
-            void TazminatKapat(long bid, BorcDurumu amr)
+            void TazminatKapat(long bid, BorcDurumu borc)
             {
-                decimal tz = Math.Min(amr.Birikmis - amr.TazOdenen, para);
+                decimal tz = Math.Min(borc.Birikmis - borc.TazOdenen, para);
                 if (tz <= .004m) return;
-                amr.TazOdenen += tz; para -= tz;
+                borc.TazOdenen += tz; para -= tz;
                 var d = dagilim.GetValueOrDefault(bid);
                 dagilim[bid] = (d.ana, d.taz + tz);
             }
             if (kural.OnceTazminat)
             {
                 // Önce tazminat: her borçta önce birikmiş tazminat, sonra anapara kapatılır.
-                foreach (var (bid, amr) in adaylar)
-                { if (para <= .004m) break; Isle(amr, tarih); TazminatKapat(bid, amr); if (para > .004m) AnaparaKapat(bid, amr); }
+                foreach (var (bid, borc) in adaylar)
+                { if (para <= .004m) break; Isle(borc, tarih); TazminatKapat(bid, borc); if (para > .004m) AnaparaKapat(bid, borc); }
             }
             else
             {
                 // With principal first, all principal across the debts is paid before any
                 // interest. Interest is accrued on the first pass, before principal is reduced.
-                foreach (var (bid, amr) in adaylar)
-                { if (para <= .004m) break; Isle(amr, tarih); AnaparaKapat(bid, amr); }
-                foreach (var (bid, amr) in adaylar)
-                { if (para <= .004m) break; Isle(amr, tarih); TazminatKapat(bid, amr); }
+                foreach (var (bid, borc) in adaylar)
+                { if (para <= .004m) break; Isle(borc, tarih); AnaparaKapat(bid, borc); }
+                foreach (var (bid, borc) in adaylar)
+                { if (para <= .004m) break; Isle(borc, tarih); TazminatKapat(bid, borc); }
             }
-            decimal tA = 0m, tT = 0m;
+            decimal toplamAna = 0m, toplamTaz = 0m;
             foreach (var (bid, v) in dagilim)
             {
-                decimal ak = Yuvarla(v.ana, 2), ak2 = Yuvarla(v.taz, 2); tA += ak; tT += ak2;
+                decimal ana = Yuvarla(v.ana, 2), taz = Yuvarla(v.taz, 2); toplamAna += ana; toplamTaz += taz;
                 db.Ekle("tahsilat_kalem", new Kayit { ["tahsilat_id"] = t.Id, ["borc_id"] = bid,
-                    ["bagimsiz_bolum_id"] = bolumId, ["tarih"] = tarih, ["kapatilan_anapara"] = ak,
-                    ["kapatilan_tazminat"] = ak2, ["olusturma"] = olus, ["guncelleme"] = olus });
+                    ["bagimsiz_bolum_id"] = bolumId, ["tarih"] = tarih, ["kapatilan_anapara"] = ana,
+                    ["kapatilan_tazminat"] = taz, ["olusturma"] = olus, ["guncelleme"] = olus });
             }
-            var ct = new Kayit { ["kapatilan_anapara"] = Yuvarla(tA, 2), ["kapatilan_tazminat"] = Yuvarla(tT, 2),
+            var toplamlar = new Kayit { ["kapatilan_anapara"] = Yuvarla(toplamAna, 2), ["kapatilan_tazminat"] = Yuvarla(toplamTaz, 2),
                 ["avansa_aktarilan"] = Yuvarla(Math.Max(0m, para), 2) };
             // A null advance field is also written, so a payment that was never allocated gets its
             // totals set even when they are zero.
-            if (Math.Abs(t.Ondalik("kapatilan_anapara") - tA) > 1e-3m || Math.Abs(t.Ondalik("kapatilan_tazminat") - tT) > 1e-3m
-                || Math.Abs(t.Ondalik("avansa_aktarilan") - ct.Ondalik("avansa_aktarilan")) > 1e-3m || t["avansa_aktarilan"] == null)
-                db.Guncelle("tahsilat", ct, t.Id);                 // yalnız değiştiyse yazılır
+            if (Math.Abs(t.Ondalik("kapatilan_anapara") - toplamAna) > 1e-3m || Math.Abs(t.Ondalik("kapatilan_tazminat") - toplamTaz) > 1e-3m
+                || Math.Abs(t.Ondalik("avansa_aktarilan") - toplamlar.Ondalik("avansa_aktarilan")) > 1e-3m || t["avansa_aktarilan"] == null)
+                db.Guncelle("tahsilat", toplamlar, t.Id);                 // yalnız değiştiyse yazılır
         }
-        foreach (var (bid, amr) in borclar)
+        foreach (var (bid, borc) in borclar)
         {
-            var k = amr.Kayit;
+            var k = borc.Kayit;
             decimal tutar = Yuvarla(k.Ondalik("tutar"), 2);
-            decimal kalan = Math.Max(0m, Yuvarla(amr.Kalan, 2)), odenen = Yuvarla(tutar - kalan, 2);
+            decimal kalan = Math.Max(0m, Yuvarla(borc.Kalan, 2)), odenen = Yuvarla(tutar - kalan, 2);
             string durum = kalan <= .004m ? "kapandi" : odenen > .004m ? "kismi" : "acik";
             // The date of the last accrual is stored only if it differs from the due date.
             // Otherwise it is NULL, and BorcTazminat falls back to the due date.
-            string son = amr.Son != k.Metin("vade_tarihi") ? amr.Son : null;
+            string son = borc.Son != k.Metin("vade_tarihi") ? borc.Son : null;
             // Yazmadan önce karşılaştır: değişmeyen borç yeniden yazılmaz.
-            var onc = new[]
+            var tutarlar = new[]
             {
-                ("odenen", odenen), ("kalan", kalan), ("tazminat_odenen", Yuvarla(amr.TazOdenen, 2)),
-                ("tazminat_birikmis", Yuvarla(amr.Birikmis, 2))
+                ("odenen", odenen), ("kalan", kalan), ("tazminat_odenen", Yuvarla(borc.TazOdenen, 2)),
+                ("tazminat_birikmis", Yuvarla(borc.Birikmis, 2))
             };
             // The row is written only if an amount differs by more than 0.001, or the date or
             // status changed. A null amount field also forces a write.
-            if (!onc.Any(o => k[o.Item1] == null || Math.Abs(k.Ondalik(o.Item1) - o.Item2) > 1e-3m)
+            if (!tutarlar.Any(o => k[o.Item1] == null || Math.Abs(k.Ondalik(o.Item1) - o.Item2) > 1e-3m)
                 && M(k["tazminat_son"]) == (son ?? "") && M(k["durum"]) == durum) continue;
             var sonuc = new Kayit();
-            foreach (var (sad, jeton) in onc) sonuc[sad] = jeton;
+            foreach (var (alan, deger) in tutarlar) sonuc[alan] = deger;
             sonuc["tazminat_son"] = son; sonuc["durum"] = durum;     // null → NULL
             db.Guncelle("borc", sonuc, bid);
         }
@@ -384,12 +383,12 @@ public static partial class Sd
     {
         var db = app.Db;
         var olaylar = new List<(string tarih, int sira, long id, EkstreSatiri satir)>();
-        string kq = kisiId != null && kisiId > 0 ? " AND `kisi_id` = ?" : "";
-        var kp = kisiId != null && kisiId > 0 ? new object[] { bolumId, kisiId.Value } : new object[] { bolumId };
-        foreach (var k in db.Satirlar($"SELECT * FROM `borc` WHERE `bagimsiz_bolum_id` = ?" + kq, kp))
+        string kisiSarti = kisiId != null && kisiId > 0 ? " AND `kisi_id` = ?" : "";
+        var parametreler = kisiId != null && kisiId > 0 ? new object[] { bolumId, kisiId.Value } : new object[] { bolumId };
+        foreach (var k in db.Satirlar("SELECT * FROM `borc` WHERE `bagimsiz_bolum_id` = ?" + kisiSarti, parametreler))
             olaylar.Add((k.Metin("vade_tarihi"), 1, k.Id,
-                new EkstreSatiri(k.Metin("vade_tarihi"), Sd.DonemAdi(k.Metin("donem")), k.Metin("aciklama") + (k.Metin("borclu_tipi") == "malik" ? " (malik)" : ""), k.Ondalik("tutar"), 0m, 0m, "borc", k.Id)));
-        foreach (var t in db.Satirlar("SELECT * FROM `tahsilat` WHERE `bagimsiz_bolum_id` = ? AND `iptal` = 0" + kq, kp))
+                new EkstreSatiri(k.Metin("vade_tarihi"), DonemAdi(k.Metin("donem")), k.Metin("aciklama") + (k.Metin("borclu_tipi") == "malik" ? " (malik)" : ""), k.Ondalik("tutar"), 0m, 0m, "borc", k.Id)));
+        foreach (var t in db.Satirlar("SELECT * FROM `tahsilat` WHERE `bagimsiz_bolum_id` = ? AND `iptal` = 0" + kisiSarti, parametreler))
         {
             // Tahsil edilen tazminat, tahsilat tarihinde ayrı borç satırı olarak gösterilir.
             if (t.Ondalik("kapatilan_tazminat") > 0)

@@ -114,14 +114,14 @@ namespace SiteDefter
         /// <summary>Thread'e özgü adlandırılmış bayrak; değer verilirse atar, güncel değeri döner.</summary>
         public static bool Bayrak(string ad, bool? deger = null)
         {
-            // The dictionary is created lazily per field instance, with ordinal keys, so flag
+            // The dictionary is created lazily per thread, with ordinal keys, so flag
             // names are case-sensitive.
-            var b = _bayraklar = _bayraklar ?? new Dictionary<string, bool>(System.StringComparer.Ordinal);
+            var b = _bayraklar ??= new Dictionary<string, bool>(StringComparer.Ordinal);
             if (deger != null) b[ad] = deger.Value;
             return b.TryGetValue(ad, out var v) && v;
         }
 
-        public static T Bayrakla<T>(string ad, System.Func<T> fn)
+        public static T Bayrakla<T>(string ad, Func<T> fn)
         {
             var eski = Bayrak(ad);
             Bayrak(ad, true);
@@ -130,7 +130,7 @@ namespace SiteDefter
             try { return fn(); } finally { Bayrak(ad, eski); }
         }
 
-        public static void Bayrakla(string ad, System.Action fn) => Bayrakla(ad, () => { fn(); return 0; });
+        public static void Bayrakla(string ad, Action fn) => Bayrakla(ad, () => { fn(); return 0; });
 
         /// <summary>Bayrak açık değilse verilen alanları eski kayıttaki değerleriyle korur.</summary>
         public static Kayit Koru(Kayit k, Kayit eski, IEnumerable<string> alanlar, string bayrak)
@@ -253,8 +253,8 @@ namespace SiteDefter
         /// <summary>Borçlu kişi: borclu_tipi'ne göre; malikte malik yoksa kullanıcı yedeği.</summary>
         public static long? BorcluKisi(Kayit bolum, string tip)
         {
-            long? malik = bolum.Bos("malik_id") ? (long?)null : bolum.Tam("malik_id");
-            long? oturan = bolum.Bos("oturan_id") ? (long?)null : bolum.Tam("oturan_id");
+            long? malik = bolum.Bos("malik_id") ? null : bolum.Tam("malik_id");
+            long? oturan = bolum.Bos("oturan_id") ? null : bolum.Tam("oturan_id");
             // Each tip falls back to the other person when its own is missing. Any tip other than
             // "malik" prefers the occupant.
             return tip == "malik" ? (malik ?? oturan) : (oturan ?? malik);
@@ -419,7 +419,7 @@ namespace SiteDefter
         }
 
         /// <summary>Arsa payı toplamının 1 olduğunu denetler; eksik kurulumda eşit dağıtıma geçilir.</summary>
-        public static (decimal Toplam, bool Tam) ArsaKontrol(IReadOnlyCollection<Kayit> bolumler)
+        public static (decimal Toplam, bool Tamam) ArsaKontrol(IReadOnlyCollection<Kayit> bolumler)
         {
             var t = bolumler.Sum(b => Agirlik(b, "arsa_payi"));
             // A tolerance of 0.0001 absorbs decimal division remainders from per-unit shares. An

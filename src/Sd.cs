@@ -167,8 +167,8 @@ public static void HazirunTamamla(Uygulama app, long kurulId) {
         var g = new Kayit();
         // The tolerance avoids rewriting rows for rounding noise. Units that are no longer active
         // keep their old ratio.
-        if (arsa.TryGetValue(bid, out decimal aw) && Math.Abs(h.Ondalik("arsa_orani") - aw) > 0.00001m)
-            g["arsa_orani"] = aw;
+        if (arsa.TryGetValue(bid, out decimal oran) && Math.Abs(h.Ondalik("arsa_orani") - oran) > 0.00001m)
+            g["arsa_orani"] = oran;
         // An owner is filled in only when the row has none, so a person entered by hand is kept.
         if (h.Bos("kisi_id")) {
             long malik = db.DegerTam("SELECT `malik_id` FROM `bagimsiz_bolum` WHERE `id` = ?", bid);
@@ -186,9 +186,9 @@ public static Kayit? KurulHesapla(Uygulama app, long kurulId) {
     if (kurul == null) return null;
     long toplam = db.DegerTam("SELECT COUNT(*) FROM `bagimsiz_bolum` WHERE `site_id` = ? AND `aktif` = 1", kurul.Tam("site_id"));
     // Only attendance in person or by proxy counts toward attendees and land share.
-    var z = db.Satir("SELECT COUNT(*) AS n, COALESCE(SUM(`arsa_orani`),0) AS a FROM `hazirun` WHERE `genel_kurul_id` = ? AND `katilim` IN ('asaleten','vekaleten')", kurulId);
-    long katilan = z?.Tam("n") ?? 0;
-    decimal arsa = Yuvarla(z?.Ondalik("a") ?? 0, 4);
+    var katilim = db.Satir("SELECT COUNT(*) AS n, COALESCE(SUM(`arsa_orani`),0) AS a FROM `hazirun` WHERE `genel_kurul_id` = ? AND `katilim` IN ('asaleten','vekaleten')", kurulId);
+    long katilan = katilim?.Tam("n") ?? 0;
+    decimal arsa = Yuvarla(katilim?.Ondalik("a") ?? 0, 4);
     // A missing session defaults to the first session, which applies the stricter quorum.
     string oturum = Ya(kurul.Metin("oturum"), "birinci");
     bool yeter = YeterSayi(toplam, katilan, arsa, oturum);
