@@ -5,10 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Linq.Expressions;
 using CY.Arayuz;
 using CY.Veri;
 
@@ -36,7 +32,7 @@ public static partial class SdDetay
         var icerik = Ui.Dikey(10);
         // A share-sum mismatch is shown as an error, because items split by land share come out
         // wrong.
-        if (!Sd.ArsaKontrol(bolumler).Tam)
+        if (!Sd.ArsaKontrol(bolumler).Tamam)
             icerik.Children.Add(Ui.Uyari("Arsa payı toplamı paydayla tutmuyor; arsa payıyla dağıtılan kalemler hatalı çıkar. Bölüm kartlarını düzeltin.", "hata"));
         if (k.Metin("durum") == "teblig_edildi" && !k.Bos("kesinlesme_tarihi"))
         {
@@ -104,7 +100,7 @@ public static partial class SdDetay
         var gelir = h.Giris != 0;
         var t = Ui.Yazi((gelir ? "+" : "−") + Tr.ParaBicim(gelir ? h.Giris : h.Cikis), false, 12.8);
         t.SetResourceReference(TextBlock.ForegroundProperty, gelir ? "OkBrush" : "DangerBrush");
-        t.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+        t.HorizontalAlignment = HorizontalAlignment.Right;
         return t;
     }
 
@@ -117,15 +113,15 @@ public static partial class SdDetay
         // movement in turn rebuilds the running balance. For example, 1,000 plus an incoming 200
         // minus an outgoing 50 gives 1,150.
         decimal bakiye = Sd.HesapBakiye(app, k.Id, Tr.TarihEkle(bas, -1, "day"));
-        var satirlar = new List<(Sd.HesapHareketi s, decimal b)>();
+        var satirlar = new List<(Sd.HesapHareketi Hareket, decimal Bakiye)>();
         // Rounding at each step stops fractional drift from building up across many movements.
         foreach (var s in liste) { bakiye = Sd.Yuvarla(bakiye + s.Giris - s.Cikis); satirlar.Add((s, bakiye)); }
         // The list is reversed after the running balances are computed, so the newest row comes
         // first and still shows its correct balance.
         satirlar.Reverse();
         var tablo = Ui.Tablo([new TabloSutunu("Tarih / açıklama", false, "*", 0d, false), "Tutar:sag", "Bakiye:sag"],
-            satirlar.Select(s => new object[] { SdArayuz.IkiSatir(Tr.TarihBicim(s.s.Tarih) + " · " + s.s.Tur, Tr.Kisalt(s.s.Aciklama, 70)), HareketTutari(s.s), SdArayuz.Kalin(Tr.ParaBicim(s.b)) }).ToList(),
-            tiklama: i => Gezgin.Ac(satirlar[i].s.V, satirlar[i].s.Id), bos: "Son 60 günde hareket yok.");
+            satirlar.Select(satir => new object[] { SdArayuz.IkiSatir(Tr.TarihBicim(satir.Hareket.Tarih) + " · " + satir.Hareket.Tur, Tr.Kisalt(satir.Hareket.Aciklama, 70)), HareketTutari(satir.Hareket), SdArayuz.Kalin(Tr.ParaBicim(satir.Bakiye)) }).ToList(),
+            tiklama: i => Gezgin.Ac(satirlar[i].Hareket.V, satirlar[i].Hareket.Id), bos: "Son 60 günde hareket yok.");
         var icerik = Ui.Dikey(10);
         // Statement upload is offered for every account type except cash.
         if (k.Metin("tur") != "kasa")
@@ -140,8 +136,8 @@ public static partial class SdDetay
         // Otherwise there is nothing to do.
         if (k.Tam("paylastir") != 1 || !k.Bos("tahakkuk_id")) return null;
         // A code missing from the lookup is shown raw rather than dropped.
-        string nasil = Sd.Dolu(k.Metin("dagitim")) ? (Sd.Dagitim.TryGetValue(k.Metin("dagitim"), out var d1) ? d1 : k.Metin("dagitim")) : "anahtar seçilmedi";
-        string kim = Sd.Dolu(k.Metin("borclu_tipi")) && Sd.BorcluTipi.TryGetValue(k.Metin("borclu_tipi"), out var d2) ? d2 : "";
+        string nasil = Sd.Dolu(k.Metin("dagitim")) ? (Sd.Dagitim.TryGetValue(k.Metin("dagitim"), out var dagitimAdi) ? dagitimAdi : k.Metin("dagitim")) : "anahtar seçilmedi";
+        string kim = Sd.Dolu(k.Metin("borclu_tipi")) && Sd.BorcluTipi.TryGetValue(k.Metin("borclu_tipi"), out var borcluAdi) ? borcluAdi : "";
         long id = k.Id;
         return Ui.Bolum("Paylaştırma", Ui.Dikey(10,
             Ui.Uyari("Bu ek gider dairelere henüz paylaştırılmadı (" + nasil + ", " + kim + ").", "bilgi"),

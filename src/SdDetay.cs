@@ -6,10 +6,6 @@ using System.Linq;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Linq.Expressions;
 using CY.Arayuz;
 using CY.Veri;
 
@@ -53,11 +49,10 @@ public static partial class SdDetay
         // Sample payment code built from the complex code with fixed block and unit values, only
         // for display.
         icerik.Children.Add(SdArayuz.KodSatiri("Ödeme kodu örneği:", Sd.OdemeKodu(k.Metin("kod"), "A", "1")));
-        var ilgi = SdArayuz.FiltreCubugu(
+        icerik.Children.Add(SdArayuz.FiltreCubugu(
             SdArayuz.Etiket("İşletme projesi:"),
             proje != null ? SdArayuz.Baglanti(proje.Metin("proje_no"), () => Gezgin.Ac("isletme_projesi", proje.Id)) : Ui.Yazi("tanımlı değil", true, 13.0),
-            proje != null ? SdArayuz.SecimRozeti(app, "isletme_projesi", "durum", proje["durum"]) : null);
-        icerik.Children.Add(ilgi);
+            proje != null ? SdArayuz.SecimRozeti(app, "isletme_projesi", "durum", proje["durum"]) : null));
         icerik.Children.Add(SdArayuz.Dugmeler(
             Ui.Buton("Toplu tahakkuk", "ana", ikon: "hesap", tiklama: () => Gezgin.Sayfa("toplu-tahakkuk", new { site = id })),
             Ui.Buton("Borçlu takip", "ikincil", ikon: "zil", tiklama: () => Gezgin.Sayfa("borclu-takip", new { site = id })),
