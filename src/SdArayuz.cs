@@ -255,8 +255,8 @@ public static class SdArayuz
     {
         var g = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13, VerticalAlignment = VerticalAlignment.Center };
         g.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
-        foreach (var (Metin, Kalin_) in parcalar)
-            g.Inlines.Add(new Run(Metin) { FontWeight = Kalin_ ? FontWeights.SemiBold : FontWeights.Normal });
+        foreach (var (metin, kalin) in parcalar)
+            g.Inlines.Add(new Run(metin) { FontWeight = kalin ? FontWeights.SemiBold : FontWeights.Normal });
         return g;
     }
 
@@ -270,8 +270,8 @@ public static class SdArayuz
         var satirlar = ekstre.Satirlar.Select(s => (object[])
         [
             Tr.TarihBicim(s.Tarih), s.Belge, s.Aciklama,
-            s.Borc != 0 ? (object)Tr.ParaBicim(s.Borc, "₺") : null,
-            s.Alacak != 0 ? (object)Tr.ParaBicim(s.Alacak, "₺") : null,
+            s.Borc != 0 ? Tr.ParaBicim(s.Borc, "₺") : null,
+            s.Alacak != 0 ? Tr.ParaBicim(s.Alacak, "₺") : null,
             Kalin(Tr.ParaBicim(s.Bakiye, "₺"))
         ]).ToList();
         return Ui.Tablo(

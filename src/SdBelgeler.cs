@@ -21,23 +21,23 @@ public static class SdBelgeler
     {
         var bolum = app.Db.Satir("SELECT * FROM `bagimsiz_bolum` WHERE `id` = ?", kayit.Tam("bagimsiz_bolum_id")) ?? new Kayit();
         var site = SiteSatiri(app, bolum.Tam("site_id"));
-        var ode = Sd.KisiAdi(app, kayit["kisi_id"]);
+        var odeyen = Sd.KisiAdi(app, kayit["kisi_id"]);
         var tutar = kayit.Ondalik("tutar");
 
         var kalemler = app.Db.Satirlar(
             "SELECT tk.*, b.`aciklama`, b.`donem`, b.`vade_tarihi` " +
             "FROM `tahsilat_kalem` tk JOIN `borc` b ON b.`id` = tk.`borc_id` " +
             "WHERE tk.`tahsilat_id` = ? ORDER BY b.`vade_tarihi`", kayit.Id)
-            .Select(s => (IReadOnlyList<string>)(IReadOnlyList<string>)[
+            .Select(s => (IReadOnlyList<string>)[
                 Sd.DonemAdi(s.Metin("donem")), s.Metin("aciklama"), Tr.TarihBicim(s["vade_tarihi"]),
                 Tr.ParaBicim(s["kapatilan_anapara"]), Tr.ParaBicim(s["kapatilan_tazminat"])])
             .ToList();
         var kalan = Sd.BolumOzet(app, kayit.Tam("bagimsiz_bolum_id"));
-        var capraz = Sd.SiteKural(app, bolum.Tam("site_id")).OnceTazminat
+        var mahsupSirasi = Sd.SiteKural(app, bolum.Tam("site_id")).OnceTazminat
             ? "önce gecikme tazminatına, sonra anaparaya (TBK m.100)" : "önce anaparaya";
 
         b.Kutular(
-            new KutuIcerigi("Ödeyen", [$"**{ode}**", bolum.Metin("ad"), $"Ödeme kodu: {bolum.Metin("odeme_kodu")}"]),
+            new KutuIcerigi("Ödeyen", [$"**{odeyen}**", bolum.Metin("ad"), $"Ödeme kodu: {bolum.Metin("odeme_kodu")}"]),
             new KutuIcerigi("Tahsilat", ["Makbuz no: **" + kayit.Metin("makbuz_no") + "**",
                                          "Tarih: " + Tr.TarihBicim(kayit["tarih"]),
                                          "Ödeme yolu: " + app.Goster("tahsilat", "odeme_yolu", kayit["odeme_yolu"]),
@@ -58,16 +58,16 @@ public static class SdBelgeler
         b.Toplamlar(toplam);
         b.Not($"Bölümün güncel kalan borcu: {Tr.ParaBicim(kalan.Anapara)}" +
               (kalan.Tazminat > 0 ? $" + işlemiş gecikme tazminatı {Tr.ParaBicim(kalan.Tazminat)}" : "") +
-              $". Kısmi ödemeler en eski vadeli borçtan başlayarak {capraz} mahsup edilir.");
+              $". Kısmi ödemeler en eski vadeli borçtan başlayarak {mahsupSirasi} mahsup edilir.");
 
         var olusturan = app.KullaniciAdi(kayit.TamVeyaNull("olusturan_id"));
-        b.Imzalar([new Imza("Ödeyen", ode), new Imza("Tahsil eden", Sd.Ya(olusturan, site.Metin("yonetici_adi")))]);
+        b.Imzalar([new Imza("Ödeyen", odeyen), new Imza("Tahsil eden", Sd.Ya(olusturan, site.Metin("yonetici_adi")))]);
     }
 
     /// <summary>Cari hesap özeti / kat maliki ekstresi.</summary>
     public static void EkstreYaz(BelgeIcerigi b, Sd.EkstreVerisi ekstre)
     {
-        var tablo = ekstre.Satirlar.Select(s => (IReadOnlyList<string>)(IReadOnlyList<string>)[
+        var tablo = ekstre.Satirlar.Select(s => (IReadOnlyList<string>)[
             Tr.TarihBicim(s.Tarih), s.Belge, s.Aciklama,
             s.Borc != 0 ? Tr.ParaBicim(s.Borc) : "", s.Alacak != 0 ? Tr.ParaBicim(s.Alacak) : "",
             "**" + Tr.ParaBicim(s.Bakiye) + "**"]).ToList();
@@ -141,7 +141,7 @@ public static class SdBelgeler
         muhatap.Add("Bağımsız bölüm: " + kayit.Metin("ad"));
         b.Kutu("Muhatap", muhatap);
         var kural = Sd.SiteKural(app, kayit.Tam("site_id"));
-        b.Paragraf($"**Konu:** Ödenmeyen ortak gider ve avans paylarının ödenmesi ihtarıdır.", Hiza.Sol);
+        b.Paragraf("**Konu:** Ödenmeyen ortak gider ve avans paylarının ödenmesi ihtarıdır.", Hiza.Sol);
         b.Paragraf($"{site.Metin("ad")} kat malikleri kurulu kararı ve yürürlükteki işletme projesi uyarınca bölümünüze tahakkuk ettirilen ve aşağıda dökümü yapılan ortak gider ve avans paylarınız vadesinde ödenmemiştir. " +
                    $"634 sayılı Kat Mülkiyeti Kanunu 20. maddesi gereğince borcunu ödemeyen kat maliki ve kullanıcı, ödemede geciktiği günler için aylık %{Tr.SayiKisa(kural.Oran, 4)} gecikme tazminatı ödemekle yükümlüdür.",
             Hiza.Iki);
@@ -149,7 +149,7 @@ public static class SdBelgeler
         var liste = app.Db.Satirlar(
             "SELECT * FROM `borc` WHERE `bagimsiz_bolum_id` = ? AND `kalan` > 0.004 AND `vade_tarihi` < ? ORDER BY `vade_tarihi`",
             kayit.Id, bugun)
-            .Select(bb => (IReadOnlyList<string>)(IReadOnlyList<string>)[
+            .Select(bb => (IReadOnlyList<string>)[
                 Sd.DonemAdi(bb.Metin("donem")), bb.Metin("aciklama"), Tr.TarihBicim(bb["vade_tarihi"]),
                 Tr.ParaBicim(bb["kalan"]), Tr.ParaBicim(Sd.BorcTazminat(bb, kural))]).ToList();
         if (liste.Count > 0) BelgeServisi.TabloYaz(b, ["Dönem", "Açıklama", "Vade", "Kalan anapara", "İşlemiş tazminat"], liste, sag: [3, 4]);
@@ -291,14 +291,14 @@ public static class SdBelgeler
         var site = SiteSatiri(app, kayit.Tam("site_id"));
         var gundem = Satirlar(kayit.Metin("gundem")).Select(g => g.Trim()).Where(g => g.Length > 0)
             .Select(g => System.Text.RegularExpressions.Regex.Replace(g, @"^[0-9]+[.)-][ \t]*", "")).ToList();
-        string Saat(string t) => t.Length >= 16 ? t[11..16] : "";
-        var oyken = kayit.Metin("tur") == "olaganustu" ? "olağanüstü" : "olağan";
+        string SaatKismi(string t) => t.Length >= 16 ? t[11..16] : "";
+        var toplantiTuru = kayit.Metin("tur") == "olaganustu" ? "olağanüstü" : "olağan";
 
         b.Paragraf("Sayın Kat Maliki,");
-        b.Paragraf($"{site.Metin("ad")} kat malikleri kurulu {oyken} toplantısı aşağıdaki gündemi görüşmek üzere **{Tr.TarihUzun(kayit["toplanti_tarihi"], true)} saat {Saat(kayit.Metin("toplanti_tarihi"))}**'de **{kayit.Metin("yer")}** adresinde yapılacaktır.",
+        b.Paragraf($"{site.Metin("ad")} kat malikleri kurulu {toplantiTuru} toplantısı aşağıdaki gündemi görüşmek üzere **{Tr.TarihUzun(kayit["toplanti_tarihi"], true)} saat {SaatKismi(kayit.Metin("toplanti_tarihi"))}**'de **{kayit.Metin("yer")}** adresinde yapılacaktır.",
             Hiza.Iki);
         if (!kayit.Bos("ikinci_toplanti_tarihi"))
-            b.Paragraf($"Bu toplantıda yeter sayı sağlanamazsa ikinci toplantı **{Tr.TarihUzun(kayit["ikinci_toplanti_tarihi"], true)} saat {Saat(kayit.Metin("ikinci_toplanti_tarihi"))}**'de aynı yerde yapılacaktır; ikinci toplantıda yeter sayı aranmaz, kararlar katılanların oy çokluğuyla alınır (KMK m.30).",
+            b.Paragraf($"Bu toplantıda yeter sayı sağlanamazsa ikinci toplantı **{Tr.TarihUzun(kayit["ikinci_toplanti_tarihi"], true)} saat {SaatKismi(kayit.Metin("ikinci_toplanti_tarihi"))}**'de aynı yerde yapılacaktır; ikinci toplantıda yeter sayı aranmaz, kararlar katılanların oy çokluğuyla alınır (KMK m.30).",
                 Hiza.Iki);
         b.Kutu("Gündem", gundem.Select((g, i) => $"{i + 1}. {g}"));
         b.Paragraf("Toplantıya bizzat katılamayacak kat maliklerinin yazılı vekâletname ile temsil edilebileceğini, işletme projesi ve yönetici hesaplarının toplantı öncesinde yönetimde incelenebileceğini bilgilerinize sunarız.",
@@ -345,9 +345,9 @@ public static class SdBelgeler
         var kararlar = app.Listele("kurul_karar", new Kosul { ["genel_kurul_id"] = kayit.Id }, "gundem_no ASC");
         var oturum = Sd.Ya(kayit.Metin("oturum"), "birinci");
         var yeterSayi = Sd.YeterSayi(kayit.Tam("toplam_bolum"), kayit.Tam("katilan_bolum"), kayit.Ondalik("katilan_arsa_orani"), oturum);
-        var oyken = kayit.Metin("tur") == "olaganustu" ? "olağanüstü" : "olağan";
+        var toplantiTuru = kayit.Metin("tur") == "olaganustu" ? "olağanüstü" : "olağan";
 
-        b.Paragraf($"{site.Metin("ad")} kat malikleri kurulu {oyken} toplantısı {Tr.TarihSaatBicim(kayit["toplanti_tarihi"])} tarihinde {kayit.Metin("yer")} adresinde, " +
+        b.Paragraf($"{site.Metin("ad")} kat malikleri kurulu {toplantiTuru} toplantısı {Tr.TarihSaatBicim(kayit["toplanti_tarihi"])} tarihinde {kayit.Metin("yer")} adresinde, " +
                    (kayit.Bos("cagri_tarihi") ? "" : $"{Tr.TarihBicim(kayit["cagri_tarihi"])} tarihinde {Tr.TrKucuk(app.Goster("genel_kurul", "cagri_yontemi", kayit["cagri_yontemi"]))} yapılan çağrı üzerine ") +
                    (kayit.Metin("oturum") == "ikinci" ? "ikinci toplantı olarak " : "") + "yapılmıştır.", Hiza.Iki);
         b.Paragraf($"Hazirun cetveline göre {kayit.Tam("toplam_bolum")} bağımsız bölümden {kayit.Tam("katilan_bolum")} bölüm (arsa paylarının %{Tr.SayiKisa(kayit["katilan_arsa_orani"], 2)}'si) asaleten veya vekâleten hazır bulunmuş; " +

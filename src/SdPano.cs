@@ -10,39 +10,39 @@ using static SiteDefter.SdArayuz;
 
 namespace SiteDefter;
 
-/// <summary>Ana sayfa panolarının içerikleri. site/paydas.md ekran envanteri.</summary>
+/// <summary>Ana sayfa panolarının içerikleri.</summary>
 public static class SdPano
 {
     static System.Globalization.CultureInfo Inv => SdArayuz.Inv;
 
-    /// <summary>Yönetici — finansal özet. Dashboard 1: tahsilat + finansal durum (§2.14).</summary>
+    /// <summary>Yönetici — finansal özet: tahsilat + finansal durum.</summary>
     public static UIElement Finans(Uygulama app)
     {
-        var a = Tr.AyBasi(); var z = Tr.AySonu();
+        var ayBasi = Tr.AyBasi(); var aySonu = Tr.AySonu();
         var siteler = Sd.SiteSecenekleri(app, true).ToList();
         var satirlar = new List<object[]>();
-        foreach (var (sid, sad) in siteler)
+        foreach (var (sid, siteAdi) in siteler)
         {
             // The row falls back to an empty record so a missing result still yields zero totals
             // through the lookups below.
-            var o = app.Db.Satir("SELECT COALESCE(SUM(`tutar`),0) AS t, COALESCE(SUM(`odenen`),0) AS o FROM `borc` WHERE `site_id` = ? AND `vade_tarihi` BETWEEN ? AND ?", sid, a, z) ?? new Kayit();
+            var o = app.Db.Satir("SELECT COALESCE(SUM(`tutar`),0) AS t, COALESCE(SUM(`odenen`),0) AS o FROM `borc` WHERE `site_id` = ? AND `vade_tarihi` BETWEEN ? AND ?", sid, ayBasi, aySonu) ?? new Kayit();
             var bakiye = app.Db.KolonTam("SELECT `id` FROM `kasa_banka` WHERE `site_id` = ? AND `aktif` = 1", sid).Sum(h => Sd.HesapBakiye(app, h));
             // With no accrual this month the rate is zero instead of dividing by zero; e.g. 2,000
             // collected of 8,000 accrued gives 25.
             var tahak = o.Ondalik("t"); var oran = tahak > 0 ? o.Ondalik("o") / tahak * 100 : 0;
-            satirlar.Add(new object[] { sad, Tr.ParaBicim(tahak), Tr.ParaBicim(o["o"]), OranRozeti(oran), Kalin(Tr.ParaBicim(bakiye)) });
+            satirlar.Add(new object[] { siteAdi, Tr.ParaBicim(tahak), Tr.ParaBicim(o["o"]), OranRozeti(oran), Kalin(Tr.ParaBicim(bakiye)) });
         }
         return Tablo(new TabloSutunu[] { new TabloSutunu("Site", oran: "1.6*"),
             "Bu ay tahakkuk:sag", "Tahsil edilen:sag", "Oran:sag", "Kasa + banka:sag" },
             itemler: satirlar, tiklama: i => Gezgin.Ac("site", siteler[i].Key), bos: "Site tanımlı değil.", satirCizgisi: true);
     }
 
-    /// <summary>Yönetici — borçlular. Dashboard 1 (§2.14).</summary>
+    /// <summary>Yönetici — borçlular.</summary>
     public static UIElement Borclular(Uygulama app)
     {
         // Only the first seven debtors are shown; the full list is behind the button below.
         var liste = Sd.BorcluListesi(app).Take(7).ToList();
-        var satirlar = liste.Select(g => (object[])new object[]
+        var satirlar = liste.Select(g => new object[]
         {
             IkiSatir(app.GorunumAdi("bagimsiz_bolum", g.BolumId), string.Join(", ", g.Kisiler.Select(k => Sd.KisiAdi(app, k)))),
             GunRozeti(g.Gun), Kalin(Tr.ParaBicim(g.Anapara + g.Tazminat))
@@ -52,7 +52,7 @@ public static class SdPano
         return Dikey(10, tablo, Dugmeler(Buton("Borçlu takip", "hayalet", "zil", () => Gezgin.Sayfa("borclu-takip"))));
     }
 
-    /// <summary>Yönetici — zaman çizelgesi. Dashboard 2: yasal süreler + KMK süreleri + uyarılar (§2.14).</summary>
+    /// <summary>Yönetici — zaman çizelgesi: yasal süreler + KMK süreleri + uyarılar.</summary>
     public static UIElement Takvim(Uygulama app)
     {
         var db = app.Db; var bugun = Tr.Bugun();
@@ -60,7 +60,7 @@ public static class SdPano
         // KMK madde 59 işletme projesi süreleri
         foreach (var p in db.Satirlar("SELECT * FROM `isletme_projesi` WHERE `durum` IN ('teblig_edildi','kurulda_onaylandi','itiraz_var','taslak') AND `bitis` >= ? ORDER BY `baslangic`", bugun))
         {
-            long pid = p.Id; string saha = app.GorunumAdi("site", p.Tam("site_id")); string no = p.Metin("proje_no");
+            long pid = p.Id; string siteAdi = app.GorunumAdi("site", p.Tam("site_id")); string no = p.Metin("proje_no");
             switch (p.Metin("durum"))
             {
                 case "teblig_edildi":
@@ -71,17 +71,17 @@ public static class SdPano
                     // A negative day difference means the finalisation date has passed, so the
                     // item turns green and says the project can be marked final; otherwise it
                     // counts the remaining days.
-                    maddeler.Add(new Madde(g < 0 ? "yesil" : "sari", no + " " + saha + ": " + (g < 0 ? "itiraz süresi doldu, \"kesinleşti\" yapılabilir." : "kesinleşmeye " + g.ToString(Inv) + " gün (" + Tr.TarihBicim(p["kesinlesme_tarihi"]) + ")."),
+                    maddeler.Add(new Madde(g < 0 ? "yesil" : "sari", no + " " + siteAdi + ": " + (g < 0 ? "itiraz süresi doldu, \"kesinleşti\" yapılabilir." : "kesinleşmeye " + g.ToString(Inv) + " gün (" + Tr.TarihBicim(p["kesinlesme_tarihi"]) + ")."),
                         () => Gezgin.Ac("isletme_projesi", pid))); break;
                 case "kurulda_onaylandi":
-                    maddeler.Add(new Madde("sari", no + " " + saha + ": kurulda onaylandı, kat maliklerine tebliğ edilmedi (KMK m.37).", () => Gezgin.Ac("isletme_projesi", pid))); break;
+                    maddeler.Add(new Madde("sari", no + " " + siteAdi + ": kurulda onaylandı, kat maliklerine tebliğ edilmedi (KMK m.37).", () => Gezgin.Ac("isletme_projesi", pid))); break;
                 case "itiraz_var":
-                    maddeler.Add(new Madde("kirmizi", no + " " + saha + ": işletme projesine itiraz var.", () => Gezgin.Ac("isletme_projesi", pid))); break;
+                    maddeler.Add(new Madde("kirmizi", no + " " + siteAdi + ": işletme projesine itiraz var.", () => Gezgin.Ac("isletme_projesi", pid))); break;
                 case "taslak":
-                    maddeler.Add(new Madde("gri", no + " " + saha + ": taslak; kurul onayı bekliyor.", () => Gezgin.Ac("isletme_projesi", pid))); break;
+                    maddeler.Add(new Madde("gri", no + " " + siteAdi + ": taslak; kurul onayı bekliyor.", () => Gezgin.Ac("isletme_projesi", pid))); break;
             }
         }
-        // Olağan toplu kat malikleri kurulu ayı yaklaşıyor mu (§6.9, site.olagan_kurul_ayi).
+        // Olağan toplu kat malikleri kurulu ayı yaklaşıyor mu (site.olagan_kurul_ayi).
         foreach (var s in db.Satirlar("SELECT `id`, `ad`, `olagan_kurul_ayi` FROM `site` WHERE `aktif` = 1 AND `olagan_kurul_ayi` IS NOT NULL"))
         {
             var ay = (int)s.Tam("olagan_kurul_ayi"); if (ay is < 1 or > 12) continue;
@@ -110,12 +110,12 @@ public static class SdPano
                 : new Madde("sari", b.Metin("ekipman_adi") + ": sarı etiket — belirtilen sürede kusurlar giderilip tekrar kontrol ettirilmeli.",
                     () => Gezgin.Ac("periyodik_bakim", bid)));
         }
-        // Yönetici — taslak tahakkuk onayı bekleyen dönemler tek tek listelenmesin diye özet madde olarak verilir (administrator.md §2.4.7).
+        // Yönetici — taslak tahakkuk onayı bekleyen dönemler tek tek listelenmesin diye özet madde olarak verilir.
         var taslak = db.DegerTam("SELECT COUNT(*) FROM `tahakkuk` WHERE `durum` = 'taslak'");
         if (taslak > 0) maddeler.Add(new Madde("sari", taslak.ToString(Inv) + " taslak tahakkuk onay bekliyor.", () => Gezgin.Liste("tahakkuk", new { durum = "taslak" })));
         var isinma = db.DegerTam("SELECT COUNT(*) FROM `isinma_donemi` WHERE `durum` = 'hesaplandi'");
         if (isinma > 0) maddeler.Add(new Madde("turuncu", isinma.ToString(Inv) + " ısınma dönemi hesaplandı, yakıt tahakkuku bekliyor.", () => Gezgin.Sayfa("isinma-paylastirma")));
-        // FR-AidatGideriDagitim — paylaştırılıp henüz tahakkuka işlenmemiş ek giderler.
+        // Paylaştırılıp henüz tahakkuka işlenmemiş ek giderler.
         var paylasilmayan = db.DegerTam("SELECT COUNT(*) FROM `gider` WHERE `paylastir` = 1 AND `tahakkuk_id` IS NULL");
         if (paylasilmayan > 0) maddeler.Add(new Madde("mavi", paylasilmayan.ToString(Inv) + " ek gider dairelere paylaştırılmayı bekliyor.", () => Gezgin.Liste("gider", new { paylastir = "1" })));
         // With nothing to report, an empty-state message replaces the list.
@@ -125,7 +125,7 @@ public static class SdPano
         return kutu;
     }
 
-    /// <summary>Çalışan — atanmış işler ve bakım zamanı gelenler (Worker.md §5.4.12–§5.4.13).</summary>
+    /// <summary>Çalışan — atanmış işler ve bakım zamanı gelenler.</summary>
     public static UIElement Saha(Uygulama app)
     {
         // An anonymous user falls back to id 0 so the queries run and simply match no assignments.
@@ -155,7 +155,7 @@ public static class SdPano
             itemler: satirlar, tiklama: i => Gezgin.Ac(hedefler[i].Tur, hedefler[i].Id), bos: "Size atanmış açık iş yok.");
     }
 
-    /// <summary>Sakin — bekleyen borçlar. Resident.md §5.1 ev sahibi ekranı.</summary>
+    /// <summary>Sakin — bekleyen borçlar.</summary>
     public static UIElement Sakin(Uygulama app)
     {
         var kisi = Sd.KullaniciKisi(app);

@@ -44,7 +44,7 @@ public sealed class SiteDefterSektoru : ArayuzSektoru
         // Inactive units are grey before the balance is checked. Only a balance above 0.004 turns
         // yellow, so rounding leftovers below half a kuruş do not mark a unit as owing.
         d.SatirRengi("bagimsiz_bolum", (k, app) =>
-            k.Bos("aktif") ? "gri" : (k.Ondalik("bakiye") > 0.004m ? "sari" : (string?)null));
+            k.Bos("aktif") ? "gri" : (k.Ondalik("bakiye") > 0.004m ? "sari" : null));
         d.KaydetOnce("bagimsiz_bolum", (k, eski, app, kalemler) => Sd.BolumOnce(app, k, eski));
         d.KaydetSonra("bagimsiz_bolum", (k, eski, app, kalemler) => Sd.BolumSonra(app, k, eski));
         d.DetayEk("bagimsiz_bolum", (k, app) => SdDetay.BolumDetay(k, app));
@@ -83,7 +83,7 @@ public sealed class SiteDefterSektoru : ArayuzSektoru
         d.IslemKosulu("tahakkuk", 0, (k, app) => k.Metin("durum") == "taslak");
         d.IslemKosulu("tahakkuk", 1, (k, app) => k.Metin("durum") == "onaylandi");
         d.SatirRengi("tahakkuk", (k, app) => k.Metin("durum") == "taslak" ? "sari"
-            : (k.Metin("durum") == "iptal" ? "gri" : (string?)null));
+            : (k.Metin("durum") == "iptal" ? "gri" : null));
         d.Varsayilan("tahakkuk_kalem", "borclu_tipi", app => "kullanici");
 
         // ----- borç -----
@@ -104,7 +104,7 @@ public sealed class SiteDefterSektoru : ArayuzSektoru
         // the delete so the freed money is applied again.
         d.SilSonra("borc", (k, app) => Sd.MahsupIste(app, k.Tam("bagimsiz_bolum_id")));
         d.SatirRengi("borc", (k, app) => k.Metin("durum") == "kapandi" ? "gri"
-            : (k.Ondalik("kalan") > 0.004m && string.CompareOrdinal(k.Metin("vade_tarihi"), Bugun) < 0 ? "kirmizi" : (string?)null));
+            : (k.Ondalik("kalan") > 0.004m && string.CompareOrdinal(k.Metin("vade_tarihi"), Bugun) < 0 ? "kirmizi" : null));
 
         // ----- tahsilat -----
         d.KaydetOnce("tahsilat", (k, eski, app, kalemler) => Sd.TahsilatOnce(app, k, eski));
@@ -121,7 +121,7 @@ public sealed class SiteDefterSektoru : ArayuzSektoru
         d.DetayEk("tahsilat", (k, app) => SdDetay.TahsilatDetay(k, app));
         // Cancelled collections are grey. Collections that pushed money into advance are blue.
         d.SatirRengi("tahsilat", (k, app) => !k.Bos("iptal") ? "gri"
-            : (k.Ondalik("avansa_aktarilan") > 0.004m ? "mavi" : (string?)null));
+            : (k.Ondalik("avansa_aktarilan") > 0.004m ? "mavi" : null));
 
         // ----- kasa-banka -----
         d.Sanal("kasa_banka", "bakiye", (k, app) => Sd.HesapBakiye(app, k.Id, null));
@@ -144,7 +144,7 @@ public sealed class SiteDefterSektoru : ArayuzSektoru
         });
         d.SatirRengi("banka_hareketi", (k, app) => k.Metin("eslesme_durumu") switch
         {
-            "oneri" => "mavi", "bekliyor" => "sari", "yok_sayildi" => "gri", _ => (string?)null,
+            "oneri" => "mavi", "bekliyor" => "sari", "yok_sayildi" => "gri", _ => null,
         });
 
         // ----- gider -----
@@ -165,7 +165,7 @@ public sealed class SiteDefterSektoru : ArayuzSektoru
         // yet. The same state shows the row blue.
         d.IslemKosulu("gider", 0, (k, app) => k.Tam("paylastir") == 1 && k.Bos("tahakkuk_id"));
         d.SatirRengi("gider", (k, app) => k.Metin("odeme_durumu") == "odenecek" && !k.Bos("vade") && string.CompareOrdinal(k.Metin("vade"), Bugun) < 0 ? "kirmizi"
-            : (k.Tam("paylastir") == 1 && k.Bos("tahakkuk_id") ? "mavi" : (string?)null));
+            : (k.Tam("paylastir") == 1 && k.Bos("tahakkuk_id") ? "mavi" : null));
 
         // ----- hesap hareketi -----
         d.KaydetOnce("hesap_hareketi", (k, eski, app, kalemler) => Sd.VirmanOnce(app, k));
@@ -197,11 +197,11 @@ public sealed class SiteDefterSektoru : ArayuzSektoru
             ? new Kosul { ["atanan"] = ":kullanici" } : null);
         d.SatirRengi("talep", (k, app) =>
         {
-            var d = k.Metin("durum"); bool bitti = d == "tamamlandi" || d == "iptal";
+            var durum = k.Metin("durum"); bool bitti = durum == "tamamlandi" || durum == "iptal";
             // A request that is not finished or cancelled turns red once its target end passes.
             // This compares against the current date and time, not just today's date.
             if (!bitti && !k.Bos("hedef_bitis") && string.CompareOrdinal(k.Metin("hedef_bitis"), Tr.Simdi()) < 0) return "kirmizi";
-            return d == "tamamlandi" ? "gri" : (k.Metin("oncelik") == "acil" ? "sari" : (string?)null);
+            return durum == "tamamlandi" ? "gri" : (k.Metin("oncelik") == "acil" ? "sari" : null);
         });
 
         // ----- bakım -----
@@ -213,7 +213,7 @@ public sealed class SiteDefterSektoru : ArayuzSektoru
         // red.
         d.SatirRengi("periyodik_bakim", (k, app) => k.Metin("asansor_etiketi") == "kirmizi"
             || (!k.Bos("aktif") && !k.Bos("sonraki_tarih") && string.CompareOrdinal(k.Metin("sonraki_tarih"), Bugun) < 0) ? "kirmizi"
-            : (k.Metin("asansor_etiketi") == "sari" ? "sari" : (string?)null));
+            : (k.Metin("asansor_etiketi") == "sari" ? "sari" : null));
 
         // ----- genel kurul -----
         d.KaydetOnce("genel_kurul", (k, eski, app, kalemler) => Sd.KurulOnce(app, k, eski));
