@@ -312,9 +312,9 @@ public static class BankaEslestirmeSayfasi
             new TabloSutunu("Bağlandığı kayıt", false, "1.6*")
         ], sonSatirlar, tiklama: i =>
             {
-                var a = sonListe[i];
-                if (!a.Bos("tahsilat_id")) Gezgin.Ac("tahsilat", a.Tam("tahsilat_id"));
-                else if (!a.Bos("gider_id")) Gezgin.Ac("gider", a.Tam("gider_id"));
+                var hareket = sonListe[i];
+                if (!hareket.Bos("tahsilat_id")) Gezgin.Ac("tahsilat", hareket.Tam("tahsilat_id"));
+                else if (!hareket.Bos("gider_id")) Gezgin.Ac("gider", hareket.Tam("gider_id"));
             }, bos: "Henüz eşleşen hareket yok."), "Son eşleşenler");
 
         return new SayfaIcerigi(Ui.Dikey(16,
@@ -374,7 +374,7 @@ public static class BankaEslestirmeSayfasi
         alanlar.Add((basKutu, AlanGenisligi.Uc));
 
         var onizleme = satirlar.Skip(1).Take(7)
-            .Select(r => (object?[])Enumerable.Range(0, baslik.Count).Select(i => (object?)Tr.Kisalt(i < r.Count ? r[i] : string.Empty, 40)).ToArray())
+            .Select(r => Enumerable.Range(0, baslik.Count).Select(i => (object?)Tr.Kisalt(i < r.Count ? r[i] : string.Empty, 40)).ToArray())
             .ToList();
         var onizlemeSutunlari = baslik.Select(x => new TabloSutunu(x.Length > 0 ? x : "Kolon", false, "*")).ToList();
 

@@ -27,12 +27,12 @@ public static class BorcluTakipSayfasi
         long ihtarGun = app.SektorAyarTam("ihtar_gun", 90);
 
         List<Sd.BorcluGrubu> liste = Sd.BorcluListesi(
-            app, siteId > 0 ? (long?)siteId : null, enAz, tip);
+            app, siteId > 0 ? siteId : null, enAz, tip);
         var kisiOnbellek = new Dictionary<long, Kayit>();
         // Person rows are cached for this render, so the export and the table share one query per
         // person. A missing person is cached as null too, so it is not queried again, and the
         // Where drops it.
-        List<Kayit> KisilerOf(Sd.BorcluGrubu g) => g.Kisiler.Select(kid =>
+        List<Kayit> GrupKisileri(Sd.BorcluGrubu g) => g.Kisiler.Select(kid =>
         {
             if (!kisiOnbellek.TryGetValue(kid, out var k)) kisiOnbellek[kid] = k = app.Db.Satir("SELECT * FROM `kisi` WHERE `id` = ?", kid);
             return k;
@@ -72,12 +72,12 @@ public static class BorcluTakipSayfasi
             string[] baslik = { "Bölüm", "Borçlu", "Telefon", "Dönemler", "Gecikme (gün)", "Anapara", "Tazminat", "Toplam", "Ödeme kodu", "Hukuki takip", "Son hatırlatma" };
             var veri = liste.Select(g =>
             {
-                List<Kayit> k = KisilerOf(g);
+                List<Kayit> kisiler = GrupKisileri(g);
                 Kayit? bolum = app.Db.Satir("SELECT `ad`, `odeme_kodu` FROM `bagimsiz_bolum` WHERE `id` = ?", g.BolumId);
                 return (IReadOnlyList<object>)new object[]
                 {
-                    bolum?.Metin("ad"), string.Join(", ", k.Select(x => x.Metin("ad_soyad"))),
-                    string.Join(", ", k.Select(x => Tr.TelefonBicim(x.MetinVeyaNull("telefon")))),
+                    bolum?.Metin("ad"), string.Join(", ", kisiler.Select(x => x.Metin("ad_soyad"))),
+                    string.Join(", ", kisiler.Select(x => Tr.TelefonBicim(x.MetinVeyaNull("telefon")))),
                     string.Join(", ", g.Donemler), g.Gun, Sd.Yuvarla(g.Anapara, 2), Sd.Yuvarla(g.Tazminat, 2),
                     Sd.Yuvarla(g.Anapara + g.Tazminat, 2), bolum?.Metin("odeme_kodu"), g.Icra,
                     g.SonBildirim != null ? Tr.TarihSaatBicim(g.SonBildirim) : string.Empty,
@@ -95,7 +95,7 @@ public static class BorcluTakipSayfasi
         var satirlar = liste.Select(g =>
         {
             long bid = g.BolumId;
-            List<Kayit> kisiler = KisilerOf(g);
+            List<Kayit> kisiler = GrupKisileri(g);
             toplam[0] += g.Anapara;
             toplam[1] += g.Tazminat;
 
@@ -130,7 +130,7 @@ public static class BorcluTakipSayfasi
                 // Numbers shorter than 11 digits in international form get no WhatsApp button.
                 if (Tr.TelefonUluslararasi(k.MetinVeyaNull("telefon")).Length < 11) continue;
                 long kid = k.Id;
-                Button a = Ui.Buton("WhatsApp", "basari", "whatsapp", () =>
+                Button buton = Ui.Buton("WhatsApp", "basari", "whatsapp", () =>
                 {
                     SdArayuz.WhatsAppHatirlat(app, bid, kid);
                     // The broadcast runs before the redraw, so other open views pick up the new
@@ -138,8 +138,8 @@ public static class BorcluTakipSayfasi
                     KayitIslemleri.Duyur("borc", 0L);
                     b.Yenile();
                 }, k.Metin("ad_soyad"));
-                a.Margin = new Thickness(0, 0, 6, 4);
-                bildir.Children.Add(a);
+                buton.Margin = new Thickness(0, 0, 6, 4);
+                bildir.Children.Add(buton);
             }
             WrapPanel eylemler = SdArayuz.Dugmeler(
                 Ui.Baglanti("İhtarname", () => Gezgin.Yazdir("bagimsiz_bolum", bid, "ihtarname")),
@@ -207,7 +207,7 @@ public static class BorcluTakipSayfasi
         UIElement? Alt()
         {
             if (!yazabilir || satirlar.Count == 0) return null;
-            var p = Ui.Yatay(8,
+            return Ui.Yatay(8,
                 SdArayuz.TumuKutusu(secimler),
                 Ui.Buton("Seçilenlere e-posta", "ikincil", "posta", () => TopluIslem("eposta")),
                 Ui.Buton("İhtar gönderildi", "hayalet", "belge", () => TopluIslem("ihtar")),
@@ -219,7 +219,6 @@ public static class BorcluTakipSayfasi
                         "Seçilen bölümlerin vadesi geçmiş borçları icra takibine aktarılsın mı?", "İcra takibi", "Aktar", "Vazgeç"))
                         TopluIslem("icra");
                 }));
-            return p;
         }
 
         return Ui.Dikey(16,
@@ -276,10 +275,10 @@ public static class BorcluTakipSayfasi
     {
         int sayi = 0;
         foreach (long bolumId in secili)
-            foreach (Kayit b in app.Db.Satirlar("SELECT * FROM `borc` WHERE `bagimsiz_bolum_id` = ? AND `kalan` > 0.004 AND `vade_tarihi` < ?", bolumId, Tr.Bugun()))
+            foreach (Kayit borc in app.Db.Satirlar("SELECT * FROM `borc` WHERE `bagimsiz_bolum_id` = ? AND `kalan` > 0.004 AND `vade_tarihi` < ?", bolumId, Tr.Bugun()))
             {
                 // A null status is treated as "yok", like an explicit "yok".
-                string durum = b["icra_durumu"] == null ? "yok" : b.Metin("icra_durumu");
+                string durum = borc["icra_durumu"] == null ? "yok" : borc.Metin("icra_durumu");
                 // A notice can only be set from "yok". The enforcement step accepts "yok" or
                 // "ihtar_gonderildi". Any other status is left unchanged and not counted.
                 if (islem == "ihtar" && durum == "yok")
@@ -289,11 +288,11 @@ public static class BorcluTakipSayfasi
                     if (SdArayuz.Dene(app, () => app.Kaydet("borc", new Kayit
                     {
                         ["icra_durumu"] = "ihtar_gonderildi", ["ihtar_tarihi"] = Tr.Bugun(),
-                    }, b.Id, null, KaydetSecenek.SessizSecenek), null, 4, false)) sayi++;
+                    }, borc.Id, null, KaydetSecenek.SessizSecenek), null, 4, false)) sayi++;
                 }
                 else if (islem == "icra" && (durum == "yok" || durum == "ihtar_gonderildi"))
                 {
-                    if (SdArayuz.Dene(app, () => app.Kaydet("borc", new Kayit { ["icra_durumu"] = "icrada" }, b.Id, null, KaydetSecenek.SessizSecenek), null, 4, false)) sayi++;
+                    if (SdArayuz.Dene(app, () => app.Kaydet("borc", new Kayit { ["icra_durumu"] = "icrada" }, borc.Id, null, KaydetSecenek.SessizSecenek), null, 4, false)) sayi++;
                 }
             }
         app.Bildir("basari", islem == "ihtar"

@@ -24,26 +24,26 @@ public static class DuyuruGonderSayfasi
         var siteAd = app.Db.DegerMetin("SELECT `ad` FROM `site` WHERE `id` = ?", d.Tam("site_id")) ?? "";
         // The same text feeds every WhatsApp link: title, blank line, body, blank line, then the
         // "mesaj_imza" setting, or "<site name> Yönetimi" when that setting is empty.
-        string ozgun = d.Metin("baslik") + "\n\n" + d.Metin("metin") + "\n\n"
+        string mesaj = d.Metin("baslik") + "\n\n" + d.Metin("metin") + "\n\n"
                        + Sd.Ya(app.SektorAyarMetin("mesaj_imza", ""), siteAd + " Yönetimi");
 
         var satirlar = new List<object[]>();
-        int epostali = 0, waliLi = 0;
-        foreach (var o in alicilar)
+        int epostali = 0, whatsappli = 0;
+        foreach (var alici in alicilar)
         {
             // A person with WhatsApp consent but no usable phone gets no link and shows "telefon
             // yok"; a person without consent shows "izin yok".
-            bool wa = !o.Bos("whatsapp_bildirim");
-            var url = wa ? Sd.WaUrl(o.MetinVeyaNull("telefon"), ozgun) : null;
-            if (!o.Bos("eposta")) epostali++;
-            if (url is not null) waliLi++;
+            bool wa = !alici.Bos("whatsapp_bildirim");
+            var url = wa ? Sd.WaUrl(alici.MetinVeyaNull("telefon"), mesaj) : null;
+            if (!alici.Bos("eposta")) epostali++;
+            if (url is not null) whatsappli++;
             satirlar.Add(new object[]
             {
-                o.Metin("ad_soyad"), o.Metin("_bolum"),
-                o.Bos("eposta") ? Ui.Yazi("—", true, 13, false, true) : o.Metin("eposta"),
+                alici.Metin("ad_soyad"), alici.Metin("_bolum"),
+                alici.Bos("eposta") ? Ui.Yazi("—", true, 13, false, true) : alici.Metin("eposta"),
                 url is not null
                     ? (object)Ui.Buton("WhatsApp", stil: "basari", ikon: "whatsapp",
-                        tiklama: () => Ileti.Baglanti(url), etiket: $"{o.Metin("ad_soyad")} · {Tr.TelefonBicim(o.MetinVeyaNull("telefon"))}")
+                        tiklama: () => Ileti.Baglanti(url), etiket: $"{alici.Metin("ad_soyad")} · {Tr.TelefonBicim(alici.MetinVeyaNull("telefon"))}")
                     : Ui.Yazi(wa ? "telefon yok" : "izin yok", pasif: true, boyut: 12.5)
             });
         }
@@ -53,7 +53,7 @@ public static class DuyuruGonderSayfasi
             Ui.Istatistik("Hedef kişi", alicilar.Count.ToString(Inv), "kullanicilar", "mavi",
                 alt: app.Goster("duyuru", "hedef", d["hedef"])),
             Ui.Istatistik("E-posta adresi olan", epostali.ToString(Inv), "posta", "mor"),
-            Ui.Istatistik("WhatsApp ile ulaşılabilen", waliLi.ToString(Inv), "mesaj", "yesil"),
+            Ui.Istatistik("WhatsApp ile ulaşılabilen", whatsappli.ToString(Inv), "mesaj", "yesil"),
         }, 3);
 
         // Only people with an e-mail address are counted, so the button is hidden when nobody can
@@ -113,9 +113,9 @@ public static class DuyuruGonderSayfasi
             new TabloSutunu("Yayın", false, "Auto"), new TabloSutunu("Hedef", false, "Auto"),
             new TabloSutunu("Gönderim", false, "2*"),
         }, satirlar, tiklama: i => Git(b, liste[i].Id), bos: "Duyuru yok.");
-        var eyle = Ui.Buton("Yeni duyuru", "ana", "ekle",
-            () => { if (Gezgin.YeniKayit("duyuru") is { } o) Git(b, o); });
-        return Ui.Kart(tablo, "Gönderilecek duyuruyu seçin", eyle);
+        var eylem = Ui.Buton("Yeni duyuru", "ana", "ekle",
+            () => { if (Gezgin.YeniKayit("duyuru") is { } yeniId) Git(b, yeniId); });
+        return Ui.Kart(tablo, "Gönderilecek duyuruyu seçin", eylem);
     }
 
     /// <summary>
@@ -139,12 +139,12 @@ public static class DuyuruGonderSayfasi
         // The body is HTML-escaped before newlines become <br>, so that markup typed into the
         // announcement is shown as text and not rendered.
         string govde = "<p>" + Tr.H(d.Metin("metin")).Replace("\n", "<br>\n") + "</p>";
-        foreach (var o in alicilar)
+        foreach (var alici in alicilar)
         {
             // Recipients without an address are skipped here as well, so the counts match the
             // number shown in the confirmation prompt.
-            if (o.Bos("eposta")) continue;
-            var sonuc = app.Posta.Gonder([o.Metin("eposta")],
+            if (alici.Bos("eposta")) continue;
+            var sonuc = app.Posta.Gonder([alici.Metin("eposta")],
                 d.Metin("baslik") + " — " + siteAd, govde, "duyuru");
             if (sonuc.Ok) gonderildi++; else hatali++;
             // A failed result is kept, so the message shown to the user is the last failure's reason.

@@ -24,8 +24,8 @@ public static class EkstreSayfasi
         /* Bölüm seçimi (site > bölüm hiyerarşisiyle) */
         var secenekler = new List<SecimOgesi>();
         foreach (var (sid, ad) in Sd.SiteSecenekleri(app))
-            foreach (var (bid, bad) in Sd.BolumSecenekleri(app, sid))
-                secenekler.Add(new SecimOgesi(bid.ToString(Inv), bad));
+            foreach (var (bid, bolumAdi) in Sd.BolumSecenekleri(app, sid))
+                secenekler.Add(new SecimOgesi(bid.ToString(Inv), bolumAdi));
         // The options list every section under every site; the current section is preselected only
         // when one is set.
         var secim = Ui.AramaliSecim(null, secenekler, bolumId != 0 ? bolumId.ToString(Inv) : null,
@@ -60,11 +60,11 @@ public static class EkstreSayfasi
 
         // Debtors are taken from the section's debts in the database's row order; the debtor
         // picker appears only when there is more than one.
-        var basSatirlar = new OrderedDictionary<long, string>();
+        var borclular = new OrderedDictionary<long, string>();
         foreach (long kid in app.Db.KolonTam(
                      "SELECT DISTINCT `kisi_id` FROM `borc` WHERE `bagimsiz_bolum_id` = ? AND `kisi_id` IS NOT NULL",
                      bolumId))
-            basSatirlar[kid] = Sd.KisiAdi(app, kid);
+            borclular[kid] = Sd.KisiAdi(app, kid);
 
         var bilgi = Ui.Dikey(12, Ui.TanimListesi(
         [
@@ -76,9 +76,9 @@ public static class EkstreSayfasi
             new("IBAN", site.Bos("tahsilat_iban") ? null : SdArayuz.KodSatiri("", Sd.IbanGrupla(site.Metin("tahsilat_iban")))),
         ], 3));
 
-        if (basSatirlar.Count > 1)
+        if (borclular.Count > 1)
         {
-            var kisiSec = Ui.Secim(null, SdArayuz.Secenekler(basSatirlar), kisiId > 0 ? kisiId.ToString(Inv) : null,
+            var kisiSec = Ui.Secim(null, SdArayuz.Secenekler(borclular), kisiId > 0 ? kisiId.ToString(Inv) : null,
                 "Tüm borçlular (malik ve kullanıcılar)");
             kisiSec.Width = 340;
             kisiSec.Degisti += (_, _) =>
@@ -110,7 +110,7 @@ public static class EkstreSayfasi
             secimKart,
             ozetAlt,
             Ui.Kart(bilgi, "Bölüm bilgisi"),
-            Ui.Kart(SdArayuz.EkstreTablosu(app, ekstre), "Hesap hareketleri" + (kisiId > 0 && basSatirlar.TryGetValue(kisiId, out string? kAd) ? " — " + kAd : "")),
+            Ui.Kart(SdArayuz.EkstreTablosu(app, ekstre), "Hesap hareketleri" + (kisiId > 0 && borclular.TryGetValue(kisiId, out string? kAd) ? " — " + kAd : "")),
             SdArayuz.Not("Borçlar vade tarihinde, tahsilatlar ödeme tarihinde gösterilir. Tahsil edilen gecikme tazminatı ayrı satırdır; ödenmemiş tazminat bugüne kadar hesaplanıp özet kutusunda verilir.")
         ), "Ekstre — " + bolum.Metin("ad"));
         icerik.Aksiyonlar.Add(Ui.Buton("Yazdır", stil: "hayalet", ikon: "yazdir",

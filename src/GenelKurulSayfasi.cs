@@ -235,7 +235,7 @@ public static class GenelKurulSayfasi
 			vekiller.Add(vekil);
 			return (object[])
 			[
-				(object)app.GorunumAdi("bagimsiz_bolum", h.Tam("bagimsiz_bolum_id")),
+				app.GorunumAdi("bagimsiz_bolum", h.Tam("bagimsiz_bolum_id")),
 				Sd.KisiAdi(app, h["kisi_id"]),
 				"%" + Tr.SayiKisa(h["arsa_orani"], 3),
 				katilim,
@@ -296,7 +296,7 @@ public static class GenelKurulSayfasi
 	{
 		// This constant is passed to the agenda-number and register-page fields, but not to the
 		// vote-count fields, which get 0 in that argument position.
-		const int aod = 1;
+		const int enAz = 1;
 
 		var id = kurul.Id;
 		var yazabilir = app.Kimlik.Izin("kurul_karar", "yaz");
@@ -353,7 +353,7 @@ public static class GenelKurulSayfasi
 			foreach (var proje in app.Db.Satirlar("SELECT `id`, `proje_no`, `durum` FROM `isletme_projesi` WHERE `site_id` = ? ORDER BY `baslangic` DESC", kurul.Tam("site_id")))
 				bcSecenek.Add(new SecimOgesi(proje.Id.ToString(Inv), proje.Metin("proje_no") + " (" + app.Goster("isletme_projesi", "durum", proje["durum"]) + ")"));
 
-			var noKutu = Ui.Sayi("Gündem no", siradaki, 0, null, false, null, null, aod, null);
+			var noKutu = Ui.Sayi("Gündem no", siradaki, 0, null, false, null, null, enAz, null);
 			var konuKutu = Ui.Metin("Konu", siradaki - 1 < gundem.Count ? gundem[siradaki - 1] : string.Empty, null, true, null, null, 0);
 			var cogunlukSec = Ui.Secim("Gereken çoğunluk", SdArayuz.Secenekler(Sd.Cogunluk), "oy_coklugu");
 			var kabulKutu = Ui.Sayi("Kabul", null, 0, null, false, null, null, 0, null);
@@ -361,7 +361,7 @@ public static class GenelKurulSayfasi
 			var cekimserKutu = Ui.Sayi("Çekimser", 0, 0, null, false, null, null, 0, null);
 			var arsaKutu = Ui.Sayi("Kabul edenlerin arsa payı", null, 2, "%", false, "Oybirliğinde boş", null, null, null);
 			var projeSec = Ui.Secim("Bütçe kararıysa işletme projesi", bcSecenek, null, "—");
-			var sayfaKutu = Ui.Sayi("Karar defteri sayfa", null, 0, null, false, null, null, aod, null);
+			var sayfaKutu = Ui.Sayi("Karar defteri sayfa", null, 0, null, false, null, null, enAz, null);
 			var metinKutu = Ui.UzunMetin("Karar metni");
 			var gundemSec = gundem.Count > 0
 				? Ui.Secim("Gündemden seç", gundem.Select(g => new SecimOgesi(g, g)), null, "—")
@@ -392,16 +392,16 @@ public static class GenelKurulSayfasi
 						if (!SdArayuz.Dene(app, () => app.Kaydet("kurul_karar", new Kayit
 						{
 							["genel_kurul_id"] = id,
-							["gundem_no"] = hr(noKutu, null),
+							["gundem_no"] = SayiMetni(noKutu, null),
 							["konu"] = konuKutu.Deger,
 							["gereken_cogunluk"] = cogunlukSec.SeciliDeger,
-							["kabul_sayi"] = hr(kabulKutu, 0),
-							["red_sayi"] = hr(redKutu, 0),
-							["cekimser_sayi"] = hr(cekimserKutu, 0),
-							["kabul_arsa_orani"] = hr(arsaKutu, null),
+							["kabul_sayi"] = SayiMetni(kabulKutu, 0),
+							["red_sayi"] = SayiMetni(redKutu, 0),
+							["cekimser_sayi"] = SayiMetni(cekimserKutu, 0),
+							["kabul_arsa_orani"] = SayiMetni(arsaKutu, null),
 							["karar_metni"] = metinKutu.Deger,
 							["isletme_projesi_id"] = Cevir.Tam(projeSec.SeciliDeger) is var bc && bc != 0 ? bc : null,
-							["karar_defteri_sayfa"] = hr(sayfaKutu, null),
+							["karar_defteri_sayfa"] = SayiMetni(sayfaKutu, null),
 						}))) return;
 						app.Bildir("basari", "Karar kaydedildi.");
 						// The id passed is 0 because the new decision's id is not available here.
@@ -419,7 +419,7 @@ public static class GenelKurulSayfasi
 	/// Returns the trimmed text of the number box, or the given fallback when the box is blank. The
 	/// value is passed on as text, not as a parsed number.
 	/// </summary>
-	internal static object? hr(SayiAlani s, object? bos) { var t = s.Kutu.Text.Trim(); return t.Length > 0 ? t : bos; }
+	internal static object? SayiMetni(SayiAlani s, object? bos) { var t = s.Kutu.Text.Trim(); return t.Length > 0 ? t : bos; }
 
 	/// <summary>4. Tutanak: belgelerin yazdırılması ve toplantının kapatılması.</summary>
 	private static System.Windows.UIElement Tutanak(Uygulama app, Kayit kurul, Action<string> git)

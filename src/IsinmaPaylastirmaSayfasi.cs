@@ -97,11 +97,11 @@ namespace SiteDefter
                     {
                         ["site_id"] = siteId, ["donem_adi"] = adKutu.Deger.Trim(), ["baslangic"] = basKutu.Deger, ["bitis"] = bitKutu.Deger,
                         ["gider_id"] = giderId, ["yakit_tutari"] = yakit,
-                        ["ortak_oran"] = ortak.Length > 0 ? ortak : 30m, ["vade_tarihi"] = vadeKutu.Deger,
+                        ["ortak_oran"] = ortak.Length > 0 ? ortak : varsayilanOrtak, ["vade_tarihi"] = vadeKutu.Deger,
                     }, kalemler: kalemler, secenek: KaydetSecenek.SessizSecenek), "Dönem oluşturulamadı: "))
                         return;
                     app.Bildir("basari", "Isınma dönemi oluşturuldu; " + kalemler.Count.ToString(Inv) + " bölüm ısıtılan m²'leriyle listelendi. Pay ölçer birimlerini girin.");
-                    CY.Arayuz.KayitIslemleri.Duyur("isinma_donemi", yeni);
+                    KayitIslemleri.Duyur("isinma_donemi", yeni);
                     // Parameters are cleared before setting the new id, so the "isinma_donemi"
                     // fallback key cannot shadow it after reload.
                     b.Parametreler.Clear(); b.Parametreler["id"] = yeni.ToString(Inv); b.Yenile();
@@ -165,7 +165,7 @@ namespace SiteDefter
             // button. The same check is repeated against fresh data in TahakkukOlustur.
             bool dagitimDogru = Math.Abs(donem.Ondalik("dagitilan") - donem.Ondalik("yakit_tutari")) < 0.01m;
             decimal ortPay = donem.Ondalik("ortak_oran");
-            CY.Arayuz.EsitIzgara istat = Ui.Izgara([
+            EsitIzgara istat = Ui.Izgara([
                 Ui.Istatistik("Yakıt tutarı", Tr.ParaBicim(donem["yakit_tutari"]), "alev", "turuncu", alt: donem.Bos("gider_id") ? null : app.GorunumAdi("gider", donem.Tam("gider_id"))),
                 Ui.Istatistik("Ortak / tüketim", "%" + Tr.SayiKisa(ortPay, 4) + " / %" + Tr.SayiKisa(100 - ortPay, 4), "pasta", "mavi", alt: Tr.ParaBicim(donem.Ondalik("yakit_tutari") * ortPay / 100) + " m² esaslı"),
                 Ui.Istatistik("Toplam m² / birim", Tr.SayiKisa(toplamM2, 2) + " / " + Tr.SayiKisa(kalemler.Sum(k => k.Ondalik("birim_hesap")), 1), "olcu", "mor"),
@@ -196,8 +196,8 @@ namespace SiteDefter
                     // The reading and flag maps start from the stored values, so units missing
                     // from the paste keep their current reading and flag rather than being reset
                     // to zero.
-                    var birimByBolum = kalemler.ToDictionary(k => k.Id, k => k.Ondalik("birim"));
-                    var okunAmadi = kalemler.ToDictionary(k => k.Id, k => k.Bool("okunamadi"));
+                    var birimByKalem = kalemler.ToDictionary(k => k.Id, k => k.Ondalik("birim"));
+                    var okunamadiByKalem = kalemler.ToDictionary(k => k.Id, k => k.Bool("okunamadi"));
                     int ok = 0; var eslesmeyen = new List<string>();
                     foreach (List<string> satir in CsvOku(metin.Deger))
                     {
@@ -206,7 +206,7 @@ namespace SiteDefter
                         // number is skipped silently rather than reported as unmatched.
                         if (satir.Count < 2 || TutarCoz(satir[^1]) is null) continue;
                         string parca = Kompakt(satir[0]);
-                        long? bolumId = null;
+                        long? kalemId = null;
                         foreach (Kayit k in kalemler)
                         {
                             if (!bolumIndex.TryGetValue(k.Tam("bagimsiz_bolum_id"), out Kayit bl)) continue;
@@ -222,19 +222,19 @@ namespace SiteDefter
                             // match inside the payment code needs at least four characters, so
                             // that short fragments do not hit the wrong unit.
                             if ((adaylar.Where(x => Dolu(x)).Contains(parca))
-                                || (parca.Length >= 4 && kod.Contains(parca, StringComparison.Ordinal))) { bolumId = k.Id; break; }
+                                || (parca.Length >= 4 && kod.Contains(parca, StringComparison.Ordinal))) { kalemId = k.Id; break; }
                         }
                         // A matched reading also clears the "unreadable" flag, so that unit is no
                         // longer estimated. If the same unit appears twice in the paste, the last
                         // value overwrites the earlier one but both are counted in "ok".
-                        if (bolumId is { } bo) { birimByBolum[bo] = TutarCoz(satir[^1]).Value; okunAmadi[bo] = false; ok++; } else eslesmeyen.Add(satir[0]);
+                        if (kalemId is { } eslesen) { birimByKalem[eslesen] = TutarCoz(satir[^1]).Value; okunamadiByKalem[eslesen] = false; ok++; } else eslesmeyen.Add(satir[0]);
                     }
                     string rapor = ok.ToString(Inv) + " okuma aktarıldı" + (eslesmeyen.Count > 0 ? "; eşleşmeyen: " + string.Join(", ", eslesmeyen.Take(6)) : "") + ".";
                     // Rows are rebuilt from the stored m² rather than the on-screen boxes, so
                     // unsaved m² edits in the table are not carried into an import.
                     var satirlarHes = kalemler.Select(k => new Kayit
                     {
-                        ["id"] = k.Id, ["bagimsiz_bolum_id"] = k.Tam("bagimsiz_bolum_id"), ["isinma_m2"] = k["isinma_m2"], ["birim"] = birimByBolum[k.Id], ["okunamadi"] = okunAmadi[k.Id] ? 1 : 0
+                        ["id"] = k.Id, ["bagimsiz_bolum_id"] = k.Tam("bagimsiz_bolum_id"), ["isinma_m2"] = k["isinma_m2"], ["birim"] = birimByKalem[k.Id], ["okunamadi"] = okunamadiByKalem[k.Id] ? 1 : 0
                     }).ToList();
                     if (Hesapla(satirlarHes, rapor)) { b.Parametreler.Clear(); b.Parametreler["id"] = id.ToString(Inv); b.Yenile(); }
                 }
@@ -258,7 +258,7 @@ namespace SiteDefter
                 // relied on to recompute the shares and the distributed total.
                 if (!SdArayuz.Dene(app, () => app.Kaydet("isinma_donemi", new Kayit(), id, kalemler: satirlar, secenek: KaydetSecenek.SessizSecenek))) return false;
                 app.Bildir("basari", ((rapor.Length > 0 ? rapor + " " : "") + "Paylaştırma hesaplandı."));
-                CY.Arayuz.KayitIslemleri.Duyur("isinma_donemi", id); return true;
+                KayitIslemleri.Duyur("isinma_donemi", id); return true;
             }
             void KaydetVeHesapla()
             {
@@ -317,7 +317,7 @@ namespace SiteDefter
                 app.Bildir("basari", onay
                     ? "Yakıt tahakkuku onaylandı; " + satirlar.Count.ToString(Inv) + " bölüm borçlandırıldı."
                     : "Yakıt tahakkuku taslak olarak oluşturuldu; site yöneticisi onayıyla borçlandırılır.");
-                CY.Arayuz.KayitIslemleri.Duyur("tahakkuk", tid); CY.Arayuz.Gezgin.Ac("tahakkuk", tid);
+                KayitIslemleri.Duyur("tahakkuk", tid); Gezgin.Ac("tahakkuk", tid);
             }
         }
     }

@@ -110,7 +110,7 @@ public static class IslemSayfasi
         var tahsilatli = app.Db.DegerOndalik("SELECT COALESCE(SUM(`odenen`),0) FROM `borc` WHERE `tahakkuk_id` = ?", id);
         var yetkili = Sd.OnayYetkili(app);
 
-        void Uygula(Func<string> is_)
+        void Uygula(Func<string> eylem)
         {
             // Re-reads the record at click time because the page may be stale: another user can
             // have approved or cancelled it since it was drawn. The same state rule as gecerli is
@@ -131,10 +131,10 @@ public static class IslemSayfasi
                 return;
             }
             string? basari = null;
-            // basari is set only if is_ completes; Dene reports failures itself, so the success
+            // basari is set only if eylem completes; Dene reports failures itself, so the success
             // notice appears only on success. The record is announced and the detail view opened
             // either way.
-            if (SdArayuz.Dene(app, () => basari = is_()))
+            if (SdArayuz.Dene(app, () => basari = eylem()))
                 app.Bildir("basari", basari);
             KayitIslemleri.Duyur("tahakkuk", id);
             detay();
@@ -145,14 +145,14 @@ public static class IslemSayfasi
                 Ui.Uyari($"Bu tahakkuk \"{app.Goster("tahakkuk", "durum", kayit["durum"])}\" durumunda; " +
                          $"{(islem == "onayla" ? "onaylanacak" : "iptal edilecek")} bir işlem yok.", "bilgi"),
                 SdArayuz.Dugmeler(Ui.Buton("Tahakkuka dön", "ikincil", "geri", detay))));
-        var satir = app.Db.DegerTam("SELECT COUNT(*) FROM `tahakkuk_kalem` WHERE `tahakkuk_id` = ?", id);
+        var satirSayisi = app.Db.DegerTam("SELECT COUNT(*) FROM `tahakkuk_kalem` WHERE `tahakkuk_id` = ?", id);
         var ozet = Ui.TanimListesi(new[]
         {
             new KeyValuePair<string, object?>("Tahakkuk", ad),
             new KeyValuePair<string, object?>("Site", app.GorunumAdi("site", kayit.Tam("site_id"))),
             new KeyValuePair<string, object?>("Dönem", Sd.DonemAdi(kayit.Metin("donem"))),
             new KeyValuePair<string, object?>("Tür", SdArayuz.SecimRozeti(app, "tahakkuk", "tur", kayit["tur"])),
-            new KeyValuePair<string, object?>("Satır", satir.ToString(Inv)),
+            new KeyValuePair<string, object?>("Satır", satirSayisi.ToString(Inv)),
             new KeyValuePair<string, object?>("Toplam", SdArayuz.Kalin(Tr.ParaBicim(kayit["toplam_tutar"]))),
             new KeyValuePair<string, object?>("Vade", Tr.TarihBicim(kayit["vade_tarihi"])),
         }, 3);
@@ -249,10 +249,10 @@ public static class IslemSayfasi
                 // The button handler runs later than the page was drawn, so the status and the
                 // date are read again; a project whose record changed or whose date was pushed
                 // forward in the meantime is refused instead of being finalised from stale data.
-                var tebliglii = app.Bul("isletme_projesi", id);
+                var guncel = app.Bul("isletme_projesi", id);
                 // Süre çalışırken hesaplanan tarih geçebilir; güncel bilgi tekrar kontrol edilir.
-                if (tebliglii?.Metin("durum") != "teblig_edildi" || tebliglii.Bos("kesinlesme_tarihi")
-                    || string.CompareOrdinal(tebliglii.Metin("kesinlesme_tarihi"), Tr.Bugun()) > 0)
+                if (guncel?.Metin("durum") != "teblig_edildi" || guncel.Bos("kesinlesme_tarihi")
+                    || string.CompareOrdinal(guncel.Metin("kesinlesme_tarihi"), Tr.Bugun()) > 0)
                 {
                     app.Bildir("uyari", "Proje kesinleştirmeye uygun değil (tebliğ edilmiş ve 7 günlük itiraz süresi dolmuş olmalı).");
                     detay();

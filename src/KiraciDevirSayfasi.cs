@@ -34,32 +34,32 @@ public static class KiraciDevirSayfasi
         var kutular = new List<CheckBox>();
         // The query orders by kisi_id, so each person's total builds in one run. For example, rows
         // A 100, A 20, B 50 give A 120 followed by B 50.
-        var sahici = new OrderedDictionary<long, decimal>(); // Birikim sırası: ilk gelen başta.
+        var kisiToplamlari = new OrderedDictionary<long, decimal>(); // Birikim sırası: ilk gelen başta.
         var satirlar = new List<object[]>();
         foreach (var borc in borclar)
         {
             var kisiId = borc.Tam("kisi_id");
-            var eski = kisiId == oturanId;
-            sahici[kisiId] = sahici.GetValueOrDefault(kisiId) + borc.Ondalik("kalan");
+            var mevcut = kisiId == oturanId;
+            kisiToplamlari[kisiId] = kisiToplamlari.GetValueOrDefault(kisiId) + borc.Ondalik("kalan");
             // The current occupant's charges start unticked and departed persons' charges start
             // ticked, so a plain click on the transfer button moves only debts of people who have
             // left.
-            var secim = new CheckBox { IsChecked = !eski, VerticalAlignment = System.Windows.VerticalAlignment.Center, ToolTip = "Seç" };
+            var secim = new CheckBox { IsChecked = !mevcut, VerticalAlignment = System.Windows.VerticalAlignment.Center, ToolTip = "Seç" };
             kutular.Add(secim);
-            var borclu = new System.Windows.Controls.WrapPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var borclu = new WrapPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
             var ad = Ui.Yazi(Sd.KisiAdi(app, kisiId), false, 12.8, false, false);
             ad.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             ad.Margin = new System.Windows.Thickness(0, 0, 8, 0);
             borclu.Children.Add(ad);
-            borclu.Children.Add(eski ? Ui.Rozet("Mevcut kullanıcı", "mavi", true) : Ui.Rozet("Ayrıldı", "gri", true));
+            borclu.Children.Add(mevcut ? Ui.Rozet("Mevcut kullanıcı", "mavi", true) : Ui.Rozet("Ayrıldı", "gri", true));
             satirlar.Add(new object[] { secim, borclu, borc.Metin("aciklama"), Tr.TarihBicim(borc.MetinVeyaNull("vade_tarihi")), SdArayuz.Kalin(Tr.ParaBicim(borc.Ondalik("kalan"), "₺")) });
         }
 
-        var kartlar = sahici.Select(kv =>
+        var kartlar = kisiToplamlari.Select(kv =>
         {
             var kisiId = kv.Key;
-            var eski = kisiId == oturanId;
-            return Ui.Istatistik(Sd.KisiAdi(app, kisiId), Tr.ParaBicim(kv.Value, "₺"), "kullanici", eski ? "mavi" : "turuncu", eski ? "Mevcut kullanıcı" : "Ayrılmış kullanıcı", () => Gezgin.Sayfa("ekstre", new { bolum = id, kisi = kisiId }));
+            var mevcut = kisiId == oturanId;
+            return Ui.Istatistik(Sd.KisiAdi(app, kisiId), Tr.ParaBicim(kv.Value, "₺"), "kullanici", mevcut ? "mavi" : "turuncu", mevcut ? "Mevcut kullanıcı" : "Ayrılmış kullanıcı", () => Gezgin.Sayfa("ekstre", new { bolum = id, kisi = kisiId }));
         }).ToList();
 
         var bilgi = Ui.TanimListesi(("Bölüm", bagimsiz.Metin("ad")), ("Kat maliki", Sd.Ya(Sd.KisiAdi(app, malikId), "—")), ("Oturan", Sd.Ya(Sd.KisiAdi(app, oturanId), "Boş")), ("Kiracı girişi", Tr.TarihBicim(bagimsiz.MetinVeyaNull("kiraci_giris"))));
@@ -85,11 +85,11 @@ public static class KiraciDevirSayfasi
         var tablo = Ui.Tablo(
             new[]
             {
-                new CY.Arayuz.TabloSutunu(string.Empty, false, "46", 0, false),
-                new CY.Arayuz.TabloSutunu("Borçlu", false, "1.6*", 0, false),
-                new CY.Arayuz.TabloSutunu("Açıklama", false, "3*", 0, false),
-                new CY.Arayuz.TabloSutunu("Vade", false, "Auto", 0, false),
-                new CY.Arayuz.TabloSutunu("Kalan", true, "Auto", 0, false),
+                new TabloSutunu(string.Empty, false, "46", 0, false),
+                new TabloSutunu("Borçlu", false, "1.6*", 0, false),
+                new TabloSutunu("Açıklama", false, "3*", 0, false),
+                new TabloSutunu("Vade", false, "Auto", 0, false),
+                new TabloSutunu("Kalan", true, "Auto", 0, false),
             },
             satirlar,
             null,
@@ -116,13 +116,13 @@ public static class KiraciDevirSayfasi
         var tablo = Ui.Tablo(
             new[]
             {
-                new CY.Arayuz.TabloSutunu("Bölüm", false, "2*", 0, false),
-                new CY.Arayuz.TabloSutunu("Malik", false, "2*", 0, false),
-                new CY.Arayuz.TabloSutunu("Eski kullanıcıların açık borcu", true, "Auto", 0, false),
+                new TabloSutunu("Bölüm", false, "2*", 0, false),
+                new TabloSutunu("Malik", false, "2*", 0, false),
+                new TabloSutunu("Eski kullanıcıların açık borcu", true, "Auto", 0, false),
             },
             data,
             null,
-            new System.Action<int>(i => Git(b, rows[i].Tam("id"))),
+            new Action<int>(i => Git(b, rows[i].Tam("id"))),
             "Bölümünden ayrılmış kişilere ait açık borç yok.");
         return Ui.Dikey(16, Ui.Kart(tablo, "Ayrılmış kullanıcıların açık borçları"), SdArayuz.Not("Bölüm kartında \"Oturan\" değiştirildiğinde eski kiracıya ait borçlar bu listeye düşer. KMK m.22: kiracı ortak giderlerden kira bedeliyle sınırlı olarak malikle birlikte sorumludur."));
     }
@@ -169,11 +169,11 @@ public static class KiraciDevirSayfasi
                 }
 
                 var eski = Sd.KisiAdi(app, kayit["kisi_id"]);
-                app.Kaydet("borc", new CY.Veri.Kayit
+                app.Kaydet("borc", new Kayit
                 {
                     ["kisi_id"] = malikId,
                     ["aciklama"] = Tr.Kisalt(kayit.Metin("aciklama") + " (" + eski + " adına iken malike devredildi)", 250)
-                }, borcId, null, CY.Veri.KaydetSecenek.SessizSecenek);
+                }, borcId, null, KaydetSecenek.SessizSecenek);
                 app.KayitEkle("devir", "borc", borcId, "Kiracı çıkışı borç devri: " + eski + " → " + Sd.KisiAdi(app, malikId) + " · " + Tr.ParaBicim(kayit.Ondalik("kalan"), "₺"));
                 sayi++;
                 // The total uses the remainder read inside the batch, not the amount shown on the

@@ -38,7 +38,7 @@ public static class PortalSayfasi
         var bolumIdler = bolumler.Select(x => x.Id).ToList();
         // Refresh action. In staff preview it first resets the parameters to only "kisi" so the
         // same resident stays on screen. A resident's own view keeps its parameters.
-        Action aci = () => { if (!sakin) { b.Parametreler.Clear(); b.Parametreler["kisi"] = kisiId.ToString(Inv); } b.Yenile(); };
+        Action yenile = () => { if (!sakin) { b.Parametreler.Clear(); b.Parametreler["kisi"] = kisiId.ToString(Inv); } b.Yenile(); };
         var icerik = Ui.Dikey(16);
         if (!sakin) icerik.Children.Add(Ui.Uyari("Önizleme: " + kisi.Metin("ad_soyad") + " adlı sakinin portal ekranı.", "bilgi"));
 
@@ -58,7 +58,7 @@ public static class PortalSayfasi
                     if (!SdArayuz.Dene(app, () =>
                         app.Kaydet("kisi", new Dictionary<string, object?> { ["kvkk_aydinlatma"] = 1 }, kisiId, null, KaydetSecenek.SessizSecenek), null, 4)) return;
                     app.Bildir("basari", "Aydınlatma metnini okuduğunuzu kaydettik. Teşekkür ederiz.");
-                    aci();
+                    yenile();
                 }
                 kart.Children.Add(SdArayuz.Dugmeler(Ui.Buton("Okudum, bilgilendirildim", "ana", "onay", Onayla)));
             }
@@ -95,11 +95,11 @@ public static class PortalSayfasi
                     bos: "Hareket yok."));
 
             // ---------- Makbuzlar -------------------------------------------
-            string filtre = "SELECT * FROM `tahsilat` WHERE `bagimsiz_bolum_id` = ? AND `iptal` = 0"
+            string sorgu = "SELECT * FROM `tahsilat` WHERE `bagimsiz_bolum_id` = ? AND `iptal` = 0"
                 + (taraf != null ? " AND `kisi_id` = ?" : "") + " ORDER BY `tarih` DESC LIMIT 6";
             // The argument list must match the placeholders: kisiId is passed only when the
             // kisi_id condition was appended.
-            var makbuzlar = taraf != null ? app.Db.Satirlar(filtre, bid, kisiId) : app.Db.Satirlar(filtre, bid);
+            var makbuzlar = taraf != null ? app.Db.Satirlar(sorgu, bid, kisiId) : app.Db.Satirlar(sorgu, bid);
             if (makbuzlar.Count > 0)
             {
                 icerik2.Children.Add(Ui.UstBaslik("Makbuzlar"));
@@ -119,7 +119,7 @@ public static class PortalSayfasi
             // share entry for this unit.
             if (proje != null && proje.Metin("durum") != "taslak" && Sd.ProjePaylari(app, proje).TryGetValue(bid, out var pay))
             {
-                var dokum = pay.Dokum.Select(kv => (object?[])new object?[] { kv.Key, Tr.ParaBicim(kv.Value, "₺") }).ToList();
+                var dokum = pay.Dokum.Select(kv => new object?[] { kv.Key, Tr.ParaBicim(kv.Value, "₺") }).ToList();
                 // Expander metin rengini temadan dinamik alır; kart zemini değiştiğinde de okunur kalır.
                 var kutu = new Expander { Header = "İşletme projesi " + proje.Metin("proje_no") + " · " + app.Goster("isletme_projesi", "durum", proje["durum"]) + " · aylık payınız " + Tr.ParaBicim(pay.Kullanici + pay.Malik, "₺"),
                     Content = Ui.Dikey(8, Ui.Tablo(new TabloSutunu[] { new TabloSutunu("Gider kalemi", false, "2*", 0, false), "Aylık payınız:sag" }, dokum, bos: "Kalem yok."),
@@ -237,7 +237,7 @@ public static class PortalSayfasi
                 app.Bildir("basari", "Talebiniz alındı: " + app.GorunumAdi("talep", tid) + ". Durumunu bu sayfadan izleyebilirsiniz.");
                 // Announced only after a successful save, using the id returned by Kaydet.
                 KayitIslemleri.Duyur("talep", tid);
-                aci();
+                yenile();
             }
             form.Children.Add(Ui.Form(
                 (bolumSec, AlanGenisligi.Yarim), (kategoriSec, AlanGenisligi.Yarim),
@@ -273,7 +273,7 @@ public static class PortalSayfasi
         return Ui.Dikey(16,
             Ui.Izgara(new[]{
                 Ui.Istatistik("Portal erişimi olan kişi", hesapli.ToString(Inv), "kullanicilar", "mavi"),
-                Ui.Istatistik("KVKK onayı", "%" + Tr.SayiKisa((decimal)kvkkli * 100m / toplam, 0), "kalkan", "yesil", kvkkli.ToString(Inv) + " / " + toplam.ToString(Inv) + " kişi")}, 2, 16, 0),
+                Ui.Istatistik("KVKK onayı", "%" + Tr.SayiKisa(kvkkli * 100m / toplam, 0), "kalkan", "yesil", kvkkli.ToString(Inv) + " / " + toplam.ToString(Inv) + " kişi")}, 2, 16, 0),
             Ui.Kart(Ui.Dikey(12,
                 SdArayuz.FiltreCubugu(secim),
                 Ui.Yazi("Sakinler \"Sakin (malik / kiracı)\" rolüyle açılan kullanıcı hesabıyla girer; hesap kişi kartındaki \"Portal kullanıcı hesabı\" alanından bağlanır. Buradan bir sakinin gördüğü ekranı önizleyebilirsiniz.", true, 13, false, true)), "Sakin ekranı önizleme"));

@@ -98,7 +98,7 @@ namespace SiteDefter
                     Sd.MalikKalemleri.Contains(kalem) ? "demirbas"
                     : kalem == "dogalgaz" ? "yakit" : "ek_gider");
                 aciklamaParam = Sd.Ya(aciklamaParam, Tr.Kisalt(Sd.DonemAdi(donemParam) + " " +
-                    Sd.Ya(gider.Metin("aciklama"), Sd.GiderKalemleri.TryGetValue(kalem, out string? kn) ? kn : "ek gider") + " payı", 250));
+                    Sd.Ya(gider.Metin("aciklama"), Sd.GiderKalemleri.TryGetValue(kalem, out string? kalemAdi) ? kalemAdi : "ek gider") + " payı", 250));
             }
             // The budget source always charges dues, whatever type came in the parameters or was
             // derived above.
@@ -198,22 +198,22 @@ namespace SiteDefter
             {
                 // The project list shows every project of the site, newest first, so a project
                 // other than the current one can be chosen.
-                OrderedDictionary<long, string> projeSec2 = new();
+                OrderedDictionary<long, string> projeler = new();
                 foreach (Kayit r in app.Db.Satirlar("SELECT `id`, `proje_no`, `durum`, `baslangic`, `bitis` FROM `isletme_projesi` WHERE `site_id` = ? ORDER BY `baslangic` DESC", siteId))
-                    projeSec2[r.Id] = r.Metin("proje_no") + " · " + Tr.TarihBicim(r["baslangic"]) + " – " + Tr.TarihBicim(r["bitis"]) + " · " + app.Goster("isletme_projesi", "durum", r["durum"]);
-                projeSec = Ui.Secim("İşletme projesi", SdArayuz.Secenekler(projeSec2), proje?.Id.ToString(Inv), "Geçerli proje");
+                    projeler[r.Id] = r.Metin("proje_no") + " · " + Tr.TarihBicim(r["baslangic"]) + " – " + Tr.TarihBicim(r["bitis"]) + " · " + app.Goster("isletme_projesi", "durum", r["durum"]);
+                projeSec = Ui.Secim("İşletme projesi", SdArayuz.Secenekler(projeler), proje?.Id.ToString(Inv), "Geçerli proje");
                 formEl.Add((projeSec, AlanGenisligi.Sekiz));
             }
             else
             {
                 if (kaynakParam == "gider")
                 {
-                    OrderedDictionary<long, string> gider2 = new();
+                    OrderedDictionary<long, string> giderler = new();
                     // Already split expenses stay in the list but are marked, so a split expense
                     // can still be opened and the error above is shown for it.
                     foreach (Kayit r in app.Db.Satirlar("SELECT `id`, `gider_no`, `tedarikci`, `toplam`, `tahakkuk_id` FROM `gider` WHERE `site_id` = ? AND `paylastir` = 1 ORDER BY `tarih` DESC LIMIT 100", siteId))
-                        gider2[r.Id] = r.Metin("gider_no") + " · " + r.Metin("tedarikci") + " · " + Tr.ParaBicim(r["toplam"]) + (!r.Bos("tahakkuk_id") ? " (paylaştırıldı)" : "");
-                    giderSec = Ui.Secim("Gider", SdArayuz.Secenekler(gider2), gider?.Id.ToString(Inv), "Gider seçin…");
+                        giderler[r.Id] = r.Metin("gider_no") + " · " + r.Metin("tedarikci") + " · " + Tr.ParaBicim(r["toplam"]) + (!r.Bos("tahakkuk_id") ? " (paylaştırıldı)" : "");
+                    giderSec = Ui.Secim("Gider", SdArayuz.Secenekler(giderler), gider?.Id.ToString(Inv), "Gider seçin…");
                     formEl.Add((giderSec, AlanGenisligi.Sekiz));
                 }
                 else
@@ -240,22 +240,22 @@ namespace SiteDefter
             // dropping the other fields so defaults are derived again for the new context.
             siteSec.Degisti += (_, _) =>
             {
-                if (SdArayuz.SeciliId(siteSec) != siteId) GuncelleParametreler(kaynakSiFark: true);
+                if (SdArayuz.SeciliId(siteSec) != siteId) GuncelleParametreler(siteVeyaKaynakDegisti: true);
             };
             kaynakSec.Degisti += (_, _) =>
             {
                 // The comparison stops a reload when the event fires with the value already shown.
-                if (kaynakSec.SeciliDeger != kaynakParam) GuncelleParametreler(kaynakSiFark: true);
+                if (kaynakSec.SeciliDeger != kaynakParam) GuncelleParametreler(siteVeyaKaynakDegisti: true);
             };
             // Formu göndermek için Enter tuşu sayfayı yeniler
-            donemKutu.Kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; GuncelleParametreler(kaynakSiFark: false); } };
-            aciklamaKutu.Kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; GuncelleParametreler(kaynakSiFark: false); } };
+            donemKutu.Kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; GuncelleParametreler(siteVeyaKaynakDegisti: false); } };
+            aciklamaKutu.Kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; GuncelleParametreler(siteVeyaKaynakDegisti: false); } };
             if (tutarKutu != null)
-                tutarKutu.Kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; GuncelleParametreler(kaynakSiFark: false); } };
+                tutarKutu.Kutu.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; GuncelleParametreler(siteVeyaKaynakDegisti: false); } };
 
             UIElement form = Ui.Kart(Ui.Dikey(12,
                 Ui.Form(formEl.ToArray()),
-                SdArayuz.Dugmeler(Ui.Buton("Önizle", "ikincil", "hesap", () => GuncelleParametreler(kaynakSiFark: false)))));
+                SdArayuz.Dugmeler(Ui.Buton("Önizle", "ikincil", "hesap", () => GuncelleParametreler(siteVeyaKaynakDegisti: false)))));
 
             Yigin sayfa = Ui.Dikey(16, form);
             foreach (UIElement u in uyarilar) sayfa.Children.Add(u);
@@ -294,30 +294,30 @@ namespace SiteDefter
                 TextBox kutu = SdArayuz.SayiKutusu(Sd.TutarDuz(s.Tutar));
                 kutu.TextChanged += (_, _) => ToplamGuncelle();
                 kutular.Add(kutu);
-                UIElement tutarH = s.Dokum.Length > 0
+                UIElement tutarHucre = s.Dokum.Length > 0
                     ? Ui.Dikey(2, kutu, Ui.Yazi(Tr.Kisalt(s.Dokum, 60), true, 11)) : kutu;
-                if (s.Dokum.Length > 0 && tutarH is FrameworkElement f) f.ToolTip = s.Dokum;
+                if (s.Dokum.Length > 0 && tutarHucre is FrameworkElement f) f.ToolTip = s.Dokum;
                 return new object[]
                 {
                     s.Bolum.Metin("ad"),
                     SdArayuz.IkiSatir(Sd.KisiAdi(app, s.KisiId),
-                        Sd.BorcluTipi.TryGetValue(s.BorcluTipi, out string? bl) ? bl : s.BorcluTipi),
+                        Sd.BorcluTipi.TryGetValue(s.BorcluTipi, out string? tipAdi) ? tipAdi : s.BorcluTipi),
                     "%" + Tr.SayiKisa(s.PayOrani, 3),
                     s.Muaf > 0 ? Tr.ParaBicim(s.Muaf) : null!,
                     s.Fark != 0 ? Ui.Rozet((s.Fark > 0 ? "+" : "") + Sd.Tutar(s.Fark), "sari", true) : null!,
-                    tutarH,
+                    tutarHucre,
                 };
             }).ToList();
             // The exemption total is shown for information only; as the note below says, exempt
             // amounts are not loaded onto other units.
-            decimal notToplam = satirlar.Sum(s => s.Muaf);
+            decimal muafToplam = satirlar.Sum(s => s.Muaf);
             sayfa.Children.Add(
                 Ui.Izgara(new UIElement[]
                 {
                     Ui.Istatistik("Satır", satirlar.Count.ToString(Inv), "anahtar", "mavi", bolumler.Count.ToString(Inv) + " aktif bölüm"),
                     Ui.Istatistik("Dağıtılan", Tr.ParaBicim(satirlar.Sum(s => s.Tutar)), "hesap", "yesil",
                         kaynakParam == "isletme_projesi" ? "Aylık avans toplamı" : "Hedef: " + Tr.ParaBicim(hedefToplam)),
-                    Ui.Istatistik("Muafiyet", Tr.ParaBicim(notToplam), "yuzde", "turuncu", "Diğer bölümlere dağıtılmaz"),
+                    Ui.Istatistik("Muafiyet", Tr.ParaBicim(muafToplam), "yuzde", "turuncu", "Diğer bölümlere dağıtılmaz"),
                     Ui.Istatistik("Vade", Tr.TarihBicim(vadeParam), "takvim", "mor", Sd.DonemAdi(donemParam)),
                 }, 4));
             Yigin islemler = Ui.Yatay(8, Ui.Buton("Taslak olarak kaydet", "ikincil", "kaydet", () => Olustur(false)));
@@ -332,7 +332,7 @@ namespace SiteDefter
                 new("Tutar", true, "1.4*"),
             };
             sayfa.Children.Add(Ui.Kart(Ui.Tablo(sutunlar, satirlarTablo,
-                new object[] { "Toplam", null!, null!, SdArayuz.Kalin(Tr.ParaBicim(notToplam)), null!, toplamYazi }),
+                new object[] { "Toplam", null!, null!, SdArayuz.Kalin(Tr.ParaBicim(muafToplam)), null!, toplamYazi }),
                 "Önizleme — " + Sd.TahakkukTuru[turParam] + " · " + Sd.DonemAdi(donemParam), islemler));
             sayfa.Children.Add(SdArayuz.Not(
                 "Hesap: her pay 2 haneye yuvarlanır, kuruş farkı en büyük paya eklenir (Σ pay = tutar). Muafiyet kurul kararıyla bölüm kartında tanımlanır ve diğer bölümlere yüklenmez. "
@@ -389,7 +389,7 @@ namespace SiteDefter
                 Gezgin.Ac("tahakkuk", id);
             }
 
-            void GuncelleParametreler(bool kaynakSiFark)
+            void GuncelleParametreler(bool siteVeyaKaynakDegisti)
             {
                 Dictionary<string, string?> p = b.Parametreler;
                 // All parameters are cleared first, so only the values written below take part in
@@ -398,7 +398,7 @@ namespace SiteDefter
                 p["site"] = siteSec.SeciliDeger;
                 p["kaynak"] = kaynakSec.SeciliDeger;
                 p["donem"] = donemKutu.Deger;
-                if (!kaynakSiFark)
+                if (!siteVeyaKaynakDegisti)
                 {
                     if (projeSec != null) p["proje"] = projeSec.SeciliDeger;
                     if (giderSec != null) p["gider"] = giderSec.SeciliDeger;
