@@ -12,9 +12,9 @@ namespace SiteDefter
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
         static string AySon(string donem)
-        { var a = DateTime.ParseExact(donem + "-01", "yyyy-MM-dd", Inv);
+        { var ilkGun = DateTime.ParseExact(donem + "-01", "yyyy-MM-dd", Inv);
           // Returns the last day of a "yyyy-MM" period. For example, "2024-02" gives "2024-02-29".
-          return a.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd", Inv); }
+          return ilkGun.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd", Inv); }
         static string Ay(DateTime t) { return t.ToString("yyyy-MM", Inv); }
 
         /// <summary>Ekstre tarih sütunu için tarihi kullanıcıya gösterilen biçime çevirir.</summary>
@@ -51,7 +51,7 @@ namespace SiteDefter
             // "olagan_kurul_ayi" and the management term end.
             string olagan = Tr.TarihEkle(gulBas, -12, "day");
             // The fuel month is the month before the budget start. The first heating period and
-            // its gas bill (gMart) belong to it.
+            // its gas bill (gYakitAyi) belong to it.
             string yakitAyi = Ay(DateTime.ParseExact(gulBas, "yyyy-MM-dd", Inv).AddMonths(-1));
             string sonrakiAy = Ay(ayBasi.AddMonths(1));
 
@@ -75,12 +75,12 @@ namespace SiteDefter
             var siteler = new Dictionary<long, Kayit> { [gulId]=app.Bul("site",gulId), [yldId]=app.Bul("site",yldId) };
             // Every cash and bank account opens the day before the budget start, so all seeded
             // movements come after the opening balance.
-            string bugunEski = Tr.TarihEkle(gulBas, -1, "day");
-            long hGul  = Ekle("kasa_banka", new Kayit { ["site_id"]=gulId, ["ad"]="Gül Bahçesi nakit kasası", ["tur"]="kasa", ["acilis_bakiye"]=4500, ["acilis_tarihi"]=bugunEski, ["aktif"]=1 });
-            long hGulB = Ekle("kasa_banka", new Kayit { ["site_id"]=gulId, ["ad"]="Ziraat Bankası aidat hesabı", ["tur"]="banka", ["banka_adi"]="Ziraat Bankası", ["iban"]=iban1, ["acilis_bakiye"]=185000, ["acilis_tarihi"]=bugunEski, ["aktif"]=1 });
-            long hGulPos = Ekle("kasa_banka", new Kayit { ["site_id"]=gulId, ["ad"]="Sanal POS (kredi kartı)", ["tur"]="pos", ["banka_adi"]="Ziraat Bankası", ["acilis_bakiye"]=0, ["acilis_tarihi"]=bugunEski, ["aktif"]=1 });
-            long hYld  = Ekle("kasa_banka", new Kayit { ["site_id"]=yldId, ["ad"]="Yıldız Apt. nakit kasası", ["tur"]="kasa", ["acilis_bakiye"]=1200, ["acilis_tarihi"]=bugunEski, ["aktif"]=1 });
-            long hYldB = Ekle("kasa_banka", new Kayit { ["site_id"]=yldId, ["ad"]="İş Bankası aidat hesabı", ["tur"]="banka", ["banka_adi"]="Türkiye İş Bankası", ["iban"]=iban2, ["acilis_bakiye"]=42000, ["acilis_tarihi"]=bugunEski, ["aktif"]=1 });
+            string acilisTarihi = Tr.TarihEkle(gulBas, -1, "day");
+            long hGul  = Ekle("kasa_banka", new Kayit { ["site_id"]=gulId, ["ad"]="Gül Bahçesi nakit kasası", ["tur"]="kasa", ["acilis_bakiye"]=4500, ["acilis_tarihi"]=acilisTarihi, ["aktif"]=1 });
+            long hGulB = Ekle("kasa_banka", new Kayit { ["site_id"]=gulId, ["ad"]="Ziraat Bankası aidat hesabı", ["tur"]="banka", ["banka_adi"]="Ziraat Bankası", ["iban"]=iban1, ["acilis_bakiye"]=185000, ["acilis_tarihi"]=acilisTarihi, ["aktif"]=1 });
+            long hGulPos = Ekle("kasa_banka", new Kayit { ["site_id"]=gulId, ["ad"]="Sanal POS (kredi kartı)", ["tur"]="pos", ["banka_adi"]="Ziraat Bankası", ["acilis_bakiye"]=0, ["acilis_tarihi"]=acilisTarihi, ["aktif"]=1 });
+            long hYld  = Ekle("kasa_banka", new Kayit { ["site_id"]=yldId, ["ad"]="Yıldız Apt. nakit kasası", ["tur"]="kasa", ["acilis_bakiye"]=1200, ["acilis_tarihi"]=acilisTarihi, ["aktif"]=1 });
+            long hYldB = Ekle("kasa_banka", new Kayit { ["site_id"]=yldId, ["ad"]="İş Bankası aidat hesabı", ["tur"]="banka", ["banka_adi"]="Türkiye İş Bankası", ["iban"]=iban2, ["acilis_bakiye"]=42000, ["acilis_tarihi"]=acilisTarihi, ["aktif"]=1 });
             var siteKasa = new Dictionary<long, long>{ {gulId,hGul}, {yldId,hYld} };
             var siteBanka = new Dictionary<long, long>{ {gulId,hGulB}, {yldId,hYldB} };
 
@@ -104,7 +104,7 @@ namespace SiteDefter
                 long malik = Kisi(r.Malik, "malik", r.Site);
                 // "bos" leaves the unit without an occupant. A null name means the owner occupies
                 // the unit. Any other name is created, or reused, as a tenant.
-                long? oturan = r.Oturan == "bos" ? (long?)null : (r.Oturan != null ? Kisi(r.Oturan, "kiraci", r.Site) : malik);
+                long? oturan = r.Oturan == "bos" ? null : (r.Oturan != null ? Kisi(r.Oturan, "kiraci", r.Site) : malik);
                 var veri = new Kayit {
                     ["site_id"]=r.Site, ["blok"]=r.Blok, ["kapi_no"]=r.Kapi, ["kat"]=r.Kat, ["tip"]=r.Tip,
                     ["brut_m2"]=r.Brut, ["isinma_m2"]=Sd.Yuvarla(r.Brut*0.86m,2), ["aidat_katsayi"]=1,
@@ -180,20 +180,20 @@ namespace SiteDefter
                 {
                     string donem = aylar[k];
                     // Only the current month's expenses are left unpaid.
-                    bool geriye = k==aylar.Count-1;
-                    foreach (var c in kalemler)
+                    bool buAyMi = k==aylar.Count-1;
+                    foreach (var kalem in kalemler)
                     {
-                        string tarih = c.Gun=="son" ? AySon(donem) : donem+"-"+Demo.Sayi(5,20).ToString("00",Inv);
+                        string tarih = kalem.Gun=="son" ? AySon(donem) : donem+"-"+Demo.Sayi(5,20).ToString("00",Inv);
                         // Dates still in the future this month are skipped, so no expense is dated
                         // after today.
                         if (string.CompareOrdinal(tarih,bugun)>0) continue;
                         // Besides the current month, the Yıldız elevator maintenance from the
                         // month before is left open as one overdue payable.
-                        bool odenmemis = geriye || (!geriye && k==aylar.Count-2 && sid==yldId && c.Gider=="asansor");
-                        var gider = new Kayit { ["tarih"]=tarih, ["gider_kalemi"]=c.Gider, ["tedarikci"]=c.Tedarikci, ["aciklama"]=c.Aciklama+" — "+Sd.DonemAdi(donem),
-                            ["tutar"]=Sd.Yuvarla(c.Tutar*(1+Demo.Ondalik(-0.06m,0.09m,3)),2), ["kdv_orani"]=c.Kdv,
+                        bool odenmemis = buAyMi || (!buAyMi && k==aylar.Count-2 && sid==yldId && kalem.Gider=="asansor");
+                        var gider = new Kayit { ["tarih"]=tarih, ["gider_kalemi"]=kalem.Gider, ["tedarikci"]=kalem.Tedarikci, ["aciklama"]=kalem.Aciklama+" — "+Sd.DonemAdi(donem),
+                            ["tutar"]=Sd.Yuvarla(kalem.Tutar*(1+Demo.Ondalik(-0.06m,0.09m,3)),2), ["kdv_orani"]=kalem.Kdv,
                             ["odeme_durumu"]= odenmemis ? "odenecek" : "odendi",
-                            ["vade"]= Tr.TarihEkle(tarih, c.Gider=="sgk_vergi"?26:12, "day") };
+                            ["vade"]= Tr.TarihEkle(tarih, kalem.Gider=="sgk_vergi"?26:12, "day") };
                         if (odenmemis) gider["odeme_tarihi"] = null;
                         else
                         {
@@ -210,9 +210,9 @@ namespace SiteDefter
             Gider(gulId, new Kayit { ["tarih"]=aylar[0]+"-04", ["gider_kalemi"]="sigorta", ["tedarikci"]="Anadolu Sigorta", ["aciklama"]="Bina ve ortak alan sigortası poliçesi (1 yıl)", ["tutar"]=16400, ["kdv_orani"]=0, ["odeme_durumu"]="odendi", ["odeme_tarihi"]=aylar[0]+"-06" });
             Gider(yldId, new Kayit { ["tarih"]=aylar[3]+"-14", ["gider_kalemi"]="onarim", ["tedarikci"]="Usta Yapı Çatı ve İzolasyon", ["aciklama"]="Çatı kiremit aktarma ve baca onarımı (fondan)", ["tutar"]=9000, ["kdv_orani"]=20, ["odeme_durumu"]="odendi", ["odeme_tarihi"]=aylar[3]+"-18" });
             // The fuel-month gas bill is dated 3 days after that month ends and paid 12 days
-            // after. The first heating period points to it through gMart.
-            long gMart = Gider(gulId, new Kayit { ["tarih"]=Tr.TarihEkle(AySon(yakitAyi),3,"day"), ["gider_kalemi"]="dogalgaz", ["tedarikci"]="Bursagaz", ["aciklama"]=Sd.DonemAdi(yakitAyi)+" merkezi kazan doğalgaz faturası", ["tutar"]=80000, ["kdv_orani"]=20, ["odeme_durumu"]="odendi", ["odeme_tarihi"]=Tr.TarihEkle(AySon(yakitAyi),12,"day") });
-            long gNisan = Gider(gulId, new Kayit { ["tarih"]=Gun(-2), ["gider_kalemi"]="dogalgaz", ["tedarikci"]="Bursagaz", ["aciklama"]=Sd.DonemAdi(buAy)+" ilk yarı doğalgaz faturası", ["tutar"]=32000, ["kdv_orani"]=20, ["odeme_durumu"]="odenecek", ["vade"]=Gun(2) });
+            // after. The first heating period points to it through gYakitAyi.
+            long gYakitAyi = Gider(gulId, new Kayit { ["tarih"]=Tr.TarihEkle(AySon(yakitAyi),3,"day"), ["gider_kalemi"]="dogalgaz", ["tedarikci"]="Bursagaz", ["aciklama"]=Sd.DonemAdi(yakitAyi)+" merkezi kazan doğalgaz faturası", ["tutar"]=80000, ["kdv_orani"]=20, ["odeme_durumu"]="odendi", ["odeme_tarihi"]=Tr.TarihEkle(AySon(yakitAyi),12,"day") });
+            long gBuAy = Gider(gulId, new Kayit { ["tarih"]=Gun(-2), ["gider_kalemi"]="dogalgaz", ["tedarikci"]="Bursagaz", ["aciklama"]=Sd.DonemAdi(buAy)+" ilk yarı doğalgaz faturası", ["tutar"]=32000, ["kdv_orani"]=20, ["odeme_durumu"]="odenecek", ["vade"]=Gun(2) });
             // The pump replacement is spread by land share to owners. Its accrual is created
             // separately in Tahakkuklar from this row's "toplam".
             long hidrofor = Gider(gulId, new Kayit { ["tarih"]=aylar[2]+"-21", ["gider_kalemi"]="demirbas", ["tedarikci"]="Bursa Pompa Teknik", ["aciklama"]="Hidrofor pompası değişimi (2 adet, kurul kararı)", ["tutar"]=20000, ["kdv_orani"]=20, ["odeme_durumu"]="odendi", ["odeme_tarihi"]=aylar[2]+"-25", ["paylastir"]=1, ["dagitim"]="arsa_payi", ["borclu_tipi"]="malik" });
@@ -224,11 +224,11 @@ namespace SiteDefter
             // A common share of 30 gives the 70/30 split used in the accrual description and the
             // announcement. The unit readings come from Okumalar.
             var isinma1 = Ekle("isinma_donemi", new Kayit { ["site_id"]=gulId, ["donem_adi"]=Sd.DonemAdi(yakitAyi)+" yakıtı",
-                ["baslangic"]=yakitAyi+"-01", ["bitis"]=AySon(yakitAyi), ["gider_id"]=gMart,
+                ["baslangic"]=yakitAyi+"-01", ["bitis"]=AySon(yakitAyi), ["gider_id"]=gYakitAyi,
                 ["yakit_tutari"]=96000, ["ortak_oran"]=30, ["okunamayan_katsayi"]=1, ["vade_tarihi"]=Sd.Vade(siteler[gulId], aylar[0]) },
                 Okumalar(650m, 2300m));
             Ekle("isinma_donemi", new Kayit { ["site_id"]=gulId, ["donem_adi"]=Sd.DonemAdi(buAy)+" yakıtı (ilk yarı)",
-                ["baslangic"]=buAy+"-01", ["bitis"]=Gun(-3), ["gider_id"]=gNisan, ["yakit_tutari"]=38400, ["ortak_oran"]=30,
+                ["baslangic"]=buAy+"-01", ["bitis"]=Gun(-3), ["gider_id"]=gBuAy, ["yakit_tutari"]=38400, ["ortak_oran"]=30,
                 ["okunamayan_katsayi"]=1, ["vade_tarihi"]=Sd.Vade(siteler[gulId], sonrakiAy) },
                 Okumalar(120m, 520m));
 
@@ -314,9 +314,9 @@ namespace SiteDefter
                 string kapanis = null;
                 // Time to completion is 6 to 60 hours, capped at one hour less than the request's
                 // age, so the closing time stays in the past.
-                if (t.Durum=="tamamlandi") { double h = Math.Min(t.Acilis-1, Demo.Sayi(6,60)); kapanis = DateTime.ParseExact(acilis,"yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture).AddSeconds((long)(h*3600)).ToString("yyyy-MM-dd HH:mm:ss",Inv); }
+                if (t.Durum=="tamamlandi") { double h = Math.Min(t.Acilis-1, Demo.Sayi(6,60)); kapanis = DateTime.ParseExact(acilis,"yyyy-MM-dd HH:mm:ss",Inv).AddSeconds((long)(h*3600)).ToString("yyyy-MM-dd HH:mm:ss",Inv); }
                 Ekle("talep", new Kayit { ["site_id"]=t.Site, ["acilis"]=acilis, ["kaynak"]=t.Kaynak,
-                    ["bagimsiz_bolum_id"]=t.Blok!=null ? (object)bid[t.Blok] : null, ["kisi_id"]=t.Bildiren!=null ? (object)kisiler[t.Bildiren] : null,
+                    ["bagimsiz_bolum_id"]=t.Blok!=null ? bid[t.Blok] : null, ["kisi_id"]=t.Bildiren!=null ? kisiler[t.Bildiren] : null,
                     ["konum"]=t.Konum, ["kategori"]=t.Kategori, ["oncelik"]=t.Oncelik, ["aciklama"]=t.Aciklama, ["atanan"]=t.Atanan,
                     ["durum"]=t.Durum, ["kapanis"]=kapanis, ["maliyet"]=t.Maliyet, ["memnuniyet"]=t.Memnuniyet, ["cozum_notu"]=t.Sonuc });
             }
@@ -485,7 +485,7 @@ namespace SiteDefter
                         string ay = aylar[i];
                         string vade = Sd.Vade(site, ay);
                         string donemAdi = Sd.DonemAdi(ay);
-                        decimal borc = BorcToplam(bolumId, ay + "-01", AySon(ay), kiracida ? odeyen : (long?)null);
+                        decimal borc = BorcToplam(bolumId, ay + "-01", AySon(ay), kiracida ? odeyen : null);
                         switch (tip)
                         {
                             // Late payers pay each month in full, 22 to 38 days after the due
@@ -503,7 +503,7 @@ namespace SiteDefter
                                 // Advance payers pay at months 0 and 3, each time covering that
                                 // month and the next two, clamped at the current month.
                                 if (i != 0 && i != 3) continue;
-                                decimal ucAy = BorcToplam(bolumId, ay + "-01", AySon(aylar[Math.Min(sonAy, i + 2)]), kiracida ? odeyen : (long?)null);
+                                decimal ucAy = BorcToplam(bolumId, ay + "-01", AySon(aylar[Math.Min(sonAy, i + 2)]), kiracida ? odeyen : null);
                                 // At month 3 the three-month total plus 1,500 is rounded up to a
                                 // thousand, which leaves a credit. For example, 12,340 gives
                                 // 14,000.
@@ -584,7 +584,7 @@ namespace SiteDefter
             // The Gül Bahçesi shares add up to the site's "arsa_payi_payda" of 1250. Each block
             // has 60+60+75×4+90×2 = 600, and the shop adds 50. A null block marks the shop. "bos"
             // means no occupant, and a null occupant means the owner lives there.
-            var a = new List<(long,string,string,int,string,int,int,string,string,string,Kayit)>{
+            var liste = new List<(long,string,string,int,string,int,int,string,string,string,Kayit)>{
                 (gulId,"A","1",1,"daire",95,60,"Ahmet Yılmaz",null,"duzenli",null),
                 (gulId,"A","2",1,"daire",95,60,"Zeynep Arslan",null,"gec",null),
                 (gulId,"A","3",2,"daire",120,75,"Mehmet Demir","Burak Çelik","duzenli",null),
@@ -605,17 +605,17 @@ namespace SiteDefter
             };
             // The Yıldız shares add up to its "arsa_payi_payda" of 1000: 90×2 + 100×4 + 105×4.
             // Recep Aksu owns units 1 and 10, so Kisi returns the same person both times.
-            a.Add((yldId,null,"1",0,"daire",90,90,"Recep Aksu",null,"duzenli",null));
-            a.Add((yldId,null,"2",0,"daire",90,90,"Sevgi Yıldırım","Tolga Bayram","duzenli",null));
-            a.Add((yldId,null,"3",1,"daire",100,100,"Kemal Önal",null,"gec",null));
-            a.Add((yldId,null,"4",1,"daire",100,100,"Hatice Çakır",null,"duzenli",null));
-            a.Add((yldId,null,"5",2,"daire",100,100,"Orhan Doğru","Merve Karaca","borclu",null));
-            a.Add((yldId,null,"6",2,"daire",100,100,"Nurten Aslan",null,"duzenli",null));
-            a.Add((yldId,null,"7",3,"daire",105,105,"Yusuf Toprak",null,"avans",null));
-            a.Add((yldId,null,"8",3,"daire",105,105,"Esra Kocaman",null,"duzenli",null));
-            a.Add((yldId,null,"9",4,"daire",105,105,"Bülent Sarı","Cem Altun","kismi",null));
-            a.Add((yldId,null,"10",4,"daire",105,105,"Recep Aksu","bos","gec",null));
-            return a;
+            liste.Add((yldId,null,"1",0,"daire",90,90,"Recep Aksu",null,"duzenli",null));
+            liste.Add((yldId,null,"2",0,"daire",90,90,"Sevgi Yıldırım","Tolga Bayram","duzenli",null));
+            liste.Add((yldId,null,"3",1,"daire",100,100,"Kemal Önal",null,"gec",null));
+            liste.Add((yldId,null,"4",1,"daire",100,100,"Hatice Çakır",null,"duzenli",null));
+            liste.Add((yldId,null,"5",2,"daire",100,100,"Orhan Doğru","Merve Karaca","borclu",null));
+            liste.Add((yldId,null,"6",2,"daire",100,100,"Nurten Aslan",null,"duzenli",null));
+            liste.Add((yldId,null,"7",3,"daire",105,105,"Yusuf Toprak",null,"avans",null));
+            liste.Add((yldId,null,"8",3,"daire",105,105,"Esra Kocaman",null,"duzenli",null));
+            liste.Add((yldId,null,"9",4,"daire",105,105,"Bülent Sarı","Cem Altun","kismi",null));
+            liste.Add((yldId,null,"10",4,"daire",105,105,"Recep Aksu","bos","gec",null));
+            return liste;
         }
 
         /// <summary>
@@ -624,8 +624,8 @@ namespace SiteDefter
         /// </summary>
         static Dictionary<long, (string Gider,string Tedarikci,string Aciklama,decimal Tutar,int Kdv,string Gun)[]> GiderPlani(long gulId, long yldId)
         {
-            var a = new Dictionary<long, (string,string,string,decimal,int,string)[]>();
-            a[gulId] = new[]{
+            var plan = new Dictionary<long, (string,string,string,decimal,int,string)[]>();
+            plan[gulId] = new[]{
                 ("kapici","Hasan Yıldız (kapıcı)","Kapıcı net ücreti",28000m,0,"son"),
                 ("sgk_vergi","SGK","Kapıcı SGK primi",9800m,0,"son"),
                 ("bahcivan","Ahmet Er (bahçıvan)","Bahçıvan ücreti",8000m,0,"son"),
@@ -635,14 +635,14 @@ namespace SiteDefter
                 ("temizlik","Bursa Kimya Temizlik Ürünleri","Temizlik malzemesi",1550m,20,"fatura"),
                 ("yonetim_hizmeti","Nilüfer Profesyonel Site Yönetimi","Aylık yönetim hizmeti",7500m,20,"fatura")
             };
-            a[yldId] = new[]{
+            plan[yldId] = new[]{
                 ("temizlik","Pırıl Temizlik Hizmetleri","Merdiven ve ortak alan temizliği",5000m,20,"fatura"),
                 ("elektrik","Uludağ Elektrik (UEDAŞ)","Ortak alan elektriği",2050m,20,"fatura"),
                 ("su","BUSKİ","Ortak su",780m,1,"fatura"),
                 ("asansor","Schindler Asansör","Asansör aylık bakımı",2050m,20,"fatura"),
                 ("yonetici_ucreti","Nilüfer Profesyonel Site Yönetimi","Yönetici ücreti",2500m,20,"fatura")
             };
-            return a;
+            return plan;
         }
 
         static List<(long Site,string Blok,string Bildiren,string Kategori,string Oncelik,string Aciklama,long? Atanan,string Durum,double Acilis,decimal? Maliyet,string Memnuniyet,string Sonuc,string Kaynak,string Konum)> Talepler(long gulId, long yldId, long uSaha, long uSaha2) => new()
@@ -731,7 +731,7 @@ namespace SiteDefter
         static (int No,string Konu,string Gereken,int Kabul,int Red,int Cekimser,decimal? Oran,string Metin,long? Proje)[] Kararlar(long gulProje) => new (int No,string Konu,string Gereken,int Kabul,int Red,int Cekimser,decimal? Oran,string Metin,long? Proje)[]{
             (1,"Divan kurulunun oluşturulması","oy_coklugu",13,0,0,null,"Divan başkanlığına Selin Erdem, yazmanlığa İbrahim Kılıç oybirliğiyle seçildi.",null),
             (2,"Yönetimin ibrası","oy_coklugu",11,1,1,null,"Yönetici hesap raporu ve denetim kurulu raporu okundu; yönetim oy çokluğuyla ibra edildi.",null),
-            (3,"Yeni dönem işletme projesinin onayı","oy_coklugu",10,2,1,null,@"Tahmini bütçe "+Tr.SayiBicim(936000m,0)+" ₺ (aylık 78.000 ₺) olarak kabul edildi; kapıcı ve bahçıvan giderleri eşit, diğer giderler arsa payına göre paylaştırılacaktır.",gulProje),
+            (3,"Yeni dönem işletme projesinin onayı","oy_coklugu",10,2,1,null,"Tahmini bütçe "+Tr.SayiBicim(936000m,0)+" ₺ (aylık 78.000 ₺) olarak kabul edildi; kapıcı ve bahçıvan giderleri eşit, diğer giderler arsa payına göre paylaştırılacaktır.",gulProje),
             (4,"Yönetici ve denetim kurulunun seçimi","oy_coklugu",12,1,0,null,"Yöneticiliğe Nilüfer Profesyonel Site Yönetimi, denetim kuruluna Nermin Aksoy ve İbrahim Kılıç seçildi.",null),
             (5,"Çatı yalıtımı yapılması (KMK m.42, faydalı yenilik)","nitelikli_2_3",9,3,1,52.4m,"Sayı ve arsa payı bakımından üçte iki çoğunluk sağlanamadığından teklif reddedildi.",null)
         };

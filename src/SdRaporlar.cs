@@ -145,7 +145,7 @@ public static class SdRaporlar
             SdArayuz.Kalin(Tr.ParaBicim(toplam[2])), SdArayuz.Kalin(Tr.ParaBicim(toplam[3])),
             SdArayuz.Kalin(Tr.ParaBicim(toplam[5])), SdArayuz.Kalin(Tr.ParaBicim(toplam[4] + toplam[5])), null,
         ];
-        var liste2 = Ui.Tablo(
+        var tablo = Ui.Tablo(
         [
             new TabloSutunu("Bölüm", oran: "1.6*"), new TabloSutunu("Borçlu", oran: "1.6*"),
             new TabloSutunu("0-30", true), new TabloSutunu("31-60", true), new TabloSutunu("61-90", true), new TabloSutunu("90+", true),
@@ -154,7 +154,7 @@ public static class SdRaporlar
         tiklama: i => Gezgin.Sayfa("ekstre", new { bolum = liste[i].BolumId }),
         bos: "Vadesi geçmiş borç yok.");
 
-        return Ui.Dikey(16, filtre, istatistik, Ui.Kart(liste2, $"Yaşlandırma ({Tr.TarihBicim(tarih)} itibarıyla)"));
+        return Ui.Dikey(16, filtre, istatistik, Ui.Kart(tablo, $"Yaşlandırma ({Tr.TarihBicim(tarih)} itibarıyla)"));
     }
 
     // ============================================================ Tahsilat performansı
@@ -207,8 +207,8 @@ public static class SdRaporlar
         // The list runs from next year, or the selected year if that is later, down to the
         // earliest year. The earliest year is never below 2000 and never above the selected year,
         // so the selected year always appears.
-        for (int acik = Math.Max(Saat.Simdi.Year + 1, yil), alt = Math.Min(Math.Max(2000, yilBas), yil);
-             acik >= alt; acik--) yillar.Add(Yil(acik));
+        for (int yilNo = Math.Max(Saat.Simdi.Year + 1, yil), alt = Math.Min(Math.Max(2000, yilBas), yil);
+             yilNo >= alt; yilNo--) yillar.Add(Yil(yilNo));
         var yilKutu = Ui.Secim(null, yillar, yil.ToString(Inv));
         yilKutu.Width = 110;
 
@@ -375,22 +375,22 @@ public static class SdRaporlar
         {
             // The opening balance is the account balance at the end of the day before the start
             // date.
-            var donemSonu = Sd.HesapBakiye(app, h.Id, Tr.TarihEkle(bas, -1, "day"));
+            var acilis = Sd.HesapBakiye(app, h.Id, Tr.TarihEkle(bas, -1, "day"));
             var hareket = Sd.HesapHareketleri(app, h.Id, bas, bit);
             var giris = hareket.Sum(l => l.Giris);
             var cikis = hareket.Sum(l => l.Cikis);
             // The closing balance is derived from opening plus inflows minus outflows over the
             // period, not read directly.
-            var son = Sd.Yuvarla(donemSonu + giris - cikis);
+            var son = Sd.Yuvarla(acilis + giris - cikis);
             // Unmatched bank transactions are counted across all dates, not just the selected
             // period.
             var eslesmemis = app.Db.Satir("SELECT COUNT(*) AS n, COALESCE(SUM(`tutar`),0) AS t FROM `banka_hareketi` WHERE `hesap_id` = ? AND `eslesme_durumu` IN ('bekliyor','oneri')", h.Id) ?? new();
-            toplam[0] += donemSonu; toplam[1] += giris; toplam[2] += cikis; toplam[3] += son;
+            toplam[0] += acilis; toplam[1] += giris; toplam[2] += cikis; toplam[3] += son;
             var hid = h.Id;
             satirlar.Add([
                 SdArayuz.Baglanti(h.Metin("ad"), () => Gezgin.Ac("kasa_banka", hid), app.GorunumAdi("site", h.Tam("site_id"))),
                 SdArayuz.SecimRozeti(app, "kasa_banka", "tur", h["tur"]),
-                Tr.ParaBicim(donemSonu), Tr.ParaBicim(giris), Tr.ParaBicim(cikis), SdArayuz.Kalin(Tr.ParaBicim(son)),
+                Tr.ParaBicim(acilis), Tr.ParaBicim(giris), Tr.ParaBicim(cikis), SdArayuz.Kalin(Tr.ParaBicim(son)),
                 eslesmemis.Tam("n") > 0 ? SdArayuz.Baglanti(eslesmemis.Tam("n").ToString(Inv) + " hareket · " + Tr.ParaBicim(eslesmemis["t"]),
                     () => Gezgin.Sayfa("banka-eslestirme", new { hesap = hid })) : Ui.Yazi("—", true, 13, false, true),
             ]);
@@ -723,7 +723,7 @@ public static class SdRaporlar
         foreach (var s in siteler)
         {
             var sid = s.Id;
-            var bolum = db.DegerTam("SELECT COUNT(*) FROM `bagimsiz_bolum` WHERE `site_id` = ? AND `aktif` = 1", sid);
+            var bolumSayisi = db.DegerTam("SELECT COUNT(*) FROM `bagimsiz_bolum` WHERE `site_id` = ? AND `aktif` = 1", sid);
             var ay = db.Satir("SELECT COALESCE(SUM(`tutar`),0) AS t, COALESCE(SUM(`odenen`),0) AS o FROM `borc` WHERE `site_id` = ? AND `vade_tarihi` BETWEEN ? AND ?", sid, ayBasi, aySonu) ?? new();
             var acik = db.DegerOndalik("SELECT COALESCE(SUM(`kalan`),0) FROM `borc` WHERE `site_id` = ?", sid);
             // A minimum of 91 days counts only units with debts overdue more than 90 days.
@@ -735,11 +735,11 @@ public static class SdRaporlar
 
             // The monthly accrual is by due date within the current calendar month. Open
             // receivables cover all dates.
-            toplamBolum += bolum; toplamTah += ay.Ondalik("t"); toplamOd += ay.Ondalik("o"); toplamAcik += acik; toplamKB += kasa;
+            toplamBolum += bolumSayisi; toplamTah += ay.Ondalik("t"); toplamOd += ay.Ondalik("o"); toplamAcik += acik; toplamKB += kasa;
             var tahOran = ay.Ondalik("t") > 0 ? ay.Ondalik("o") / ay.Ondalik("t") * 100 : 0;
             satirlar.Add([
-                s.Bool("aktif") ? (object?)s.Metin("ad") : Ui.Yatay(6, Ui.Yazi(s.Metin("ad")), Ui.Rozet("Pasif", "gri", true)),
-                bolum.ToString(Inv), Tr.ParaBicim(ay.Ondalik("t")), SdArayuz.OranRozeti(tahOran),
+                s.Bool("aktif") ? s.Metin("ad") : Ui.Yatay(6, Ui.Yazi(s.Metin("ad")), Ui.Rozet("Pasif", "gri", true)),
+                bolumSayisi.ToString(Inv), Tr.ParaBicim(ay.Ondalik("t")), SdArayuz.OranRozeti(tahOran),
                 Tr.ParaBicim(acik), borclu > 0 ? Ui.Rozet(borclu.ToString(Inv), "kirmizi", true) : "0",
                 SdArayuz.Kalin(Tr.ParaBicim(kasa)),
                 acikTalep > 0 ? Ui.Rozet(acikTalep.ToString(Inv), "turuncu", true) : "0",

@@ -17,16 +17,16 @@ public static class SdTestler
     /// <summary>Testler için site + n bölüm (her bölümün arsa payı 1; sessiz kayıt seçeneği kullanılır).</summary>
     static (long SiteId, List<long> Bolumler) TestSite(Uygulama app, string kod, int n, Kayit? siteEk = null)
     {
-        var seq = KaydetSecenek.SessizSecenek;
+        var secenek = KaydetSecenek.SessizSecenek;
         var kayit = siteEk?.Kopya() ?? new Kayit();
         // Defaults are only filled in for keys the caller's record lacks, so values passed in
         // siteEk win. The denominator equals n because each unit gets a share of 1.
         var site = new Kayit { ["ad"] = $"Test Sitesi {kod}", ["kod"] = kod, ["tur"] = "apartman", ["arsa_payi_payda"] = n, ["aidat_vade_gunu"] = 10, ["gecikme_orani"] = 5, ["gecikme_esasi"] = "gunluk_basit", ["mahsup_sirasi"] = "once_tazminat", ["aktif"] = 1 };
         foreach (var (a, v) in site) if (!kayit.ContainsKey(a)) kayit[a] = v;
-        long sid = app.Kaydet("site", (IEnumerable<KeyValuePair<string, object?>>)kayit, null, null, seq);
+        long sid = app.Kaydet("site", kayit, null, null, secenek);
         var bolumler = new List<long>();
         for (int i = 1; i <= n; i++)
-            bolumler.Add(app.Kaydet("bagimsiz_bolum", new Kayit { ["site_id"] = sid, ["blok"] = "A", ["kapi_no"] = i.ToString(Inv), ["tip"] = "daire", ["brut_m2"] = 100, ["arsa_payi"] = 1, ["aktif"] = 1 }, null, null, seq));
+            bolumler.Add(app.Kaydet("bagimsiz_bolum", new Kayit { ["site_id"] = sid, ["blok"] = "A", ["kapi_no"] = i.ToString(Inv), ["tip"] = "daire", ["brut_m2"] = 100, ["arsa_payi"] = 1, ["aktif"] = 1 }, null, null, secenek));
         return (sid, bolumler);
     }
 
@@ -56,7 +56,7 @@ public static class SdTestler
     {
         d.Test("Toplu tahakkuk: arsa payıyla dağıtım, kuruş farkı, mükerrer ve tahsilatlı iptal engeli", Tahakkuk);
         d.Test("Tahsilat: önce gecikme tazminatı (TBK m.100), en eski borç önce (FIFO), fazlası avans ve sonraki borca mahsup", GecikmeMahsup);
-        d.Test("Ödeme kodu (Luhn) ve banka ekstresinden puanlı eşleştirme, mükerrer engeli, IBAN öğrenme", ObOdeme);
+        d.Test("Ödeme kodu (Luhn) ve banka ekstresinden puanlı eşleştirme, mükerrer engeli, IBAN öğrenme", OdemeEslestirme);
         d.Test("70/30 ısınma paylaştırma: okunamayan bölüm tahmini ve toplamın yakıt tutarına eşitliği", Isinma);
         d.Test("Kat malikleri kurulu: yeter sayı, nitelikli çoğunluk, bütçe kararıyla proje onayı ve 7 günlük itiraz süresi", Kurul);
     }
@@ -110,16 +110,16 @@ public static class SdTestler
         var (siteId, bolumler) = TestSite(app, "TTB", 1);
         long b = bolumler[0];
         string bugun = Bugun;
-        var seq = KaydetSecenek.SessizSecenek;
+        var secenek = KaydetSecenek.SessizSecenek;
 
         // At a 5% daily simple rate (site defaults), this debt is 60 days overdue and accrues 100
         // in compensation. The 30-day one below accrues 50, for 150 in total.
-        long b1 = app.Kaydet("borc", new Kayit { ["bagimsiz_bolum_id"] = b, ["tur"] = "aidat", ["aciklama"] = "Eski aidat", ["tutar"] = 1000, ["vade_tarihi"] = Tr.TarihEkle(bugun, -60, "day") }, null, null, seq);
-        app.Kaydet("borc", new Kayit { ["bagimsiz_bolum_id"] = b, ["tur"] = "aidat", ["aciklama"] = "Yeni aidat", ["tutar"] = 1000, ["vade_tarihi"] = Tr.TarihEkle(bugun, -30, "day") }, null, null, seq);
+        long b1 = app.Kaydet("borc", new Kayit { ["bagimsiz_bolum_id"] = b, ["tur"] = "aidat", ["aciklama"] = "Eski aidat", ["tutar"] = 1000, ["vade_tarihi"] = Tr.TarihEkle(bugun, -60, "day") }, null, null, secenek);
+        app.Kaydet("borc", new Kayit { ["bagimsiz_bolum_id"] = b, ["tur"] = "aidat", ["aciklama"] = "Yeni aidat", ["tutar"] = 1000, ["vade_tarihi"] = Tr.TarihEkle(bugun, -30, "day") }, null, null, secenek);
 
         // With 2500 paid under "once_tazminat": 150 compensation first, then 2000 principal oldest
         // first, leaving 350 as advance.
-        long t1 = app.Kaydet("tahsilat", new Kayit { ["tarih"] = bugun, ["bagimsiz_bolum_id"] = b, ["tutar"] = 2500, ["odeme_yolu"] = "nakit" }, null, null, seq);
+        long t1 = app.Kaydet("tahsilat", new Kayit { ["tarih"] = bugun, ["bagimsiz_bolum_id"] = b, ["tutar"] = 2500, ["odeme_yolu"] = "nakit" }, null, null, secenek);
         Kayit odeme = app.Bul("tahsilat", t1);
         app.Dogrula(Para(odeme["kapatilan_tazminat"]) == "150.00", $"Kapatılan tazminat 150,00 olmalı, bulunan: {odeme.Metin("kapatilan_tazminat")}");
         app.Dogrula(Para(odeme["kapatilan_anapara"]) == "2000.00" && Para(odeme["avansa_aktarilan"]) == "350.00", $"Anapara 2000, avans 350 olmalı, bulunan: {odeme.Metin("kapatilan_anapara")} / {odeme.Metin("avansa_aktarilan")}");
@@ -129,7 +129,7 @@ public static class SdTestler
         app.Dogrula(borc1.Metin("durum") == "kapandi" && Para(borc1["tazminat_odenen"]) == "100.00", $"En eski borç tazminatıyla kapanmalı, bulunan: {borc1.Metin("durum")} / {borc1.Metin("tazminat_odenen")}");
 
         // Avans yeni bir borca mahsup edilir.
-        long b3 = app.Kaydet("borc", new Kayit { ["bagimsiz_bolum_id"] = b, ["tur"] = "aidat", ["aciklama"] = "Gelecek aidat", ["tutar"] = 500, ["vade_tarihi"] = Tr.TarihEkle(bugun, 10, "day") }, null, null, seq);
+        long b3 = app.Kaydet("borc", new Kayit { ["bagimsiz_bolum_id"] = b, ["tur"] = "aidat", ["aciklama"] = "Gelecek aidat", ["tutar"] = 500, ["vade_tarihi"] = Tr.TarihEkle(bugun, 10, "day") }, null, null, secenek);
         // A new debt of 500 immediately absorbs the 350 advance. It stays partial (kismi) and the
         // advance drops to 0.
         Kayit borc3 = app.Bul("borc", b3);
@@ -137,7 +137,7 @@ public static class SdTestler
         app.Dogrula(Para(borc3["odenen"]) == "350.00" && borc3.Metin("durum") == "kismi" && Para(odeme["avansa_aktarilan"]) == "0.00", $"Avans yeni borca mahsup edilmeli; ödenen {borc3.Metin("odenen")}, avans {odeme.Metin("avansa_aktarilan")}");
 
         // Mahsup sırası "önce anapara" yapılıp bölümün mahsubu yeniden hesaplanır.
-        app.Kaydet("site", new Kayit { ["mahsup_sirasi"] = "once_anapara" }, siteId, null, seq);
+        app.Kaydet("site", new Kayit { ["mahsup_sirasi"] = "once_anapara" }, siteId, null, secenek);
         // Under "once_anapara", the 2500 covers all principal (1000 + 1000 + 500) before any
         // compensation, so none is paid.
         Sd.MahsupYenile(app, b);
@@ -154,7 +154,7 @@ public static class SdTestler
 
     // ----------------------------------------------------- Ödeme kodu + ekstre
 
-    static void ObOdeme(Uygulama app)
+    static void OdemeEslestirme(Uygulama app)
     {
         // Ödeme kodu üretimi: GUL-A-012-x, son hane kontrol hanesi.
         string kod = Sd.OdemeKodu("GUL", "A", "12");
@@ -162,35 +162,35 @@ public static class SdTestler
                     $"Ödeme kodu GUL-A-012-x biçiminde ve geçerli olmalı: {kod}");
         // Changing the last digit to (d + 1) % 10 always gives a different digit. The Luhn check
         // must then fail.
-        int dokuz = (int)Cevir.Tam(kod[^1..]);
-        string bozuk = kod[..^1] + (((dokuz + 1) % 10).ToString(Inv));
+        int sonHane = (int)Cevir.Tam(kod[^1..]);
+        string bozuk = kod[..^1] + (((sonHane + 1) % 10).ToString(Inv));
         app.Dogrula(!Sd.OdemeKoduGecerli(bozuk), $"Kontrol hanesi bozuk kod reddedilmeli: {bozuk}");
 
         // Bölüm: sahibi "Özgür Aydemir", ad + kod geçen hareket.
         var (siteId, bolumler) = TestSite(app, "TTC", 2);
-        var sqK = KaydetSecenek.SessizSecenek;
-        long kisi = app.Kaydet("kisi", new Kayit { ["ad_soyad"] = "Özgür Aydemir", ["tur"] = "malik", ["site_id"] = siteId }, null, null, sqK);
+        var secenek = KaydetSecenek.SessizSecenek;
+        long kisi = app.Kaydet("kisi", new Kayit { ["ad_soyad"] = "Özgür Aydemir", ["tur"] = "malik", ["site_id"] = siteId }, null, null, secenek);
         long bolum = bolumler[1];
-        app.Kaydet("bagimsiz_bolum", new Kayit { ["malik_id"] = kisi, ["oturan_id"] = kisi }, bolum, null, sqK);
+        app.Kaydet("bagimsiz_bolum", new Kayit { ["malik_id"] = kisi, ["oturan_id"] = kisi }, bolum, null, secenek);
         Kayit bolumK = app.Bul("bagimsiz_bolum", bolum);
         // The amount 1850 matches the statement's "1.850,00" in Turkish number format. That match
         // is one of the scoring signals.
-        long borcId = app.Kaydet("borc", new Kayit { ["bagimsiz_bolum_id"] = bolum, ["aciklama"] = "Aidat", ["tutar"] = 1850, ["vade_tarihi"] = Tr.TarihEkle(Bugun, 5, "day") }, null, null, sqK);
-        long hesapId = app.Kaydet("kasa_banka", new Kayit { ["site_id"] = siteId, ["ad"] = "Test banka", ["tur"] = "banka", ["aktif"] = 1 }, null, null, sqK);
+        long borcId = app.Kaydet("borc", new Kayit { ["bagimsiz_bolum_id"] = bolum, ["aciklama"] = "Aidat", ["tutar"] = 1850, ["vade_tarihi"] = Tr.TarihEkle(Bugun, 5, "day") }, null, null, secenek);
+        long hesapId = app.Kaydet("kasa_banka", new Kayit { ["site_id"] = siteId, ["ad"] = "Test banka", ["tur"] = "banka", ["aktif"] = 1 }, null, null, secenek);
 
         string[] basliklar = ["Tarih", "Açıklama", "Tutar", "Gönderen", "IBAN", "Referans"];
-        var seq = new List<IReadOnlyList<string>>
+        var ekstre = new List<IReadOnlyList<string>>
         {
             basliklar,
             // Bölümün ödeme kodu + ad + tutar geçen hareket.
             new[] { Saat.Bugun.ToString("dd.MM.yyyy", Inv), $"{bolumK.Metin("odeme_kodu")} AIDAT", "1.850,00", "OZGUR AYDEMIR", "TR330006100519786457841326", "DK1001" }
         };
 
-        var sonuc = Sd.EkstreAktar(app, hesapId, seq, Sd.SablonTahmin(basliklar));
+        var sonuc = Sd.EkstreAktar(app, hesapId, ekstre, Sd.SablonTahmin(basliklar));
         app.Dogrula(sonuc.Eklenen == 1 && sonuc.Oneri == 1, $"Hareket eklenip öneri almalı: {JsonSerializer.Serialize(sonuc)}");
 
         // Aynı ekstre yeniden aktarılır → mükerrer.
-        var tekrar = Sd.EkstreAktar(app, hesapId, seq, Sd.SablonTahmin(basliklar));
+        var tekrar = Sd.EkstreAktar(app, hesapId, ekstre, Sd.SablonTahmin(basliklar));
         app.Dogrula(tekrar.Mukerrer == 1 && tekrar.Eklenen == 0, $"Aynı ekstre ikinci kez aktarılmamalı: {JsonSerializer.Serialize(tekrar)}");
 
         Kayit hareket = app.Db.Satir("SELECT * FROM `banka_hareketi` WHERE `hesap_id` = ?", hesapId);
@@ -234,8 +234,8 @@ public static class SdTestler
         var birim = new[] { 1210.4m, 0m, 865.9m };
         // The second unit is flagged unreadable, so its zero meter reading is replaced by an
         // estimate.
-        var okur = bolumler.Select((b, i) => new Kayit { ["bagimsiz_bolum_id"] = b, ["isinma_m2"] = m2[i], ["birim"] = birim[i], ["okunamadi"] = i == 1 ? 1 : 0 }).ToList();
-        long donemId = app.Kaydet("isinma_donemi", new Kayit { ["site_id"] = siteId, ["donem_adi"] = "Test yakıtı", ["baslangic"] = Saat.Bugun.AddDays(1 - Saat.Bugun.Day).ToString("yyyy-MM-dd", Inv), ["bitis"] = Bugun, ["yakit_tutari"] = 12345.67m, ["ortak_oran"] = 30 }, null, okur, KaydetSecenek.SessizSecenek);
+        var okumalar = bolumler.Select((b, i) => new Kayit { ["bagimsiz_bolum_id"] = b, ["isinma_m2"] = m2[i], ["birim"] = birim[i], ["okunamadi"] = i == 1 ? 1 : 0 }).ToList();
+        long donemId = app.Kaydet("isinma_donemi", new Kayit { ["site_id"] = siteId, ["donem_adi"] = "Test yakıtı", ["baslangic"] = Saat.Bugun.AddDays(1 - Saat.Bugun.Day).ToString("yyyy-MM-dd", Inv), ["bitis"] = Bugun, ["yakit_tutari"] = 12345.67m, ["ortak_oran"] = 30 }, null, okumalar, KaydetSecenek.SessizSecenek);
         Kayit donem = app.Bul("isinma_donemi", donemId);
         decimal dagTop = app.Db.DegerOndalik("SELECT COALESCE(SUM(`toplam_pay`),0) FROM `isinma_okuma` WHERE `isinma_donemi_id` = ?", donemId);
         // With an amount of 12345.67 and uneven areas, the rounding remainder must be placed so
@@ -263,31 +263,31 @@ public static class SdTestler
                     "Oy çokluğu katılanların yarıdan fazlası olmalı.");
 
         // Toplantı: 4 bölüm, 3 tanesi aslen katıldı → %75 arsa payı ve yeter sayı.
-        var seq = KaydetSecenek.SessizSecenek;
+        var secenek = KaydetSecenek.SessizSecenek;
         var (siteId, bolumler) = TestSite(app, "TTE", 4);
         string yil = Saat.Simdi.Year.ToString(Inv);
         long proje = app.Kaydet("isletme_projesi", new Kayit { ["site_id"] = siteId, ["baslangic"] = $"{yil}-01-01", ["bitis"] = $"{yil}-12-31", ["durum"] = "taslak" },
-                                null, [new Kayit { ["gider_kalemi"] = "elektrik", ["yillik_tutar"] = 12000, ["dagitim"] = "otomatik", ["borclu_tipi"] = "otomatik" }], seq);
+                                null, [new Kayit { ["gider_kalemi"] = "elektrik", ["yillik_tutar"] = 12000, ["dagitim"] = "otomatik", ["borclu_tipi"] = "otomatik" }], secenek);
         // Three units attend in person at 25 each, giving 75% land share and 3/4 units.
         var hazirun = bolumler.Select((b, i) => new Kayit { ["bagimsiz_bolum_id"] = b, ["katilim"] = i < 3 ? "asaleten" : "katilmadi", ["arsa_orani"] = 25 }).ToList();
-        long kurulId = app.Kaydet("genel_kurul", new Kayit { ["site_id"] = siteId, ["tur"] = "olagan", ["durum"] = "yapildi", ["toplanti_tarihi"] = Bugun + " 19:00:00", ["gundem"] = "İşletme projesi", ["oturum"] = "birinci" }, null, hazirun, seq);
+        long kurulId = app.Kaydet("genel_kurul", new Kayit { ["site_id"] = siteId, ["tur"] = "olagan", ["durum"] = "yapildi", ["toplanti_tarihi"] = Bugun + " 19:00:00", ["gundem"] = "İşletme projesi", ["oturum"] = "birinci" }, null, hazirun, secenek);
         Kayit kurul = app.Bul("genel_kurul", kurulId);
         app.Dogrula(kurul.Tam("katilan_bolum") == 3 && kurul.Tam("toplam_bolum") == 4 && kurul.Tam("yeter_sayi") == 1
                     && Math.Abs(kurul.Ondalik("katilan_arsa_orani") - 75m) < 0.01m,
                     "Hazirundan katılan 3/4 bölüm, %75 arsa payı ve yeter sayı hesaplanmalı.");
 
         // Bütçe kararı kabul edilince proje "kurulda_onaylandı" olur...
-        long kararId = app.Kaydet("kurul_karar", new Kayit { ["genel_kurul_id"] = kurulId, ["gundem_no"] = 1, ["konu"] = "İşletme projesinin onayı", ["gereken_cogunluk"] = "oy_coklugu", ["kabul_sayi"] = 2, ["red_sayi"] = 1, ["isletme_projesi_id"] = proje }, null, null, seq);
+        long kararId = app.Kaydet("kurul_karar", new Kayit { ["genel_kurul_id"] = kurulId, ["gundem_no"] = 1, ["konu"] = "İşletme projesinin onayı", ["gereken_cogunluk"] = "oy_coklugu", ["kabul_sayi"] = 2, ["red_sayi"] = 1, ["isletme_projesi_id"] = proje }, null, null, secenek);
         app.Dogrula(app.Bul("kurul_karar", kararId).Metin("sonuc") == "kabul"
                     && app.Bul("isletme_projesi", proje).Metin("durum") == "kurulda_onaylandi",
                     "Kabul edilen bütçe kararı işletme projesini \"kurulda onaylandı\" yapmalı.");
 
         // ...ama tebliğden 7 gün geçmeden kesinleşmez (KMK m.37/3).
-        HataBekle(app, () => app.Kaydet("isletme_projesi", new Kayit { ["durum"] = "kesinlesti", ["teblig_tarihi"] = Bugun }, proje, null, seq),
+        HataBekle(app, () => app.Kaydet("isletme_projesi", new Kayit { ["durum"] = "kesinlesti", ["teblig_tarihi"] = Bugun }, proje, null, secenek),
                   "Tebliğden 7 gün geçmeden proje kesinleşmemeli (KMK m.37).");
 
         // Tebliğ 10 gün önce: itirazsız süre dolmuş → tarih tebliğden +7 gün olarak atanır.
-        app.Kaydet("isletme_projesi", new Kayit { ["durum"] = "teblig_edildi", ["teblig_tarihi"] = Tr.TarihEkle(Bugun, -10, "day") }, proje, null, seq);
+        app.Kaydet("isletme_projesi", new Kayit { ["durum"] = "teblig_edildi", ["teblig_tarihi"] = Tr.TarihEkle(Bugun, -10, "day") }, proje, null, secenek);
         Kayit kesin = app.Bul("isletme_projesi", proje);
         app.Dogrula(kesin.Metin("durum") == "kesinlesti" && kesin.Metin("kesinlesme_tarihi") == Tr.TarihEkle(Bugun, -3, "day"),
                     $"İtirazsız 7 gün dolunca proje kesinleşmeli; bulunan: {kesin.Metin("durum")} / {kesin.Metin("kesinlesme_tarihi")}");
