@@ -137,7 +137,7 @@ public static partial class Sd
 	public sealed record AktarimSonucu(int Eklenen, int Mukerrer, int Hatali, int Oneri);
 
 	public sealed record EslesmeBaglami(List<Kayit> Bolumler,
-		Dictionary<long, (string, List<string>)> Kisiler,
+		Dictionary<long, (string Ad, List<string> Ibanlar)> Kisiler,
 		Dictionary<long, decimal> Acik, Dictionary<long, decimal> Aidat, bool TekBlok);
 
 	/// <summary>
@@ -238,7 +238,7 @@ public static partial class Sd
 			? hesap.MetinVeyaNull("son_ekstre_tarihi") : throw new Hata("Ekstre aktarılacak hesap bulunamadı.");
 		string Hucre(IReadOnlyList<string> r, string alan) =>
 			sablon.TryGetValue(alan, out int i) && i >= 0 && i < r.Count ? (r[i] ?? "").Trim(PhpBosluk) : "";
-		static string? Dolu0(string s) => s.Length > 0 ? s : null;
+		static string? BosIseNull(string s) => s.Length > 0 ? s : null;
 		int eklenen = 0, mukerrer = 0, hatali = 0, oneri = 0;
 		foreach (var r in satirlar.Skip(sablon.TryGetValue("baslik", out int b) && b == 0 ? 0 : 1))
 		{
@@ -258,8 +258,8 @@ public static partial class Sd
 			{
 				long id = app.Kaydet("banka_hareketi", new Kayit
 				{
-					["hesap_id"] = hesapId, ["tarih"] = tarih, ["tutar"] = miktar, ["yon"] = yon, ["aciklama"] = Dolu0(aciklama),
-					["gonderen_ad"] = Dolu0(Hucre(r, "gonderen")), ["gonderen_iban"] = Dolu0(Hucre(r, "iban")), ["referans"] = Dolu0(referans),
+					["hesap_id"] = hesapId, ["tarih"] = tarih, ["tutar"] = miktar, ["yon"] = yon, ["aciklama"] = BosIseNull(aciklama),
+					["gonderen_ad"] = BosIseNull(Hucre(r, "gonderen")), ["gonderen_iban"] = BosIseNull(Hucre(r, "iban")), ["referans"] = BosIseNull(referans),
 					["eslesme_durumu"] = "bekliyor",
 				}, null, null, KaydetSecenek.SessizSecenek);
 				eklenen++;

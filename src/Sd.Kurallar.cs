@@ -128,17 +128,17 @@ public static partial class Sd {
         // clears this end date.
         k["kesinlesme_tarihi"] = k.Bos("teblig_tarihi") ? null : Tr.TarihEkle(k.Metin("teblig_tarihi"), 7, "day");
         var durum = k["durum"] is null ? "taslak" : k.Metin("durum");
-        var kes = k.MetinVeyaNull("kesinlesme_tarihi");
+        var kesinlesme = k.MetinVeyaNull("kesinlesme_tarihi");
         var bugun = Tr.Bugun();
         // Durum / tebliğ tutarlılığı (m. 37).
         var eskiDurum = eski?.Metin("durum") ?? "";
         if ((durum == "teblig_edildi" || durum == "kesinlesti") && k.Bos("teblig_tarihi"))
             throw new Hata("Tebliğ edildi / kesinleşti durumu için tebliğ tarihini girin (KMK m.37).");
         // (1) "kesinlesti" + henüz dolmamış itiraz süresi → m. 38 itiraz süresi erken kapanamaz.
-        if (durum == "kesinlesti" && Dolu(kes) && string.CompareOrdinal(kes, bugun) > 0 && eskiDurum != "kesinlesti")
-            throw new Hata("Tebliğden itibaren 7 günlük itiraz süresi " + Tr.TarihBicim(kes) + " tarihinde doluyor; bu tarihten önce proje kesinleşmiş sayılamaz.");
+        if (durum == "kesinlesti" && Dolu(kesinlesme) && string.CompareOrdinal(kesinlesme, bugun) > 0 && eskiDurum != "kesinlesti")
+            throw new Hata("Tebliğden itibaren 7 günlük itiraz süresi " + Tr.TarihBicim(kesinlesme) + " tarihinde doluyor; bu tarihten önce proje kesinleşmiş sayılamaz.");
         // (2) "teblig_edildi" + dolmuş süre + itiraz notu yok → "kesinlesti"ye yükselt (m. 38; kullanıcı manuel yapmak zorunda bırakılmaz).
-        if (durum == "teblig_edildi" && Dolu(kes) && string.CompareOrdinal(kes, bugun) < 0 && M(k["itiraz_notu"]).Trim().Length == 0) {
+        if (durum == "teblig_edildi" && Dolu(kesinlesme) && string.CompareOrdinal(kesinlesme, bugun) < 0 && M(k["itiraz_notu"]).Trim().Length == 0) {
             // This promotion checks the status that was read before, so rule (1) is not checked
             // again for the same save.
             k["durum"] = "kesinlesti";
@@ -269,7 +269,7 @@ public static partial class Sd {
     /// bölüm başına açık borç ve son aidat tutarı.</summary>
     public static EslesmeBaglami EslesmeBaglam(Uygulama app, long siteId) {
         var bolumler = Bolumler(app, siteId, true);
-        var kisiler = new Dictionary<long, (string, List<string>)>();
+        var kisiler = new Dictionary<long, (string Ad, List<string> Ibanlar)>();
         foreach (var k in app.Db.Satirlar("SELECT `id`, `ad_soyad`, `kayitli_ibanlar` FROM `kisi` WHERE `id` IN (SELECT `malik_id` FROM `bagimsiz_bolum` WHERE `site_id` = ? UNION SELECT `oturan_id` FROM `bagimsiz_bolum` WHERE `site_id` = ?)", siteId, siteId))
             kisiler[k.Id] = (AsciiBuyuk(k.Metin("ad_soyad")), IbanListesi(k.Metin("kayitli_ibanlar")).ToList());
         var acik = new Dictionary<long, decimal>();
@@ -296,9 +296,9 @@ public static partial class Sd {
             var kisiler = new[] { bolum.Tam("oturan_id"), bolum.Tam("malik_id") }.Where(x => x > 0 && b.Kisiler.ContainsKey(x)).Distinct().ToList();
             string kod = Kompakt(bolum.Metin("odeme_kodu"));
             if (kod.Length > 0 && kompakt.Contains(kod, StringComparison.Ordinal)) Ekle(60, "ödeme kodu");
-            if (iban.Length >= 16 && kisiler.FirstOrDefault(x => b.Kisiler[x].Item2.Contains(iban)) is var ki and > 0) { kisi = ki; Ekle(40, "kayıtlı IBAN"); }
+            if (iban.Length >= 16 && kisiler.FirstOrDefault(x => b.Kisiler[x].Ibanlar.Contains(iban)) is var ibanKisi and > 0) { kisi = ibanKisi; Ekle(40, "kayıtlı IBAN"); }
             if (BlokKapiGecer(metin, bolum, b.TekBlok)) Ekle(25, "blok/kapı");
-            if (kisiler.FirstOrDefault(x => AdGecer(b.Kisiler[x].Item1, kelimeler)) is var ka and > 0) { kisi ??= ka; Ekle(20, "ad"); }
+            if (kisiler.FirstOrDefault(x => AdGecer(b.Kisiler[x].Ad, kelimeler)) is var adKisi and > 0) { kisi ??= adKisi; Ekle(20, "ad"); }
             if (tutar > 0 && ((b.Acik.TryGetValue(bolum.Id, out var a) && Math.Abs(a - tutar) < 0.01m) || (b.Aidat.TryGetValue(bolum.Id, out var d) && Math.Abs(d - tutar) < 0.01m)))
                 Ekle(15, "tutar");
             // The first unit in list order keeps a tie.
