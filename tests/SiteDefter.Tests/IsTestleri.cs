@@ -63,9 +63,10 @@ public class IsTestleri
         long[] borclar = [Borc(app, b[0], 100, -30, kisi: k[1]), Borc(app, b[0], 50, -10, kisi: k[1])];
         Borc(app, b[0], 70, -5);
         Ozel(typeof(KiraciDevirSayfasi), "Devret", app, b[0], k[0], borclar.ToList());
-        Assert.Equal((220m, 3), (Sd.BolumOzet(app, b[0]).Anapara, Sd.BolumOzet(app, b[0]).AcikBorc));
-        Assert.Equal((150m, 2), (Sd.BolumOzet(app, b[0], k[0]).Anapara, Sd.BolumOzet(app, b[0], k[0]).AcikBorc));
-        Assert.Equal(0m, Sd.BolumOzet(app, b[0], k[1]).Anapara);
+        (decimal, int) Ozet(long? kisi) { var o = Sd.BolumOzet(app, b[0], kisi); return (o.Anapara, o.AcikBorc); }
+        Assert.Equal((220m, 3), Ozet(null));
+        Assert.Equal((150m, 2), Ozet(k[0]));
+        Assert.Equal(0m, Ozet(k[1]).Item1);
     }
 
     [Fact]
